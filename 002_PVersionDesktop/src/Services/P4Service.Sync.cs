@@ -1,0 +1,57 @@
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json;
+using PVersion.Desktop.Services;
+
+namespace PVersion.Desktop.Services;
+
+public sealed partial class P4Service
+{
+    /// <summary>
+    /// Lists files opened in change no under the project depot, sorted by depot path, each paired
+    /// with its local size; this order is what SendPosition walks.
+    /// </summary>
+    private async Task<List<(string depot, long bytes)>> SendPlan(
+        ProjectSetting p, int no, CancellationToken ct)
+    {
+        var g = await Run(p, null, ct, "-ztag", "fstat", "-Ro", "-e", no.ToString(),
+            "-T", "depotFile,clientFile,action", "//" + p.Depot + "/...");
+        var pending = Tagged(g.Out)
+            .Where(t => t.ContainsKey("depotFile"))
+            .OrderBy(t => t["depotFile"], StringComparer.Ordinal)
+            .Select(t =>
+            {
+                var depot = t["depotFile"];
+                var action = t.GetValueOrDefault("action", "");
+                long size = 0;
+                // Deleted or moved-away files have nothing on disk to send, so they count as zero
+                // bytes.
+                if (action != "delete" && action != "move/delete")
+                    try
+                    {
+                        var local = t.GetValueOrDefault("clientFile", "");
+                        if (local.Length > 0 && File.Exists(local))
+                            size = new FileInfo(local).Length;
+                    }
+                    catch { }
+                return (name: depot[(depot.LastIndexOf('/') + 1)..], size);
+            }).ToList();
+        return pending;
+    }
+
+    /// <summary>genel ilerleme yüzdesi × toplam = gidilen bayt; bayttan dosyaya</summary>
+    internal static (int idx, string file) SendPosition(IReadOnlyList<(string name, long size)> plan, long bytes)
+    {
+        // Finds the file whose byte range holds the given offset. With sizes 10, 20, 30: bytes 0
+        // to 9 give index 0, bytes 10 to 29 give index 1, and bytes 60 or more give (3, "").
+        long acc = 0;
+        for (var i = 0; i < plan.Count; i++)
+        {
+            acc += plan[i].size;
+            if (bytes < acc) return (i, plan[i].name);
+        }
+        return (plan.Count, "");
+    }
+
+}

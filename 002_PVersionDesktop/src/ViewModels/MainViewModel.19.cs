@@ -1,0 +1,71 @@
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Platform.Storage;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using IconPacks.Avalonia.Lucide;
+using Microsoft.Win32;
+using PVersion.Desktop.Services;
+using SkiaSharp;
+
+namespace PVersion.Desktop.ViewModels;
+
+public partial class MainViewModel : ObservableObject
+{
+    /// <summary>
+    /// Reply for a file's revision history; Ok reports success and Message carries text alongside
+    /// it.
+    /// </summary>
+    public sealed record HistoryReply(
+        bool Ok,
+        string File,
+        string Path,
+        IReadOnlyList<BridgeRevision> Revisions,
+        string Message);
+
+    public sealed record RestoreReply(
+        bool Ok,
+        string File,
+        int Rev,
+        string Message);
+
+    public sealed record OnlinePerson(string Name, string User, string Machine);
+
+    public sealed record RecentSubmit(
+        int Change,
+        string User,
+        string Name,
+        string When,
+        string Description,
+        int FilesCount);
+
+    /// <summary>
+    /// Selected is sent alongside the online and recent lists.
+    /// </summary>
+    public sealed record TeamReply(
+        bool Selected,
+        IReadOnlyList<OnlinePerson> Online,
+        IReadOnlyList<RecentSubmit> Recent);
+
+    /// <summary>
+    /// BlockedReason is a string even when Sendable is true; NameBlocked is a separate flag from
+    /// Sendable.
+    /// </summary>
+    public sealed record PendingFile(
+        string File,
+        string Relative,
+        string Action,
+        bool Sendable,
+        string BlockedReason,
+        bool NameBlocked);
+
+    /// <summary>
+    /// Sendable and Blocked are counts sent alongside Files; the shown code does not derive them
+    /// from the Sendable flags of Files.
+    /// </summary>
+    public sealed record ChangesReply(
+        bool Selected,
+        IReadOnlyList<PendingFile> Files,
+        int Sendable,
+        int Blocked);
+}

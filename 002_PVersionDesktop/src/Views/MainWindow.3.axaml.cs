@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace PVersion.Desktop.Views;
+
+public partial class MainWindow : Window
+{
+}

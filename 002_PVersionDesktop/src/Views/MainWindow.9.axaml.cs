@@ -1,0 +1,138 @@
+using System;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using IconPacks.Avalonia.Lucide;
+using PVersion.Desktop.Models;
+using PVersion.Desktop.Services;
+using PVersion.Desktop.ViewModels;
+
+namespace PVersion.Desktop.Views;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Closing is cancelled and the window hidden only when background running is on, no reload is
+    /// in progress, and the close came from the user or an OS shutdown; every other path reaches
+    /// base.OnClosing.
+    /// </summary>
+    protected override void OnClosing(WindowClosingEventArgs e)
+    {
+        // Arka plandan + pencerede canlı: kapatma = sadece ÖN PLANDAN KESİN çıkış
+        // (gizle DEĞİL; proses arka planda İLERLEMEYE DEVAM ederse "kapatamıyorum" sürer).
+        // "Kapat"/Reload zaten çıkar (IsReloading) + özel pencere kapatması AppTitlebar'da
+        // kendi kapamasıyla çakışmaz (onlar IsReloading=true olmadan gizler).
+        if (DataContext is MainViewModel vm
+            && vm.Settings.RunInBackground
+            && !vm.IsReloading
+            && e.CloseReason is WindowCloseReason.WindowClosing or WindowCloseReason.OSShutdown)
+        {
+            if (SessionGraceService.Within(vm))
+            {
+                // Aç/kapa şakasını ayrı sayma: az önce açıldı + bu gidişiyle
+                // SAYILDI (ajanı aç/kapa döngüsüyle dolandırmayı kıyıda keser).
+                SessionGraceService.Consume(vm, 1);
+                e.Cancel = true;
+                Hide();
+                return;
+            }
+            // Applications in the exit-limbo site (case-insensitive match) and those outside their
+            // downtime window are not counted as active.
+            var active = vm.EnrolledApplications.Count(a =>
+                !string.Equals(a.SiteCode, vm.ExitLimboSiteCode, StringComparison.OrdinalIgnoreCase)
+                && DowntimeService.State(a) != DowntimeState.OutsideWindow);
+            // Any decision other than CancelAndHide lets the window close normally.
+            if (BackgroundPolicy.DecideClose(active, goneInLimbo: DesktopWorkspaceState.IsExitLimbo(vm.ExitState))
+                == BackgroundPolicy.CloseDecision.CancelAndHide)
+            {
+                e.Cancel = true;
+                Hide();
+                return;
+            }
+        }
+        base.OnClosing(e);
+    }
+
+    /// <summary>
+    /// The tile's DataContext is the list item, so TileSize is read from the enclosing ListBox's
+    /// DataContext.
+    /// </summary>
+    private static Binding ListBoxTileSize() => new Binding($"DataContext.{nameof(MainViewModel.TileSize)}")
+    {
+        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox) }
+    };
+
+    private static Control BuildApplicationTile()
+    {
+        var root = new StackPanel { Spacing = 3 };
+        root.Bind(Layoutable.WidthProperty, ListBoxTileSize());
+
+        var tile = new Border
+        {
+            CornerRadius = new CornerRadius(8),
+            BorderThickness = new Thickness(1)
+        };
+        // Height and the root's width share TileSize, so the tile stays square.
+        tile.Bind(Layoutable.HeightProperty, ListBoxTileSize());
+        // A resource observable lets the brushes follow later resource changes.
+        tile.Bind(Border.BackgroundProperty, tile.GetResourceObservable("PvSidebar"));
+        tile.Bind(Border.BorderBrushProperty, tile.GetResourceObservable("PvHairline"));
+        root.Children.Add(tile);
+
+        var tileContent = new Panel();
+        tile.Child = tileContent;
+
+        var icon = new PackIconLucide
+        {
+            Kind = (PackIconLucideKind)651,
+            Width = 40,
+            Height = 40,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        icon.Classes.Add("muted");
+        tileContent.Children.Add(icon);
+
+        var badge = new Border { Margin = new Thickness(6) };
+        badge.Classes.Add("badge");
+        badge.Bind(Visual.IsVisibleProperty, new Binding("IsLocalOnly"));
+        tileContent.Children.Add(badge);
+
+        var badgeText = new TextBlock();
+        badge.Child = badgeText;
+        // The result may be a binding or a plain value, so both cases are handled.
+        var localized = new TExtension("Yalnızca burada").ProvideValue(null!);
+        if (localized is IBinding localizedBinding)
+            badgeText.Bind(TextBlock.TextProperty, localizedBinding);
+        else
+            badgeText.Text = localized?.ToString();
+
+        var name = new TextBlock
+        {
+            FontWeight = FontWeight.Medium,
+            FontSize = 12,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        // The tooltip carries the full name, because the text above can be cut off with an
+        // ellipsis.
+        name.Bind(ToolTip.TipProperty, new Binding("Name"));
+        root.Children.Add(name);
+
+        var version = new TextBlock { FontSize = 11 };
+        version.Classes.Add("faint");
+        version.Bind(TextBlock.TextProperty, new Binding("Version"));
+        root.Children.Add(version);
+
+        return root;
+    }
+}
