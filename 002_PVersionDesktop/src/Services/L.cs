@@ -1093,5 +1093,10 @@ public static class L
         ["Çözüldü · {0}"] = "Resolved · {0}",
         ["Yeniden aç"] = "Reopen",
         ["Çözüldü"] = "Resolved",
+
+        // --- Name check, pull and send progress --------------------------------
+        ["{0}: {1} adında bir dosya zaten var"] = "{0}: a file named {1} already exists",
+        ["göndererek"] = "sending",
+        ["Paket gönderilemedi: sunucu eksik parça bekliyor."] = "The package could not be sent: the server is waiting for a missing part.",
     };
 }

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using PVersion.Desktop.Models;
 
 namespace PVersion.Desktop.Services;
 
@@ -150,17 +149,17 @@ public sealed partial class P4Service
             {
                 // Files already open keep their action and only move into the new change; their
                 // old change numbers stay in mine for the rollback.
-                cpo(await RunOnFiles(p, ct, mine.Keys, "reopen", "-c", cl));
+                Ok(await RunOnFiles(p, ct, mine.Keys, "reopen", "-c", cl));
             }
             if (edits.Count > 0)
             {
                 ours.AddRange(edits.Select(FromRel));
-                cpo(await RunOnFiles(p, ct, edits.Select(FromRel), "edit", "-c", cl));
+                Ok(await RunOnFiles(p, ct, edits.Select(FromRel), "edit", "-c", cl));
             }
             if (deletes.Count > 0)
             {
                 ours.AddRange(deletes.Select(FromRel));
-                cpo(await RunOnFiles(p, ct, deletes.Select(FromRel), "delete", "-c", cl));
+                Ok(await RunOnFiles(p, ct, deletes.Select(FromRel), "delete", "-c", cl));
             }
 
             foreach (var (rel, file) in want)
@@ -184,7 +183,7 @@ public sealed partial class P4Service
             if (adds.Count > 0)
             {
                 ours.AddRange(adds.Select(FromRel));
-                cpo(await RunOnFiles(p, ct, adds.Select(r => Path.Combine(target, r)), "add", "-I", "-c", cl));
+                Ok(await RunOnFiles(p, ct, adds.Select(r => Path.Combine(target, r)), "add", "-I", "-c", cl));
             }
 
             // Every file opened for this update or moved into it must be in the change before
@@ -200,7 +199,7 @@ public sealed partial class P4Service
             // The backup is only removed after submit succeeds; any throw before it keeps it for
             // the rollback.
             var submitted = await Run(p, null, ct, "submit", "-c", cl);
-            cpo(submitted);
+            Ok(submitted);
             WipeQuietly(backup);
             int cx = SubmittedChange(submitted);
             AppLog.Write($"Unreal eklentisi {installed.Text} → {pkg.Text} ({pkg.Source}): {edits.Count} değişti, {adds.Count} yeni, {deletes.Count} silindi, {mine.Count} zaten açıktı; CL {(cx > 0 ? cx : no)}");
@@ -393,13 +392,13 @@ public sealed partial class P4Service
         return r;
     }
 
-    public async Task<bool> LoggedIn(ProjectSetting p, CancellationToken ct)
+    public async Task<bool> LoggedIn(ProjectSetting p, CancellationToken ct = default)
         => (await Run(p, null, ct, "login", "-s")).Ok;
 
     /// <summary>
     /// Whether the login is open, refused, or the server could not be reached at all.
     /// </summary>
-    public async Task<Session> SessionState(ProjectSetting p, CancellationToken ct)
+    public async Task<Session> SessionState(ProjectSetting p, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "login", "-s");
         if (r.Ok) return Session.Open;
@@ -420,14 +419,14 @@ public sealed partial class P4Service
         || output.Contains("WSAECONNREFUSED", StringComparison.Ordinal)
         || output.Contains("Connection refused", StringComparison.OrdinalIgnoreCase);
 
-    public Task<Result> Login(ProjectSetting p, string password, CancellationToken ct)
+    public Task<Result> Login(ProjectSetting p, string password, CancellationToken ct = default)
         => Run(p, password, ct, "login");
 
     /// <summary>
     /// Records the fingerprint we were shown and approved, so the next connection to
     /// this server does not stop to ask about it again.
     /// </summary>
-    public Task<Result> Trust(ProjectSetting p, CancellationToken ct)
+    public Task<Result> Trust(ProjectSetting p, CancellationToken ct = default)
     {
         // With no fingerprint to record there is nothing to trust, and success is returned without
         // running p4.
@@ -442,7 +441,7 @@ public sealed partial class P4Service
     /// <summary>
     /// Syncs the whole depot into the workspace and reports how many files changed.
     /// </summary>
-    public async Task<(Result Result, int Files)> Sync(ProjectSetting p, IProgress<string>? progress, CancellationToken ct)
+    public async Task<(Result Result, int Files)> Sync(ProjectSetting p, IProgress<string>? progress, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "sync", $"//{p.Depot}/...");
         // Only added, updated, deleted and refreshing lines count; a sync with nothing to do

@@ -15,7 +15,7 @@ public sealed partial class P4Service
 {
     /// <summary>"benimki kalacak": takes the server's revision as the have revision without touching the local bytes, then opens the
     /// file for edit so the user's own copy stays as their pending work.</summary>
-    public async Task<Result> KeepLocalCopy(ProjectSetting p, ServerCopy f, CancellationToken ct)
+    public async Task<Result> KeepLocalCopy(ProjectSetting p, ServerCopy f, CancellationToken ct = default)
     {
         var sync = await Run(p, null, ct, "sync", "-k", f.DepotPath);
         // A failed sync is still accepted when its text says "up-to-date", since the have revision
@@ -133,7 +133,7 @@ public sealed partial class P4Service
         return true;
     }
 
-    public async Task<List<string>> OfflineWork(ProjectSetting p, CancellationToken ct)
+    public async Task<List<string>> OfflineWork(ProjectSetting p, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "reconcile", "-n", "-m", "//" + p.Depot + "/...");
         return r.Out.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("//")).ToList();
@@ -172,7 +172,7 @@ public sealed partial class P4Service
         return records;
     }
 
-    public async Task<List<FileRow>> MyOpened(ProjectSetting p, CancellationToken ct)
+    public async Task<List<FileRow>> MyOpened(ProjectSetting p, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "-ztag", "opened");
         return Tagged(r.Out)
@@ -182,7 +182,7 @@ public sealed partial class P4Service
             .ToList();
     }
 
-    public async Task<List<FileRow>> TeamOpened(ProjectSetting p, CancellationToken ct)
+    public async Task<List<FileRow>> TeamOpened(ProjectSetting p, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "-ztag", "opened", "-a", "//" + p.Depot + "/...");
         return Tagged(r.Out)
@@ -204,7 +204,7 @@ public sealed partial class P4Service
         return plus >= 0 && type[(plus + 1)..].Contains('l');
     }
 
-    public async Task<List<FileRow>> OfflineDetailed(ProjectSetting p, CancellationToken ct)
+    public async Task<List<FileRow>> OfflineDetailed(ProjectSetting p, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "-ztag", "reconcile", "-n", "-m", "//" + p.Depot + "/...");
         var rows = Tagged(r.Out)
@@ -234,7 +234,7 @@ public sealed partial class P4Service
         return rows;
     }
 
-    public async Task<List<ChangeRow>> RecentChanges(ProjectSetting p, int n, CancellationToken ct)
+    public async Task<List<ChangeRow>> RecentChanges(ProjectSetting p, int n, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "-ztag", "changes", "-l", "-s", "submitted", "-m", n.ToString(), "//" + p.Depot + "/...");
         var changes = new List<ChangeRow>();
@@ -249,7 +249,7 @@ public sealed partial class P4Service
         return changes;
     }
 
-    public async Task<List<string>> WorkspaceRoots(ProjectSetting p, CancellationToken ct)
+    public async Task<List<string>> WorkspaceRoots(ProjectSetting p, CancellationToken ct = default)
     {
         if (string.IsNullOrEmpty(p.Workspace)) return new List<string>();
         var r = await Run(p, null, ct, "-ztag", "client", "-o", p.Workspace);
@@ -277,9 +277,9 @@ public sealed partial class P4Service
     }
 
     internal static bool SamePath(string a, string b) =>
-        NormalizePath(a).Length > 0 && NormalizePath(a) == NormalizePath(b);
+        NormPath(a).Length > 0 && NormPath(a) == NormPath(b);
 
-    public async Task<int> HaveChange(ProjectSetting p, CancellationToken ct)
+    public async Task<int> HaveChange(ProjectSetting p, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "-ztag", "changes", "-m", "1", "-s", "submitted", "//" + p.Depot + "/...#have");
         // Returns 0 when nothing is synced or the command output can't be parsed.
@@ -287,7 +287,7 @@ public sealed partial class P4Service
         return change;
     }
 
-    public async Task<(List<ServerEntry>, List<string>)> ListFolder(ProjectSetting p, string rel, CancellationToken ct)
+    public async Task<(List<ServerEntry>, List<string>)> ListFolder(ProjectSetting p, string rel, CancellationToken ct = default)
     {
         // Backslashes are converted and slashes trimmed, so "a\b\" becomes "//Depot/a/b/", and an
         // empty rel lists the depot root.
@@ -315,7 +315,7 @@ public sealed partial class P4Service
         return (files, folders);
     }
 
-    public async Task<List<SyncedFile>> SyncedFiles(ProjectSetting p, CancellationToken ct)
+    public async Task<List<SyncedFile>> SyncedFiles(ProjectSetting p, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "-ztag", "fstat", "-Rh", "-T", "depotFile,headRev,haveRev,headAction,clientFile", "//" + p.Depot + "/...");
         var synced = new List<SyncedFile>();
@@ -329,7 +329,7 @@ public sealed partial class P4Service
         return synced;
     }
 
-    public async Task<bool> PrintRevision(ProjectSetting p, string depotPath, int rev, string target, long maxBytes, CancellationToken ct)
+    public async Task<bool> PrintRevision(ProjectSetting p, string depotPath, int rev, string target, long maxBytes, CancellationToken ct = default)
     {
         var spec = $"{depotPath}#{rev}";
         var stat = Tagged((await Run(p, null, ct, "-ztag", "fstat", "-Ol", "-T", "fileSize,headAction", spec)).Out).FirstOrDefault();

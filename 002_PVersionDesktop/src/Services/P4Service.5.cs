@@ -5,7 +5,7 @@ namespace PVersion.Desktop.Services;
 public sealed partial class P4Service
 {
     /// <summary>How many submitted changes the depot holds beyond the newest one this workspace has.</summary>
-    public async Task<int> Behind(ProjectSetting p, CancellationToken ct)
+    public async Task<int> Behind(ProjectSetting p, CancellationToken ct = default)
     {
         var head = await Run(p, null, ct, "-ztag", "changes", "-m", "1", "-s", "submitted", $"//{p.Depot}/...");
         var on = await Run(p, null, ct, "-ztag", "changes", "-m", "1", "-s", "submitted", $"//{p.Depot}/...#have");
@@ -26,7 +26,7 @@ public sealed partial class P4Service
     /// head revision on the server (opened for add without a have revision, or found as new by reconcile) are settled
     /// separately and handed back in ServerToo; names the rule rejects and test plugin paths are left out.
     /// </summary>
-    public async Task<Result> ReconcileNow(ProjectSetting p, CancellationToken ct)
+    public async Task<Result> ReconcileNow(ProjectSetting p, CancellationToken ct = default)
     {
         var opened = await Run(p, null, ct, "-ztag", "fstat", "-Ro", "-T", "depotFile,action,headRev,headAction,haveRev",
             $"//{p.Depot}/...");
@@ -69,7 +69,7 @@ public sealed partial class P4Service
         action is "add" or "move/add" && !GoodName(depotPath);
 
     /// <summary>Revert the opened adds whose name the rule rejects, keeping the files on disk (revert -k), and return their client paths.</summary>
-    public async Task<List<string>> DropBlockedAdds(ProjectSetting p, CancellationToken ct)
+    public async Task<List<string>> DropBlockedAdds(ProjectSetting p, CancellationToken ct = default)
     {
         var bad = Tagged((await Run(p, null, ct, "-ztag", "fstat", "-Ro", "-T", "depotFile,clientFile,action",
                 $"//{p.Depot}/...")).Out)
@@ -85,7 +85,7 @@ public sealed partial class P4Service
     }
 
     /// <summary>Revert the opened adds that lie in the personal folder or are the personal ignore file, keeping the files on disk, and return how many were reverted.</summary>
-    public async Task<int> DropPersonalAdds(ProjectSetting p, CancellationToken ct)
+    public async Task<int> DropPersonalAdds(ProjectSetting p, CancellationToken ct = default)
     {
         var mine = Tagged((await Run(p, null, ct, "-ztag", "fstat", "-Ro", "-T", "depotFile,action", $"//{p.Depot}/...")).Out)
             .Where(t => t.GetValueOrDefault("action") == "add").Select(t => t.GetValueOrDefault("depotFile", ""))
@@ -98,7 +98,7 @@ public sealed partial class P4Service
     }
 
     /// <summary>Revert the opened adds whose client file is no longer on disk and return how many were reverted.</summary>
-    public async Task<int> DropMissingAdds(ProjectSetting p, CancellationToken ct)
+    public async Task<int> DropMissingAdds(ProjectSetting p, CancellationToken ct = default)
     {
         var gone = Tagged((await Run(p, null, ct, "-ztag", "fstat", "-Ro", "-T", "depotFile,clientFile,action",
                 $"//{p.Depot}/...")).Out)
@@ -114,7 +114,7 @@ public sealed partial class P4Service
     /// Revert everything opened under the depot, keeping the files on disk, then remove the empty changes that
     /// are left behind. A revert that only says nothing was opened counts as success.
     /// </summary>
-    public async Task<Result> ResetList(ProjectSetting p, CancellationToken ct)
+    public async Task<Result> ResetList(ProjectSetting p, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "revert", "-k", $"//{p.Depot}/...");
         // A revert that only reports "not opened" is treated as success, so tidying still runs.
@@ -123,7 +123,7 @@ public sealed partial class P4Service
         return new Result(0, r.Out, "");
     }
 
-    public async Task<Dictionary<string, FileFacts>> Facts(ProjectSetting p, IEnumerable<string> depotPaths, CancellationToken ct)
+    public async Task<Dictionary<string, FileFacts>> Facts(ProjectSetting p, IEnumerable<string> depotPaths, CancellationToken ct = default)
     {
         // Duplicates are dropped before the query; results are keyed case-insensitively by depot
         // path.
@@ -145,7 +145,7 @@ public sealed partial class P4Service
         return facts;
     }
 
-    public async Task<FileFacts?> FactsOf(ProjectSetting p, string path, CancellationToken ct) =>
+    public async Task<FileFacts?> FactsOf(ProjectSetting p, string path, CancellationToken ct = default) =>
         (await Facts(p, [path], ct)).Values.FirstOrDefault();
 
     /// <summary>
@@ -153,7 +153,7 @@ public sealed partial class P4Service
     /// first (keeping the file). With <paramref name="onlyRedirector"/> set, anything that is not a redirector is
     /// left alone and a file already on the server is skipped without a message.
     /// </summary>
-    public async Task<Discarded> DiscardNew(ProjectSetting p, string path, bool onlyRedirector, CancellationToken ct)
+    public async Task<Discarded> DiscardNew(ProjectSetting p, string path, bool onlyRedirector, CancellationToken ct = default)
     {
         // The name is taken after the last slash of either kind, so "//d/a/b.uasset" and
         // "C:\\a\\b.uasset" both give "b.uasset".
@@ -185,18 +185,18 @@ public sealed partial class P4Service
     /// before anything changes. Files already open are reverted first and files behind the head are marked as synced
     /// without touching the disk, then the deletion is staged in a new numbered change and submitted.
     /// </summary>
-    public async Task<Deleted> DeleteNow(ProjectSetting p, IEnumerable<string> depotPaths, string description, CancellationToken ct)
+    public async Task<Deleted> DeleteNow(ProjectSetting p, IEnumerable<string> depotPaths, string description, CancellationToken ct = default)
     {
         // Paths without a server revision are dropped silently; only an empty result is reported.
         var files = (await Facts(p, depotPaths, ct)).Values.Where(f => f.OnServer).ToList();
-        if (files.Count == 0) return Fail(L.T("Dosya sunucuda bulunamadı."));
+        if (files.Count == 0) return NotDeleted(L.T("Dosya sunucuda bulunamadı."));
         var foreign = files.FirstOrDefault(f => f.OtherOpen.Length > 0);
-        if (foreign is not null) return Fail(L.T("{0}: {1} üstünde çalışıyor; o gönderince silinebilir.", ShortName(foreign), foreign.OtherUser));
+        if (foreign is not null) return NotDeleted(L.T("{0}: {1} üstünde çalışıyor; o gönderince silinebilir.", FileName(foreign), foreign.OtherUser));
         var moved = files.FirstOrDefault(f => f.Action.StartsWith("move/", StringComparison.Ordinal));
-        if (moved is not null) return Fail(L.T("{0} taşındı ve henüz gönderilmedi; önce gönder.", ShortName(moved)));
+        if (moved is not null) return NotDeleted(L.T("{0} taşındı ve henüz gönderilmedi; önce gönder.", FileName(moved)));
         // A file another program holds open is reported before anything is changed.
         if (await Task.Run(() => files.FirstOrDefault(f => f.ClientFile.Length > 0 && InUse(f.ClientFile))) is { } elsewhere)
-            return Fail(L.T("{0} başka bir programda açık; önce kapat.", ShortName(elsewhere)));
+            return NotDeleted(L.T("{0} başka bir programda açık; önce kapat.", FileName(elsewhere)));
 
         var paths = files.Select(f => f.DepotPath).ToList();
 
@@ -205,7 +205,7 @@ public sealed partial class P4Service
         if (stale.Count > 0)
         {
             var r = await RevertKeep(p, stale, ct);
-            if (!r.Ok) return Fail(LastLineOf(r.Text));
+            if (!r.Ok) return NotDeleted(LastLineOf(r.Text));
         }
 
         // Files behind the head are marked as synced without touching the disk, so the delete is against the head revision.
@@ -213,12 +213,12 @@ public sealed partial class P4Service
         if (behind.Count > 0)
         {
             var r = await RunOnFiles(p, ct, behind.Select(f => f.DepotPath), "sync", "-k");
-            if (!r.Ok) return Fail(LastLineOf(r.Text));
+            if (!r.Ok) return NotDeleted(LastLineOf(r.Text));
         }
 
         // A return of 0 means no change number could be created.
         var no = await NewChange(p, description, ct);
-        if (no == 0) return Fail(L.T("Gönderim listesi oluşturulamadı."));
+        if (no == 0) return NotDeleted(L.T("Gönderim listesi oluşturulamadı."));
         // Staged in the numbered change, not the default one, so a refused submit can be undone on its own.
         var marked = await RunOnFiles(p, ct, paths, "delete", "-k", "-c", no.ToString());
         // The numbered change must hold exactly the files to delete. If any path failed to open
@@ -227,8 +227,16 @@ public sealed partial class P4Service
             return await Discard(LastLineOf(marked.Text));
         var sent = await Run(p, null, ct, "submit", "-c", no.ToString());
         if (!sent.Ok) return await Discard(LastLineOf(sent.Text));
-        var gone = await Task.Run(() => paths.Where(d => DepotFile.TryClient(p, d, out var f) && !File.Exists(f)).ToList());
-        return new(true, SubmittedChange(sent), RemovedFromDisk: gone);
+        var left = await Task.Run(() => paths.Where(d => DepotFile.TryClient(p, d, out var f) && File.Exists(f)).ToList());
+        return new(true, SubmittedChange(sent), "", Left: left);
+
+        // A refused delete leaves nothing open: the files leave the numbered change, kept as they are on disk, and the change goes.
+        async Task<Deleted> Discard(string why)
+        {
+            await Run(p, null, ct, "revert", "-k", "-c", no.ToString(), $"//{p.Depot}/...");
+            await Run(p, null, ct, "change", "-d", no.ToString());
+            return NotDeleted(why);
+        }
     }
 
     /// <summary>True when another program holds the file open so that it cannot be opened exclusively.</summary>
@@ -247,11 +255,11 @@ public sealed partial class P4Service
     }
 
     /// <summary>Revert the files but keep their local content.</summary>
-    public Task<Result> RevertKeep(ProjectSetting p, IEnumerable<string> paths, CancellationToken ct) =>
+    public Task<Result> RevertKeep(ProjectSetting p, IEnumerable<string> paths, CancellationToken ct = default) =>
         RunOnFiles(p, ct, paths, "revert", "-k");
 
     /// <summary>Put the chosen files into a new numbered changelist (from the default one) and submit it. If anything breaks, the files go back to the default list.</summary>
-    public async Task<Result> SubmitFiles(ProjectSetting p, string description, IEnumerable<string> depotPaths, CancellationToken ct, IProgress<SyncState>? progress = null)
+    public async Task<Result> SubmitFiles(ProjectSetting p, string description, IEnumerable<string> depotPaths, CancellationToken ct = default, IProgress<SyncState>? progress = null)
     {
         var paths = depotPaths.Distinct().ToList();
         // An empty or all-duplicate selection fails before any change is created.

@@ -18,23 +18,23 @@ public sealed partial class P4Service
         public string Text => string.IsNullOrWhiteSpace(Err) ? Out.Trim() : (Out + "\n" + Err).Trim();
     }
 
-    public Task<Result> RevertFile(ProjectSetting p, string depotPath, CancellationToken ct) => RunOnFiles(p, ct, [depotPath], ["revert"]);
+    public Task<Result> RevertFile(ProjectSetting p, string depotPath, CancellationToken ct = default) => RunOnFiles(p, ct, [depotPath], ["revert"]);
 
-    public Task<Result> Edit(ProjectSetting p, string depotPath, CancellationToken ct) => Run(p, null, ct, "edit", depotPath);
+    public Task<Result> Edit(ProjectSetting p, string depotPath, CancellationToken ct = default) => Run(p, null, ct, "edit", depotPath);
 
     /// <summary>
     /// "#none" with flush marks every depot file as not held locally without touching disk files.
     /// </summary>
-    public Task<Result> Forget(ProjectSetting p, CancellationToken ct) => Run(p, null, ct, "flush", $"//{p.Depot}/...#none");
+    public Task<Result> Forget(ProjectSetting p, CancellationToken ct = default) => Run(p, null, ct, "flush", $"//{p.Depot}/...#none");
 
-    public Task<Result> Opened(ProjectSetting p, CancellationToken ct) => Run(p, null, ct, "opened");
+    public Task<Result> Opened(ProjectSetting p, CancellationToken ct = default) => Run(p, null, ct, "opened");
 
-    public Task<Result> Submit(ProjectSetting p, string description, CancellationToken ct) => Run(p, null, ct, "submit", "-d", description);
+    public Task<Result> Submit(ProjectSetting p, string description, CancellationToken ct = default) => Run(p, null, ct, "submit", "-d", description);
 
     /// <summary>
     /// "-a" reverts only open files whose content matches the server, leaving real changes open.
     /// </summary>
-    public Task<Result> RevertUnchanged(ProjectSetting p, CancellationToken ct) => Run(p, null, ct, "revert", "-a");
+    public Task<Result> RevertUnchanged(ProjectSetting p, CancellationToken ct = default) => Run(p, null, ct, "revert", "-a");
 
     /// <summary>
     /// A zero exit code is not enough; output reporting missed files also counts as failure.
@@ -51,9 +51,11 @@ public sealed partial class P4Service
 
     internal static string FileName(FileFacts f) => f.DepotPath[(f.DepotPath.LastIndexOf('/') + 1)..];
 
+    public enum Session { Open, Refused, Unreachable }
+
     sealed class P4Failed(Result r) : Exception(r.Text) { public Result Result { get; } = r; }
 
-    public sealed record SyncState(int Done, int Total, long DoneBytes, long TotalBytes, long Speed = 0, string Current = "");
+    public sealed record SyncState(int Done, int Total, long DoneBytes, long TotalBytes, long Speed = 0, string Current = "", string Transfer = "");
 
     public sealed record ServerCopy(string DepotPath, string Local, int HeadRev)
     {

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using PVersion.Desktop.ViewModels;
 
 namespace PVersion.Desktop.Services;
 

@@ -10,7 +10,7 @@ public sealed partial class P4Service
     /// değişenleri listeye alır, sunucuda olmayan yeni dosyaları ekler ve uzun süredir açık
     /// duranları bildirir. Hiçbir şeyi teslim etmez.
     /// </summary>
-    public async Task<AuditReport> Audit(ProjectSetting p, IProgress<string>? progress, CancellationToken ct)
+    public async Task<AuditReport> Audit(ProjectSetting p, IProgress<string>? progress, CancellationToken ct = default)
     {
         var rep = new AuditReport();
 
@@ -134,7 +134,7 @@ public sealed partial class P4Service
     /// <summary>
     /// Bu makinedeki yerel iş: açık dosyalar, sunucudan farklı olanlar ve sunucuda olmayan yeni dosyalar.
     /// </summary>
-    public async Task<LocalWork> FindLocalWork(ProjectSetting p, CancellationToken ct)
+    public async Task<LocalWork> FindLocalWork(ProjectSetting p, CancellationToken ct = default)
     {
         var w = new LocalWork();
 
@@ -157,7 +157,7 @@ public sealed partial class P4Service
     /// Açık ve değişmiş dosyalar dışındaki her şeyi sahip olunan sürümüyle yeniden indirir.
     /// Değişen dosyalar önce listeye alınır; iptal yalnızca parçalar arasında dinlenir.
     /// </summary>
-    public async Task<(int Done, int Total, int Opened, bool Stopped)> ForceRedownload(ProjectSetting p, LocalWork work, IProgress<(int Done, int Total)>? progress, CancellationToken ct)
+    public async Task<(int Done, int Total, int Opened, bool Stopped)> ForceRedownload(ProjectSetting p, LocalWork work, IProgress<(int Done, int Total)>? progress, CancellationToken ct = default)
     {
         int opened = 0;
         if (work.Edited.Count > 0)
@@ -209,7 +209,7 @@ public sealed partial class P4Service
     /// <summary>
     /// Kullanıcının bu uygulamanın açtığı raflarını dosya sayılarıyla listeler.
     /// </summary>
-    public async Task<List<ShelfRow>> MyShelves(ProjectSetting p, CancellationToken ct)
+    public async Task<List<ShelfRow>> MyShelves(ProjectSetting p, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "-ztag", "changes", "-l", "-s", "shelved",
                           "-u", p.User, $"//{p.Depot}/...");
@@ -238,7 +238,7 @@ public sealed partial class P4Service
     }
 
     /// <summary>Rafı çalışma kopyasına, varsayılan listeye alır.</summary>
-    public Task<Result> Unshelve(ProjectSetting p, int change, CancellationToken ct)
+    public Task<Result> Unshelve(ProjectSetting p, int change, CancellationToken ct = default)
         => Run(p, null, ct, "unshelve", "-s", change.ToString(), "-c", "default");
 
     /// <summary>
@@ -256,7 +256,7 @@ public sealed partial class P4Service
     /// <summary>
     /// `p4 sync`'in yapacaklarını (indir/sil) değiştirmeden verir.
     /// </summary>
-    public async Task<(List<PullPlanRow>? Rows, Result Raw)> PullPlan(ProjectSetting p, CancellationToken ct)
+    public async Task<(List<PullPlanRow>? Rows, Result Raw)> PullPlan(ProjectSetting p, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "-ztag", "sync", "-n", $"//{p.Depot}/...");
         if (!r.Ok) return (null, r);
@@ -269,7 +269,7 @@ public sealed partial class P4Service
     /// <summary>
     /// Teslimlerin kaç dosya taşıdığı; hepsi tek describe çağrısıyla sorulur.
     /// </summary>
-    public async Task<Dictionary<int, int>> ChangeFileCounts(ProjectSetting p, IEnumerable<int> changes, CancellationToken ct)
+    public async Task<Dictionary<int, int>> ChangeFileCounts(ProjectSetting p, IEnumerable<int> changes, CancellationToken ct = default)
     {
         var ids = changes.Distinct().Select(c => c.ToString()).ToList();
         var counts = new Dictionary<int, int>();
@@ -288,7 +288,7 @@ public sealed partial class P4Service
     /// <summary>
     /// Depo dosyasının son 50 sürümlük geçmişi, tam açıklamalarıyla.
     /// </summary>
-    public async Task<List<RevRow>> History(ProjectSetting p, string depotPath, CancellationToken ct)
+    public async Task<List<RevRow>> History(ProjectSetting p, string depotPath, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "-ztag", "filelog", "-m", "50", "-l", depotPath);
         var rows = new List<RevRow>();
@@ -311,7 +311,7 @@ public sealed partial class P4Service
     /// Bir sürümü (#rev) çalışma kopyasına koyar. Yerel değişiklik varsa önce yedeği alınır;
     /// sunucuda silinmiş dosya yeniden eklenir, değilse düzenlemeye açılır.
     /// </summary>
-    public async Task<Result> RestoreVersion(ProjectSetting p, string depotPath, int rev, CancellationToken ct, string? backupRoot = null)
+    public async Task<Result> RestoreVersion(ProjectSetting p, string depotPath, int rev, CancellationToken ct = default, string? backupRoot = null)
     {
         var rs = await Run(p, null, ct, "-ztag", "where", depotPath);
         var local = Tagged(rs.Out).FirstOrDefault()?.GetValueOrDefault("path");
@@ -325,7 +325,7 @@ public sealed partial class P4Service
         {
             var k = KeepCopy(p, local, backupRoot);
             backup = k.Backup;
-            if (k.Fail != null) return k.Fail;
+            if (k.Failure != null) return k.Failure;
         }
 
         var hs = await Run(p, null, ct, "-ztag", "fstat", "-T", "headAction", depotPath);
@@ -356,7 +356,7 @@ public sealed partial class P4Service
     }
 
     /// <summary>Dosyayı sunucuya en son teslim eden kullanıcı.</summary>
-    public async Task<string> LastSubmitter(ProjectSetting p, string depotPath, CancellationToken ct)
+    public async Task<string> LastSubmitter(ProjectSetting p, string depotPath, CancellationToken ct = default)
     {
         var l = Tagged((await Run(p, null, ct, "-ztag", "filelog", "-m", "1", depotPath)).Out).FirstOrDefault();
         // With no history, or no user0 field, an empty string is returned.

@@ -9,7 +9,7 @@ namespace PVersion.Desktop.Services;
 
 public sealed partial class P4Service
 {
-    public async Task<Result> KeepMine(ProjectSetting p, string depotPath, CancellationToken ct)
+    public async Task<Result> KeepMine(ProjectSetting p, string depotPath, CancellationToken ct = default)
     {
         // yerimde HAVE # sunucu başındaysa resolve dosyayı yerinde bırakır, imleç de olduğu yerde kalırdı
         var sync = await Run(p, null, ct, "sync", depotPath);
@@ -18,7 +18,7 @@ public sealed partial class P4Service
         return await Run(p, null, ct, "resolve", "-ay", depotPath);
     }
 
-    public async Task<Result> TakeTheirs(ProjectSetting p, string depotPath, CancellationToken ct, string? backupRoot = null)
+    public async Task<Result> TakeTheirs(ProjectSetting p, string depotPath, CancellationToken ct = default, string? backupRoot = null)
     {
         // The local copy is backed up before revert; if the backup fails, nothing is reverted.
         var (local, _) = await LocalState(p, depotPath, ct);
@@ -38,7 +38,7 @@ public sealed partial class P4Service
     public static bool GoodName(string depotPath) =>
         System.Text.RegularExpressions.Regex.IsMatch(depotPath, @"^[A-Za-z0-9/._\- ()]+$");
 
-    public async Task<int> TidyEmptyChanges(ProjectSetting p, CancellationToken ct)
+    public async Task<int> TidyEmptyChanges(ProjectSetting p, CancellationToken ct = default)
     {
         // Only this user's pending changes in this workspace are considered.
         var g = await Run(p, null, ct, "-ztag", "changes", "-l", "-s", "pending", "-u", p.User, "-c", p.Workspace);
@@ -68,7 +68,7 @@ public sealed partial class P4Service
         return gone;
     }
 
-    public async Task<List<FileRow>> ChangeFiles(ProjectSetting p, int change, CancellationToken ct)
+    public async Task<List<FileRow>> ChangeFiles(ProjectSetting p, int change, CancellationToken ct = default)
     {
         var r = await Run(p, null, ct, "-ztag", "describe", "-s", change.ToString());
         var files = new List<FileRow>();
@@ -91,7 +91,7 @@ public sealed partial class P4Service
     public static bool UnrealOpenOn(ProjectSetting p) => Engine.IsOpen(p);
 
     /// <summary>Çalışma alanını yazılabilir yapar; yazamazsa mesaj döner</summary>
-    public async Task<string> MakeWritable(ProjectSetting p, CancellationToken ct)
+    public async Task<string> MakeWritable(ProjectSetting p, CancellationToken ct = default)
     {
         var cs = await Run(p, null, ct, "client", "-o", p.Workspace);
         // Only the word noallwrite on the Options line is swapped; every other option in the spec
@@ -129,7 +129,7 @@ public sealed partial class P4Service
     }
 
     /// <summary>allwrite'ı kapatır; dosyalara dokunmaz</summary>
-    public async Task UseCheckouts(ProjectSetting p, CancellationToken ct)
+    public async Task UseCheckouts(ProjectSetting p, CancellationToken ct = default)
     {
         var cs = await Run(p, null, ct, "client", "-o", p.Workspace);
         // A failed spec read or a workspace that is not allwrite leaves the workspace as it is.

@@ -9,7 +9,7 @@ namespace PVersion.Desktop.Services;
 public sealed partial class P4Service
 {
     /// <summary>Diskle karşılaştırma; klasör büyükse yavaş</summary>
-    public async Task<List<DiskState>> CompareDisk(ProjectSetting p, CancellationToken ct)
+    public async Task<List<DiskState>> CompareDisk(ProjectSetting p, CancellationToken ct = default)
     {
         // This walks the whole depot tree against the disk, so the time grows with the number of
         // files.
@@ -19,7 +19,7 @@ public sealed partial class P4Service
     }
 
     /// <summary>Çalışma alanı allwrite ise true; değilse false</summary>
-    public async Task<bool> AllWrite(ProjectSetting p, CancellationToken ct)
+    public async Task<bool> AllWrite(ProjectSetting p, CancellationToken ct = default)
     {
         var cs = await Run(p, null, ct, "client", "-o", p.Workspace);
         // noallwrite içindeki "allwrite" sayılmasın diye (?<!no) şart
@@ -27,11 +27,11 @@ public sealed partial class P4Service
     }
 
     /// <summary>Çalışma alanında var ama sunucuda yok; uzaktan gelenleri reconcile add sanmasın diye sonuçtan düşürülür</summary>
-    public async Task<List<(string depotPath, string localPath)>> NewLocalFiles(ProjectSetting p, CancellationToken ct) =>
+    public async Task<List<(string depot, string local)>> NewLocalFiles(ProjectSetting p, CancellationToken ct = default) =>
         (await LocalAdds(p, ct)).local;
 
     /// <summary>Kimsenin eklemediği add = yukardan gelip giden dosya; itilecek/geri alınacak tek yer</summary>
-    private async Task<(List<(string depotPath, string localPath)> local, List<string> incoming)> LocalAdds(
+    private async Task<(List<(string depot, string local)> local, List<string> incoming)> LocalAdds(
         ProjectSetting p, CancellationToken ct)
     {
         // This is a preview only (-n), so nothing is opened.

@@ -14,7 +14,7 @@ public sealed partial class P4Service
     /// </summary>
     private static bool IsShelf(string desc) => desc.Trim().StartsWith("PVersion raf", StringComparison.Ordinal);
 
-    public async Task<int> ShelfChange(ProjectSetting p, bool create, CancellationToken ct)
+    public async Task<int> ShelfChange(ProjectSetting p, bool create, CancellationToken ct = default)
     {
         var g = await Run(p, null, ct, "-ztag", "changes", "-l", "-s", "pending", "-u", p.User, "-c", p.Workspace);
         foreach (var t in Tagged(g.Out))
@@ -26,7 +26,7 @@ public sealed partial class P4Service
     }
 
     /// <summary>Yaprakları rafa alır, çalışma kopyasından ayırır; feature raline dokunmaz</summary>
-    public async Task<Result> Shelve(ProjectSetting p, IEnumerable<string> depotPaths, CancellationToken ct)
+    public async Task<Result> Shelve(ProjectSetting p, IEnumerable<string> depotPaths, CancellationToken ct = default)
     {
         var paths = depotPaths.ToList();
         var no = await ShelfChange(p, true, ct);
@@ -43,7 +43,7 @@ public sealed partial class P4Service
     }
 
     /// <summary>Raftan geri alırken sunucudaki kopyasını siler; yoksa hiçbir şey yapmaz</summary>
-    public async Task TidyShelf(ProjectSetting p, IEnumerable<string>? sent, CancellationToken ct)
+    public async Task TidyShelf(ProjectSetting p, IEnumerable<string>? sent, CancellationToken ct = default)
     {
         var no = await ShelfChange(p, false, ct);
         if (no == 0) return;
@@ -62,7 +62,7 @@ public sealed partial class P4Service
     }
 
     /// <summary>Çalışma alanı raf değişikliği numarasında kalan ve açık olmayanların rafta kalan kopyasını siler. 2025.2 `p4 shelve -i` ile gerçekten sizan değişiklikler görülmüştür. Boşalırsa değişikliği siler.</summary>
-    public async Task<int> TidyStaleShelf(ProjectSetting p, CancellationToken ct)
+    public async Task<int> TidyStaleShelf(ProjectSetting p, CancellationToken ct = default)
     {
         var no = await ShelfChange(p, false, ct);
         if (no == 0) return 0;

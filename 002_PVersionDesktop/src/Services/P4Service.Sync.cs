@@ -10,9 +10,9 @@ public sealed partial class P4Service
 {
     /// <summary>
     /// Lists files opened in change no under the project depot, sorted by depot path, each paired
-    /// with its local size; this order is what SendPosition walks.
+    /// with its local size; submit sends them in this order.
     /// </summary>
-    private async Task<List<(string depot, long bytes)>> SendPlan(
+    private async Task<List<(string Path, long Bytes)>> SendPlan(
         ProjectSetting p, int no, CancellationToken ct)
     {
         var g = await Run(p, null, ct, "-ztag", "fstat", "-Ro", "-e", no.ToString(),
@@ -24,18 +24,18 @@ public sealed partial class P4Service
             {
                 var depot = t["depotFile"];
                 var action = t.GetValueOrDefault("action", "");
+                var local = t.GetValueOrDefault("clientFile", "");
                 long size = 0;
                 // Deleted or moved-away files have nothing on disk to send, so they count as zero
                 // bytes.
                 if (action != "delete" && action != "move/delete")
                     try
                     {
-                        var local = t.GetValueOrDefault("clientFile", "");
                         if (local.Length > 0 && File.Exists(local))
                             size = new FileInfo(local).Length;
                     }
                     catch { }
-                return (name: depot[(depot.LastIndexOf('/') + 1)..], size);
+                return (Path: local, Bytes: size);
             }).ToList();
         return pending;
     }

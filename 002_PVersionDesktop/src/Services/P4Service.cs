@@ -58,11 +58,12 @@ public sealed partial class P4Service(AppSettings settings)
     public static readonly string IgnoreList =
         AppSettings.Dir + Path.DirectorySeparatorChar + AppIgnoreName + ";.p4ignore.pversion";
 
-    private static readonly Encoding Ansi;
-    private static readonly Regex FailureLine;
+    private static readonly Encoding Ansi = MakeAnsi();
+    /// <summary>A sync error about one file: an open, write, rename or clobber that failed, or a transfer given up after retries.</summary>
+    private static readonly Regex FailureLine = new(@"^(?:open for (?:read|write)|Can't clobber writable file|rename|unlink|chmod|write|mkdir)\b|after \d+ attempts", RegexOptions.IgnoreCase);
     private const string ShelfLabel = "PVersion rafi";
-    public static readonly TimeSpan LongOpenAfter;
-    private static readonly string[] RootScratch;
+    public static readonly TimeSpan LongOpenAfter = TimeSpan.FromDays(14);
+    private static readonly string[] RootScratch = Engine.ScratchFolders;
 
     [DllImport("kernel32.dll")]
     private static extern int GetACP();
@@ -73,7 +74,7 @@ public sealed partial class P4Service(AppSettings settings)
     public bool Installed => File.Exists(_settings.P4Exe);
     public bool P4VInstalled => File.Exists(_settings.P4VExe);
 
-    public async Task InstallP4V(string url, IProgress<string> progress, CancellationToken ct)
+    public async Task InstallP4V(string url, IProgress<string> progress, CancellationToken ct = default)
     {
         Directory.CreateDirectory(AppSettings.Dir);
         var file = Path.Combine(AppSettings.Dir, "p4vinst64.exe");
@@ -118,7 +119,7 @@ public sealed partial class P4Service(AppSettings settings)
     /// Runs an installer as administrator and reports its exit code.
     /// The child starts through Start-Process, so the UAC prompt belongs to it and not to us.
     /// </summary>
-    public static async Task<int> RunElevated(string file, string args, CancellationToken ct)
+    public static async Task<int> RunElevated(string file, string args, CancellationToken ct = default)
     {
         var argList = string.Join(",", args.Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Select(a => "'" + a.Replace("'", "''") + "'"));
@@ -209,7 +210,7 @@ public sealed partial class P4Service(AppSettings settings)
             el.Add(new XElement("String", v));
     }
 
-    public async Task SetEnv(ProjectSetting p, CancellationToken ct)
+    public async Task SetEnv(ProjectSetting p, CancellationToken ct = default)
     {
         var bare = new ProjectSetting { ProjectId = p.ProjectId, Port = p.Port, User = p.User };
         foreach (var v in new[] { "P4PORT=" + p.Port, "P4USER=" + p.User, "P4CLIENT=" + p.Workspace, "P4IGNORE=" + IgnoreList })
@@ -224,7 +225,7 @@ public sealed partial class P4Service(AppSettings settings)
         Process.Start(psi);
     }
 
-    public async Task Download(string url, IProgress<string> progress, CancellationToken ct)
+    public async Task Download(string url, IProgress<string> progress, CancellationToken ct = default)
     {
         Directory.CreateDirectory(AppSettings.Dir);
         progress?.Report(L.T("p4 aracı indiriliyor…"));
@@ -347,7 +348,7 @@ public sealed partial class P4Service(AppSettings settings)
     /// <summary>
     /// Reverts the open files of the plugin deployed here with revert -k, leaving the files themselves on disk.
     /// </summary>
-    public async Task<int> DropTestPlugin(ProjectSetting p, CancellationToken ct)
+    public async Task<int> DropTestPlugin(ProjectSetting p, CancellationToken ct = default)
     {
         EnsureAppIgnore(p.LocalRoot);
         var stat = await Run(p, null, ct,
@@ -367,7 +368,7 @@ public sealed partial class P4Service(AppSettings settings)
     /// <summary>
     /// Opens for add the plugin's compiled files that the depot does not hold yet.
     /// </summary>
-    public async Task<int> OpenPluginBinaries(ProjectSetting p, CancellationToken ct)
+    public async Task<int> OpenPluginBinaries(ProjectSetting p, CancellationToken ct = default)
     {
         if (string.IsNullOrEmpty(p.LocalRoot) || string.IsNullOrEmpty(p.Depot) || UnrealPlugin.IsTestInstall(p.LocalRoot)) return 0;
         var dir = Path.Combine(p.LocalRoot, "Plugins", "PVersion", "Binaries", "Win64");

@@ -8,7 +8,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 
-namespace FenriLio.Desktop.Services;
+namespace PVersion.Desktop.Services;
 
 public sealed partial class ConsoleClient
 {
@@ -140,6 +140,19 @@ public sealed partial class ConsoleClient
 
     public Task<PresenceList> Online(string projectId, CancellationToken ct = default)
         => Send<PresenceList>(Req(HttpMethod.Get, "v1/projects/" + projectId + "/presence"), ct);
+
+    /// Reports this machine's state for a project (see PresenceBody); incomplete leaves the engine fields out.
+    public async Task Presence(string projectId, string version, int? pending, int? nameBlocked, int? syncFailed, CancellationToken ct = default,
+        DateTimeOffset? lastAudit = null, AuditCounts? audit = null, string? engineVersion = null, string? engineAssociation = null, bool incomplete = false)
+    {
+        var req = Req(HttpMethod.Post, "v1/projects/" + projectId + "/presence");
+        req.Content = JsonContent.Create(PresenceBody(projectId, version, pending, nameBlocked, syncFailed, lastAudit, audit, engineVersion, engineAssociation, incomplete));
+        await Send<StatusBody>(req, ct);
+    }
+
+    /// Presence from what the project's settings alone know.
+    public Task SendPresenceAsync(ProjectSetting p, CancellationToken ct = default)
+        => Presence(p.ProjectId, Updater.CurrentText, null, null, p.SyncFailed, ct, p.LastAudit, p.Audit, incomplete: true);
 
     public async Task Nudge(string projectId, string user, string file, CancellationToken ct = default)
     {
@@ -465,7 +478,7 @@ public sealed partial class ConsoleClient
         [JsonPropertyName("ref")] public string Ref { get; set; } = "";
     }
 
-    public Task<DesktopManifest> GetDesktofenriLio(CancellationToken ct = default)
+    public Task<DesktopManifest> GetDesktopVersion(CancellationToken ct = default)
         => Send<DesktopManifest>(Req(HttpMethod.Get, "v1/desktop/version?mirror=1&os=" + Os.DownloadName), ct);
 
     /// Streams a download to disk. An absolute address on another host is fetched
@@ -579,6 +592,35 @@ public sealed partial class ConsoleClient
     /// </summary>
     private static bool PackageFits(PluginBuildMeta meta, string? zipPath)
         => meta.Ok && zipPath != null && File.Exists(zipPath) && new FileInfo(zipPath).Length <= PluginPackageCap;
+
+    /// Sends a package in UploadPart pieces ahead of the build report, going on from what the console already has;
+    /// the reference is the package's sha256. Null when the console takes no staged uploads: the report then carries the zip.
+    private async Task<string?> StageUpload(string zipPath, CancellationToken ct)
+    {
+        var sha = PluginUpdate.Sha256Of(zipPath);
+        var total = new FileInfo(zipPath).Length;
+        var path = "v1/desktop/uploads/" + sha + "?total=" + total;
+        UploadState state;
+        try { state = await Send<UploadState>(Req(HttpMethod.Get, path), ct); }
+        catch (ConsoleException e) when (e.Status is 404 or 405) { return null; }
+        await using var f = File.OpenRead(zipPath);
+        var buf = new byte[UploadPart];
+        using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
+        while (!state.Complete)
+        {
+            var at = state.Received ?? 0;
+            f.Position = at;
+            var n = await f.ReadAtLeastAsync(buf, buf.Length, false, ct);
+            if (n == 0) throw new ConsoleException(409, L.T("Paket gönderilemedi: sunucu eksik parça bekliyor."));
+            using var req = Req(HttpMethod.Put, path + "&offset=" + at);
+            req.Content = new ByteArrayContent(buf, 0, n);
+            using var res = await http.SendAsync(req, ct);
+            if (!res.IsSuccessStatusCode)
+                throw new ConsoleException((int)res.StatusCode, $"{(int)res.StatusCode} {res.ReasonPhrase}".Trim());
+            state = (await res.Content.ReadFromJsonAsync<UploadState>(cancellationToken: ct))!;
+        }
+        return sha;
+    }
 
     public async Task<string> UploadPluginBuild(PluginBuildMeta meta, string? logPath, string? zipPath, CancellationToken ct = default)
     {
@@ -758,7 +800,7 @@ public sealed partial class ConsoleClient
         [JsonPropertyName("exit_code")] public int ExitCode { get; set; }
         [JsonPropertyName("timed_out")] public bool TimedOut { get; set; }
         [JsonPropertyName("engine_version")] public string EngineVersion { get; set; } = "";
-        [JsonPropertyName("app_version")] public string ApfenriLio { get; set; } = "";
+        [JsonPropertyName("app_version")] public string AppVersion { get; set; } = "";
         [JsonPropertyName("machine")] public string Machine { get; set; } = "";
         [JsonPropertyName("user")] public string User { get; set; } = "";
     }

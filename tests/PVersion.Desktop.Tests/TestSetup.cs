@@ -1,0 +1,34 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: AvaloniaTestApplication(typeof(TestSetup))]
+
+/// <summary>
+/// Points the app's settings folder (XDG_CONFIG_HOME) and home (the trash lives there) at a temporary folder
+/// before any test touches them, and gives Avalonia a headless platform that draws with Skia.
+/// </summary>
+public static class TestSetup
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "pversion-tests-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        Environment.SetEnvironmentVariable("HOME", Home);
+    }
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Application>()
+        .UseSkia()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    /// <summary>A new empty folder of the test's own.</summary>
+    public static string Folder()
+    {
+        var d = Path.Combine(Home, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+}
