@@ -1097,6 +1097,7 @@ public static class L
         // --- Name check, pull and send progress --------------------------------
         ["{0}: {1} adında bir dosya zaten var"] = "{0}: a file named {1} already exists",
         ["göndererek"] = "sending",
+        ["Derleme aracı bulunamadı: {0}"] = "The build tool was not found: {0}",
         ["Paket gönderilemedi: sunucu eksik parça bekliyor."] = "The package could not be sent: the server is waiting for a missing part.",
     };
 }

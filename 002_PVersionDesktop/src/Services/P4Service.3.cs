@@ -600,7 +600,7 @@ public sealed partial class P4Service
     public static string BackupRoot => Path.Combine(AppSettings.Dir, "backup");
 
     public async Task<(Result Result, string BackupDir)> TakeServerCopy(
-        ProjectSetting p, ServerCopy f, CancellationToken ct, string? backupRoot = null)
+        ProjectSetting p, ServerCopy f, CancellationToken ct = default, string? backupRoot = null)
     {
         // If the backup fails, the server copy is not taken, so the local file stays as it was.
         var (backup, failed) = KeepCopy(p, f.Local, backupRoot);

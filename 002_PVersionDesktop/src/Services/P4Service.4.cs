@@ -211,7 +211,8 @@ public sealed partial class P4Service
             .Where(t => t.ContainsKey("depotFile") && !TestPluginPath(p, t["depotFile"]))
             .Select(t => new FileRow(t["depotFile"], t.GetValueOrDefault("action", ""), p.User, p.Workspace, "offline")
             {
-                ClientFile = t.GetValueOrDefault("clientFile", "")
+                ClientFile = t.GetValueOrDefault("clientFile", ""),
+                UnderOtherRoot = t.TryGetValue("clientFile", out var local) && !NormPath(local).StartsWith(NormPath(p.LocalRoot) + "/", StringComparison.Ordinal),
             })
             .ToList();
         var all = r.Out + "\n" + r.Err;

@@ -117,6 +117,8 @@ public sealed partial class P4Service
         /// </summary>
         public bool IsEdit => !IsAdd && !IsDelete;
         public string ClientFile { get; init; } = "";
+        /// <summary>The local file lies outside the project's own folder (under another root of the workspace).</summary>
+        public bool UnderOtherRoot { get; init; }
         public string Type { get; init; } = "";
         public bool Locked { get; init; }
         public int Rev { get; init; }

@@ -67,7 +67,7 @@ public sealed partial class P4Service
         {
             if (!IsFileLine(line)) return;
             // "//D/a.png#3 - updating C:\P\a.png": the local path follows the verb when p4 gives one.
-            var m = Regex.Match(line, @" - (?:added as|updating|deleted as|refreshing) (.+)$");
+            var m = Regex.Match(line, @" - (?:added as|updat(?:ed|ing)|deleted as|refreshing) (.+)$");
             onFile(m.Success ? m.Groups[1].Value.Trim() : line[..line.IndexOf(" - ", StringComparison.Ordinal)]);
         }, null, args.ToArray());
     }

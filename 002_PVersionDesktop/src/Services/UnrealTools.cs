@@ -289,7 +289,7 @@ public static class UnrealTools
     /// <summary>Kontrolleri geçenleri Unreal'ın kendi renamer'ı ile yeniden adlandırır,
     /// sonra kalan yönlendirmeleri motor içinden temizler.</summary>
     public static async Task<(bool ok, string message)> RenameInUnreal(string root,
-        IEnumerable<NameCheck.Issue> issues, IProgress<string>? log, CancellationToken ct)
+        IEnumerable<NameCheck.Issue> issues, IProgress<string>? log, CancellationToken ct = default)
     {
         var uproject = ProjectFile(root);
         if (uproject == null) return (false, L.T("klasörde Unreal projesi (.uproject) yok"));

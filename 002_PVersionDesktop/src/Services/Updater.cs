@@ -67,7 +67,7 @@ public sealed class Updater(ConsoleClient console, AppSettings settings)
     }
 
     /// <summary>Fetches anything newer into the update folder and remembers what's ready to apply.</summary>
-    public async Task<bool> Check(IProgress<string>? log, CancellationToken ct)
+    public async Task<bool> Check(IProgress<string>? log, CancellationToken ct = default)
     {
         var m = await console.GetDesktopVersion(ct);
         var dir = Path.Combine(AppSettings.Dir, "update");
@@ -180,7 +180,7 @@ public sealed class Updater(ConsoleClient console, AppSettings settings)
 
     /// <summary>Windows: start the silent setup. Mac: hand the new .app zip to a detached
     /// shell swap and let go so the bundle isn't locked.</summary>
-    public async Task<bool> Apply(IProgress<string>? log, CancellationToken ct)
+    public async Task<bool> Apply(IProgress<string>? log, CancellationToken ct = default)
     {
         var p = Ready ?? throw new InvalidOperationException(L.T("hazır güncelleme yok"));
 

@@ -34,7 +34,7 @@ public partial class MainViewModel : ObservableObject
             // that is about to change on the server, its version sits on the disk. Updating then
             // is the quiet overwrite everyone fears. A server that cannot say, and no editor
             // running, warn nobody without a reason.
-            if (Engine.Detect(p.LocalRoot) == EngineKind.File && DateTime.UtcNow - _editorWarnedAt > TimeSpan.FromMinutes(2))
+            if (Engine.Detect(p.LocalRoot) == EngineKind.None && DateTime.UtcNow - _editorWarnedAt > TimeSpan.FromMinutes(2))
             {
                 var open = Engine.RunningDocumentEditors();
                 if (open != null && open.Count > 0)

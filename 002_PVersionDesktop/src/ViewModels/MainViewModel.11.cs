@@ -45,7 +45,7 @@ public partial class MainViewModel : ObservableObject
             if (gen != _filesGen) return;
 
             IsVideoProject = MediaProject.IsVideo(root);
-            CanMakeVideoLayout = !IsVideoProject && Engine.Detect(root) == Engine.Kind.Unknown && Directory.Exists(root);
+            CanMakeVideoLayout = !IsVideoProject && Engine.Detect(root) == EngineKind.None && Directory.Exists(root);
 
             // The originals index is rebuilt at most once a minute; switching folders inside a
             // video project reuses the cached scan instead of walking the originals folder again.
@@ -118,7 +118,7 @@ public partial class MainViewModel : ObservableObject
                 {
                     proxy = true;
                     var o = originals.Find(name);
-                    original = o is { } oo ? Path.GetFileName(oo.Rel) + " · " + P4Service.SizeText(oo.Size) : "";
+                    original = o is { } oo ? Path.GetFileName(oo.Path) + " · " + P4Service.SizeText(oo.Length) : "";
                 }
                 // Local pending state from MyFiles takes precedence over the server row's action;
                 // other users' locks likewise override the row's OtherUser.
@@ -145,7 +145,7 @@ public partial class MainViewModel : ObservableObject
             CountStatusChips();
 
             FilesCrumbs.Clear();
-            FilesCrumbs.Add(new Crumb(p.Name.Length > 0 ? p.Name : T("Proje"), "", IsRoot: true));
+            FilesCrumbs.Add(new Crumb(p.Name.Length > 0 ? p.Name : T("Proje"), "", First: true));
 
             var build = "";
             foreach (var part in rel.Split('/', StringSplitOptions.RemoveEmptyEntries))

@@ -11,7 +11,7 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PVersion.Desktop.Services;
-using PVersion.Desktop.Services.ConsoleClient;
+using static PVersion.Desktop.Services.ConsoleClient;
 
 namespace PVersion.Desktop.ViewModels;
 
@@ -248,11 +248,11 @@ public partial class MainViewModel : ObservableObject
         var rvm = new ReviewViewModel(_console, p.ProjectId, _myUserId, t.DepotPath, t.HeadRev,
             t.Name, L.T("{0}. sürüm · {1}", t.HeadRev, t.Folder.Length > 0 ? t.Folder : L.T("proje klasörü")),
             t.Kind == Thumbs.Kind.Video);
-        // The tile's OpenCount follows the review's open-note count for as long as the review
+        // The tile's OpenNotes follows the review's open-note count for as long as the review
         // raises the event.
         rvm.OpenCountChanged += n =>
         {
-            t.OpenCount = n;
+            t.OpenNotes = n;
         };
         ReviewOpened?.Invoke(rvm);
 
@@ -260,13 +260,13 @@ public partial class MainViewModel : ObservableObject
         var local = t.Here && t.HaveRev == t.HeadRev && t.Mine.Length == 0;
         if (ReviewNotesFake is { } fake)
         {
-            rvm.Picture = await _thumbs.RenderViewingAsync(t.Local, t.Kind);
+            rvm.Picture = await Thumbs.Get(t.Local, ReviewPx);
             rvm.Loading = false;
             rvm.SetNotes(fake(t.DepotPath));
         }
         else
         {
-            await rvm.LoadAsync(() => _thumbs.RenderViewingAsync(t.Local, t.Kind));
+            await rvm.LoadAsync(() => Thumbs.Get(t.Local, ReviewPx));
             if (rvm.IsVideo)
             {
                 if (local) await rvm.UseVideoAsync(t.Local);

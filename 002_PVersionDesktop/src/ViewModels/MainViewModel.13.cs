@@ -6,7 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using System.Net.Http;
 using PVersion.Desktop.Services;
-using PVersion.Desktop.Services.ConsoleClient;
+using static PVersion.Desktop.Services.ConsoleClient;
 
 namespace PVersion.Desktop.ViewModels;
 
@@ -304,26 +304,4 @@ public partial class MainViewModel : ObservableObject
             AppLog.Write("Unity eklentisi kurulamadı: " + e);
         }
     }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(InProjectSearch))]
-    private string projectSearch = "";
-
-    [ObservableProperty] private string projectSearchLine = "";
-    [ObservableProperty] private string billingNote = "";
-    [ObservableProperty] private bool billingCanRenew;
-    [ObservableProperty] private bool serverDown;
-    [ObservableProperty] private string blenderLine = "";
-    [ObservableProperty] private string blenderNote = "";
-    [ObservableProperty] private bool blenderInstalling;
-    [ObservableProperty] private string pluginNote = "";
-    [ObservableProperty] private bool isUnrealProject;
-    [ObservableProperty] private bool pluginBuilding;
-    [ObservableProperty] private bool pluginNeedsVs;
-    [ObservableProperty] private bool toolsOffer;
-    [ObservableProperty] private bool toolsInstalling;
-    [ObservableProperty] private bool helpOpen;
-    [ObservableProperty] private string helpQuery = "";
-    [ObservableProperty] private bool helpNoMatch;
-    [ObservableProperty] private string helpNote = "";
 }

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PVersion.Desktop.Services;
-using PVersion.Desktop.Services.ConsoleClient;
+using static PVersion.Desktop.Services.ConsoleClient;
 using P4Service = PVersion.Desktop.Services.P4Service;
 using Notifier = PVersion.Desktop.Services.Notifier;
 
@@ -50,9 +50,9 @@ public partial class MainViewModel : ObservableObject
         ResetEngine();
         TeamEngineNote = "";
         _engineSaid = "";
-        // The engine check is kept in EngineCheckTask so it can be awaited later; silent means it
-        // reports nothing on its own.
-        if (value != null) EngineCheckTask = CheckTeamEngineAsync(silent: true);
+        // The engine check is kept in EngineCheckTask so it can be awaited later; it does not
+        // force a fresh fetch of the team's engines.
+        if (value != null) EngineCheckTask = CheckTeamEngineAsync(force: false);
 
         // The last project's conflicts must not still sit on this one.
         SetBlocked(value?.Setting.LocalRoot ?? "", new List<string>());
@@ -60,7 +60,7 @@ public partial class MainViewModel : ObservableObject
         // The count is the failed-write number stored on the project; with no known engine the
         // note names no application to close.
         SyncProblemNote = value?.Setting.SyncFailed is > 0 and var n
-            ? Engine.Detect(value.Setting.LocalRoot) == EngineKind.Unknown
+            ? Engine.Detect(value.Setting.LocalRoot) == EngineKind.None
                 ? L.T("Son güncel almada {0} dosya bilgisayarına yazılamadı. Dosyayı açık tutan programı kapatıp yeniden Güncelle ve aç.", n)
                 : L.T("Son güncel almada {0} dosya bilgisayarına yazılamadı. {1} uygulamasını kapatıp yeniden Güncelle ve aç.", n, EngineName)
             : "";

@@ -7,13 +7,12 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using PVersion.Desktop.Helper;
 
 namespace PVersion.Desktop.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    /// <summary>
+    /// <summary>What the bridge said about a pull: how many files came, how many did not, what did not and why.
     /// Failed is a separate count from FailedFiles; this record does not enforce that they agree
     /// </summary>
     public sealed record PullReply(bool Ok, int Files, int Failed, IReadOnlyList<string> FailedFiles, bool Stopped, string? Error, string? Message);

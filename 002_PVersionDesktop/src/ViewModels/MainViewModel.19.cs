@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using IconPacks.Avalonia.Lucide;
 using Microsoft.Win32;
 using PVersion.Desktop.Services;
 using SkiaSharp;
@@ -12,17 +11,6 @@ namespace PVersion.Desktop.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    /// <summary>
-    /// Reply for a file's revision history; Ok reports success and Message carries text alongside
-    /// it.
-    /// </summary>
-    public sealed record HistoryReply(
-        bool Ok,
-        string File,
-        string Path,
-        IReadOnlyList<BridgeRevision> Revisions,
-        string Message);
-
     public sealed record RestoreReply(
         bool Ok,
         string File,

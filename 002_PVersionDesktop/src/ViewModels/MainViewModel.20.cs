@@ -9,19 +9,15 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
-using PVersion.Desktop.Models;
 using PVersion.Desktop.Services;
-using PVersion.Desktop.Services.Bridge;
-using PVersion.Desktop.Services.Guide;
-using PVersion.Desktop.Support;
+using static PVersion.Desktop.Services.Bridge;
+using static PVersion.Desktop.Services.Guide;
 using PVersion.Desktop.Views;
 
 namespace PVersion.Desktop.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    public sealed partial record ChangesReply;
-
 
     /// <summary>
     /// Per-file result the bridge hands back for one project file; HaveRev and HeadRev together let
@@ -110,7 +106,7 @@ public partial class MainViewModel : ObservableObject
     }
 
 
-    public sealed partial record ChatBubble(string Role, string Text, string Action, string ActionLabel)
+    public sealed record ChatBubble(string Role, string Text, string? Action = "", string? ActionLabel = "")
     {
         /// <summary>
         /// Only the exact role "user" counts as the local user's bubble; any other role, including

@@ -7,15 +7,12 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PVersion.Desktop.Models;
 using PVersion.Desktop.Services;
 
 namespace PVersion.Desktop.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    public sealed record ChatBubble(string Role, string Text, string Action = "", string ActionLabel = "");
-
     public sealed class ChangeItem(P4Service.FileRow row)
     {
         public P4Service.FileRow Row { get; } = row;
@@ -39,6 +36,8 @@ public partial class MainViewModel : ObservableObject
         public bool NeedsNewFirst { get; set; }
         public bool Redirector { get; set; }
         public bool OnServerToo { get; set; }
+        /// <summary>Already in a numbered pending change (not the default one).</summary>
+        public bool Staged => int.TryParse(Row.Change, out _);
         /// <summary>Zaten bu PC'deki sette açık; açmaya gerek kalmadı.</summary>
         public bool Opened => !Row.Offline && !Row.Change.StartsWith("locked:");
         /// <summary>Gönderilebilir mi; uyarılı bir şey varsa hayır, tik kaldırılır.</summary>

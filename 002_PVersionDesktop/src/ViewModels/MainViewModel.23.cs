@@ -11,7 +11,7 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PVersion.Desktop;
 using PVersion.Desktop.Services;
-using PVersion.Desktop.Services.Bridge;
+using static PVersion.Desktop.Services.Bridge;
 
 public partial class MainViewModel : ObservableObject
 {
@@ -62,6 +62,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>Dosyanın başındaki sürümü onaylar; aynı sürümdeki önceki notu ve etiketleri korur.</summary>
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
     private async Task ApproveAsync(FileTile t)
     {
         if (Selected is null || t is null || !t.CanApprove || MarkBusy) return;
@@ -115,7 +116,7 @@ public partial class MainViewModel : ObservableObject
                 error = L.T("İnceleme bilgisi alınamadı: {0}", ex.Message);
             }
         }
-        var row = TeamFiles.FirstOrDefault(r => r.DepotFile == depot);
+        var row = TeamFiles.FirstOrDefault(r => r.DepotPath == depot);
         return Reply.Ok(new FileReply(true, rel, local,
             facts?.HaveRev ?? 0, facts?.HeadRev ?? 0, !string.IsNullOrEmpty(facts?.Action),
             mark?.Status ?? "", mark is null ? "" : StatusLabel(mark.Status), mark?.Rev ?? 0, mark?.UpdatedBy ?? "",

@@ -10,7 +10,7 @@ using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PVersion.Desktop.Services;
-using PVersion.Desktop.Services.ConsoleClient;
+using static PVersion.Desktop.Services.ConsoleClient;
 
 namespace PVersion.Desktop.ViewModels;
 

@@ -51,7 +51,7 @@ public partial class MainViewModel : ObservableObject
                 _lastUpdateCheck = DateTimeOffset.Now;
                 try
                 {
-                    if (await _updater.Check())
+                    if (await _updater.Check(null))
                     {
                         var plan = _updater.Ready;
                         if (plan is not null)

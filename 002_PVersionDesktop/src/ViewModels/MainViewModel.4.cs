@@ -227,9 +227,9 @@ public partial class MainViewModel : ObservableObject
         Ready = SignedIn ? RefreshAsync() : Task.CompletedTask;
         // The background loops start without being awaited and run for the life of the view model.
         UpdateLoopAsync();
-        GuideLoopAsync();
-        ServerLoopAsync();
-        NewProjectLoopAsync();
+        PollAsync();
+        BackgroundAsync();
+        WatchProjectsAsync();
         LoadAppSettings();
         // ThumbBox gets the revision thumbnail loader here, before any preview can ask for one.
         ThumbBox.Revisions = RevisionThumbAsync;

@@ -382,7 +382,7 @@ public partial class MainViewModel : ObservableObject
             var roots = await _p4.WorkspaceRoots(s, CancellationToken.None);
             // A null result means the roots could not be read, and the check goes on. Only a known
             // root list that misses LocalRoot stops it.
-            if (roots is not null && !roots.Any(r => OfflineIndex.SamePath(r, s.LocalRoot)))
+            if (roots is not null && !roots.Any(r => P4Service.SamePath(r, s.LocalRoot)))
             {
                 AppLog.Write($"çalışma alanı {s.Workspace} bu bilgisayarın klasörünü göstermiyor ({string.Join(", ", roots)} / {s.LocalRoot}); denetlenmedi");
                 _rootElsewhere = s.ProjectId;
@@ -431,7 +431,7 @@ public partial class MainViewModel : ObservableObject
             // Files under another root are removed from the list here and kept apart in
             // _offlineBlocked, with deletes left out.
             offline = offline.Except(underOtherRoot).ToList();
-            _offlineBlocked = underOtherRoot.Where(r => !r.IsDelete).Select(r => P4Service.RelTo(s, r.DepotPath)).ToList();
+            _offlineBlocked = underOtherRoot.Where(r => !r.IsDelete).Select(r => RelOf(s, r.DepotPath)).ToList();
             var opened = await _p4.MyOpened(s, CancellationToken.None);
             // Opened rows win. An offline row is added only when no opened row has the same depot
             // path, so each file appears once.
@@ -476,10 +476,10 @@ public partial class MainViewModel : ObservableObject
             }
             // Yeni Unreal paketleri diskte okunur: yönlendirici olanlar işaretlenir.
             var newPackages = items.Where(i => i.IsNew && i.DepotPath.EndsWith(".uasset", StringComparison.OrdinalIgnoreCase))
-                .Select(i => (Item: i, Local: Path.Combine(s.LocalRoot, P4Service.RelTo(s, i.DepotPath)))).ToList();
+                .Select(i => (Item: i, Local: Path.Combine(s.LocalRoot, RelOf(s, i.DepotPath)))).ToList();
             // Disk reads for redirector detection run off the UI thread. Flags are set afterwards,
             // before the list is filled.
-            foreach (var rb in await Task.Run(() => newPackages.Where(p => Engine.IsRedirector(p.Local)).Select(p => p.Item).ToList()))
+            foreach (var rb in await Task.Run(() => newPackages.Where(p => UnrealTools.IsRedirector(p.Local)).Select(p => p.Item).ToList()))
                 rb.Redirector = true;
             MyFiles.Clear();
             // Display order: files waiting on new ones, then bad names, redirectors, conflicts,

@@ -340,15 +340,8 @@ public partial class MainViewModel : ObservableObject
             // engine line empty.
             if (!VersionChecks || p is null) return;
             var root = p.LocalRoot;
-            var (association, engine) = await Task.Run(() =>
-            {
-                var a = VersionDetect.ProjectAssociation(root);
-                // The association only counts as found when an installed engine has the same id,
-                // compared ignoring case.
-                var v = a is null ? null : P4Service.UnrealInstalled()
-                    .FirstOrDefault(e => string.Equals(e.Version.Id, a, StringComparison.OrdinalIgnoreCase))?.Version;
-                return (a, v);
-            });
+            // The engine is the installed one the project's association resolves to.
+            var (association, engine) = await Task.Run(() => UnrealVersion.ForProject(root));
             // Okurken seçim değişmiş olabilir.
             if (!ReferenceEquals(Selected?.Setting, p)) return;
             SetLocalEngine(engine, association);

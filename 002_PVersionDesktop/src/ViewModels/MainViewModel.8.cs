@@ -34,8 +34,8 @@ public partial class MainViewModel
             OnlineText = who.Count == 0
                 ? L.T("Şu an uygulaması açık başka kimse yok.")
                 : L.T("Şu an burada: {0}", string.Join(", ", who));
-            // Runs with tell false so the periodic refresh does not announce engine mismatches.
-            await CheckTeamEngineAsync(tell: false);
+            // Runs without force, so the periodic refresh uses the engines fetched recently.
+            await CheckTeamEngineAsync(force: false);
 
             // Beni bekleyen var mı; varsa kimin beklediği ve hangi dosya olduğu
             // söylenir, sonra haberler görüldü sayılır.
@@ -428,7 +428,7 @@ public partial class MainViewModel
         // ignoring case.
         var names = failed.Select(l => Path.GetFileName(P4Service.FailureFile(l))).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var list = string.Join(", ", names.Take(4)) + (names.Count > 4 ? L.T(" ve {0} dosya daha", names.Count - 4) : "");
-        SyncProblemNote = (Engine.Detect(p.LocalRoot) == EngineVersion.T3DLike
+        SyncProblemNote = (Engine.Detect(p.LocalRoot) == EngineKind.None
                 ? L.T("Son güncel almada {0} dosya bilgisayarına yazılamadı ({1}): dosya başka bir programda açıktı ya da yerinde başka bir kopya vardı. Dosyayı açık tutan programı kapatıp yeniden Güncelle ve aç.", failed.Count, list)
                 : L.T("Son güncel almada {0} dosya bilgisayarına yazılamadı ({1}): dosya açıktı ya da yerinde başka bir kopya vardı. {2} uygulamasını kapatıp yeniden Güncelle ve aç.", failed.Count, list, EngineName))
             + (localNote.Length > 0 ? " " + localNote : "");

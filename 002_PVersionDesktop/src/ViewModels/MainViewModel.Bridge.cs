@@ -24,10 +24,6 @@ public partial class MainViewModel
 
     internal static TimeSpan PluginRetryAfter { get; set; } = TimeSpan.FromMinutes(10);
 
-    /// <summary>What the bridge said about a pull: how many files came, how many did not, what did not and why.</summary>
-    public sealed partial record PullReply(bool Ok, int Files, int Failed, IReadOnlyList<string> FailedFiles, bool Stopped,
-        string Error, string Message);
-
     private static readonly TimeSpan UpdateEvery = TimeSpan.FromMinutes(30);
     private static readonly TimeSpan UpdateNotBefore = TimeSpan.FromMinutes(5);
 

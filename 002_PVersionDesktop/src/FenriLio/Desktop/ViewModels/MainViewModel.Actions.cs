@@ -4,9 +4,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using FenriLio.Desktop.Services;
+using PVersion.Desktop.Services;
 
-namespace FenriLio.Desktop.ViewModels;
+namespace PVersion.Desktop.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
