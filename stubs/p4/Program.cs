@@ -65,16 +65,21 @@ sealed partial class P4
             Srv = Load<Server>("server.json") ?? new();
             Users = Load<Dictionary<string, User>>("users.json") ?? [];
             S = Load<State>("state.json") ?? new();
-            try { Dispatch(); }
-            catch (Fail f) { Error(f.Message); }
-            if (Dirty)
-            {
-                if (C is { } c) c.Access = Now;
-                Save("state.json", S);
-            }
-            if (UsersDirty) Save("users.json", Users);
+            try { Dispatch(); Persist(); }
+            catch (Fail f) { Error(f.Message); Persist(); }
+            catch (Exception e) { Error(e.Message); }
         }
         return Finish();
+    }
+
+    void Persist()
+    {
+        if (Dirty)
+        {
+            if (C is { } c) c.Access = Now;
+            Save("state.json", S);
+        }
+        if (UsersDirty) Save("users.json", Users);
     }
 
     int Finish()

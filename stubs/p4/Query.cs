@@ -56,9 +56,10 @@ sealed partial class P4
             {
                 if ((Files.Count > 0 && !specs.Any(x => x.IsMatch(f))) || (change != null && o.Change != change)) continue;
                 any = true;
-                Rec(new() { { "depotFile", f }, { "clientFile", ToClient(c, f) }, { "rev", o.Base }, { "haveRev", c.Have.GetValueOrDefault(f) },
-                    { "action", o.Action }, { "change", o.Change == 0 ? "default" : o.Change }, { "type", o.Type }, { "user", o.User },
-                    { "client", c.Name }, { Excl(o.Type) ? c.Name == ClientName ? "ourLock" : "otherLock" : "", Excl(o.Type) ? "" : null } });
+                var t = new Tags { { "depotFile", f }, { "clientFile", ToClient(c, f) }, { "rev", o.Base }, { "haveRev", c.Have.GetValueOrDefault(f) },
+                    { "action", o.Action }, { "change", o.Change == 0 ? "default" : o.Change }, { "type", o.Type }, { "user", o.User }, { "client", c.Name } };
+                if (Excl(o.Type)) t.Add(c.Name == ClientName ? "ourLock" : "otherLock", "");
+                Rec(t);
             }
         if (!any) Warn($"{(Files.Count > 0 ? Files[0] + " - file(s)" : "File(s)")} not opened {(Fl.Contains("-a") ? "anywhere" : "on this client")}.");
     }

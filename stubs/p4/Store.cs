@@ -139,7 +139,8 @@ sealed partial class P4
 
     List<string> Matches(string dpat)
     {
-        if (!Wild(dpat)) return Pool().Contains(dpat) ? [dpat] : [];
+        if (!Wild(dpat))
+            return S.Files.ContainsKey(dpat) || C is { } c && (c.Opened.ContainsKey(dpat) || c.Have.ContainsKey(dpat)) ? [dpat] : [];
         var rx = Rx(dpat);
         return Pool().Where(f => rx.IsMatch(f)).ToList();
     }
