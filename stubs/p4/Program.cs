@@ -11,7 +11,7 @@ sealed partial class P4
     static int Main(string[] argv) => new P4().Run(argv);
 
     string Port = "perforce:1666", UserName = Environment.UserName, ClientName = Environment.MachineName, Cmd = "", Stdin = "";
-    bool Tag;
+    bool Tag, Progress;
     int Code;
     List<string> Args = [], Files = [];
     readonly HashSet<string> Fl = [];
@@ -47,8 +47,9 @@ sealed partial class P4
                 case "-x": list = argv[++i]; break;
                 case "-z": i++; Tag = true; break;
                 case "-ztag": Tag = true; break;
+                case "-I": Progress = true; break;
             }
-        if (i >= argv.Length) { Error("Usage: p4 [-p port -u user -c client -ztag -x file] command [args]"); return Finish(); }
+        if (i >= argv.Length) { Error("Usage: p4 [-p port -u user -c client -ztag -x file -I] command [args]"); return Finish(); }
         Cmd = argv[i];
         Args = argv[(i + 1)..].ToList();
         if (list == "-" || (Cmd is "login" && !Args.Contains("-s")) || (Cmd is "change" or "client" && Args.Contains("-i")))

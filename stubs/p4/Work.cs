@@ -65,7 +65,7 @@ sealed partial class P4
                 }
                 if (want == have && !(force && want > 0)) continue;
                 var local = Local(c, f)!;
-                if (want > 0 && !force && !keep && !clobber && Writable(local) && (!allw || have == 0 || Differs(c, f, local)))
+                if (want > 0 && !preview && !force && !keep && !clobber && Writable(local) && (!allw || have == 0 || Differs(c, f, local)))
                 {
                     Error($"Can't clobber writable file {local}");
                     continue;
@@ -353,9 +353,10 @@ sealed partial class P4
         }
         ch.Status = "submitted";
         ch.Time = Now;
-        foreach (var (f, o) in files)
+        foreach (var (i, (f, o)) in files.Index())
         {
             var local = Local(c, f)!;
+            if (Progress) Info($"Sending file {i + 1} of {files.Count}: {f}");
             if (!S.Files.TryGetValue(f, out var d)) S.Files[f] = d = new DepotFile();
             var r = new Rev { Action = o.Action, Type = o.Type, Change = ch.No, Time = ch.Time, User = UserName, Client = c.Name };
             if (o.Action != "delete") (r.Blob, r.Digest, r.Size) = Store(local, o.Type);
