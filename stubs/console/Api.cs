@@ -215,27 +215,36 @@ public static class Stub
         {
             lock (st) return st.Plugins.TryGetValue(engine, out var f) ? Results.File(f.Path, "application/zip") : Err(404, "no plug-in published for " + engine);
         });
+        // A staged package is named by its sha256 and taken in parts, each at the offset the console has reached.
         object UploadState(Upload x) => new { received = x.Received, total = x.Total, complete = x.Received == x.Total };
-        v1.MapPost("/uploads", (HttpContext c, UploadIn w) =>
+        Upload? UploadOf(HttpContext c, string sha, long total = 0)
         {
-            if (w.Total <= 0) return Err(400, "total must be positive");
-            var uid = Hex(8);
-            var x = new Upload(uid, Me(c).Id, w.Total, Path.Combine(st.Temp, "upload-" + uid));
-            File.Create(x.File).Dispose();
-            lock (st) st.Uploads[x.Id] = x;
-            return Ok(new { id = x.Id, received = 0, total = x.Total, complete = false });
-        });
-        Upload? UploadOf(HttpContext c, string uid) { lock (st) return st.Uploads.GetValueOrDefault(uid) is { } x && x.UserId == Me(c).Id ? x : null; }
-        v1.MapGet("/uploads/{uid}", (HttpContext c, string uid) => UploadOf(c, uid) is { } x ? Ok(UploadState(x)) : Err(404, "no such upload"));
-        v1.MapPut("/uploads/{uid}", async (HttpContext c, string uid, long offset) =>
+            lock (st)
+            {
+                var key = Me(c).Id + "/" + sha;
+                if (st.Uploads.TryGetValue(key, out var x) || total <= 0 || !Regex.IsMatch(sha, "^[0-9a-f]{64}$")) return x;
+                var file = Path.Combine(st.Temp, "upload-" + st.Uploads.Count);
+                File.Create(file).Dispose();
+                return st.Uploads[key] = new Upload(sha, Me(c).Id, total, file);
+            }
+        }
+        v1.MapGet("/desktop/uploads/{sha}", (HttpContext c, string sha, long total) =>
+            UploadOf(c, sha, total) is { } x ? Ok(UploadState(x)) : Err(400, "a sha256 name and a positive total are required"));
+        v1.MapPut("/desktop/uploads/{sha}", async (HttpContext c, string sha, long total, long offset) =>
         {
-            if (UploadOf(c, uid) is not { } x) return Err(404, "no such upload");
+            if (UploadOf(c, sha, total) is not { } x) return Err(400, "a sha256 name and a positive total are required");
             if (offset != x.Received) return Err(409, $"expected offset {x.Received}");
             await using (var fs = new FileStream(x.File, FileMode.Append))
             {
                 await c.Request.Body.CopyToAsync(fs);
                 if (fs.Length > x.Total) { fs.SetLength(x.Received); return Err(400, "more bytes than the upload's total"); }
                 x.Received = fs.Length;
+            }
+            if (x.Received == x.Total && Published.Of(x.File).Sha256 != sha)
+            {
+                File.WriteAllBytes(x.File, []);
+                x.Received = 0;
+                return Err(422, "the package does not match its sha256; send it again");
             }
             return Ok(UploadState(x));
         });
@@ -253,7 +262,7 @@ public static class Stub
             {
                 if (UploadOf(c, staged) is not { } x) return Err(400, "unknown package_upload");
                 if (x.Received != x.Total) return Err(409, "the staged upload is not complete");
-                lock (st) st.Uploads.Remove(staged);
+                lock (st) st.Uploads.Remove(Me(c).Id + "/" + staged);
                 pkg = x.File;
             }
             else if (form.Files["package"] is { } zip)
@@ -473,5 +482,4 @@ public sealed record MilestoneIn(string? Name, string? Note, int Change);
 public sealed record NoteIn(string? DepotFile, int Rev, string? Body, long? AtMs, string? Shape);
 public sealed record ResolveIn(bool Resolved);
 public sealed record TicketIn(string? Subject, string? Body, string? ProjectId, string? Category, string? Priority);
-public sealed record UploadIn(long Total, string? Name);
 public sealed record UndoIn(string? DepotFile);
