@@ -9,7 +9,7 @@ public sealed class ConsoleStandIn : IAsyncLifetime
     public string Dir = TestSetup.Folder();
     public string AppFile => Path.Combine(Dir, "PVersion-9.9.0.zip");
     public string Url = "";
-    private IAsyncDisposable? _app;
+    private Microsoft.AspNetCore.Builder.WebApplication? _app;
 
     public static void PluginZip(string file, int version)
     {
@@ -44,7 +44,11 @@ public sealed class ConsoleStandIn : IAsyncLifetime
         _app = app;
     }
 
-    public async Task DisposeAsync() => await _app!.DisposeAsync();
+    public async Task DisposeAsync()
+    {
+        await _app!.StopAsync();
+        await _app.DisposeAsync();
+    }
 
     /// <summary>A client signed in the way the app does it: device code, then the token it is approved with.</summary>
     public async Task<ConsoleClient> SignedIn()
