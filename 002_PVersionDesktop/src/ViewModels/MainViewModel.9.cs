@@ -128,7 +128,7 @@ public partial class MainViewModel : ObservableObject
         // Each disk event cancels the token of the previous scheduled check and starts a new one.
         _watchDebounce?.Cancel();
         var cts = _watchDebounce = new CancellationTokenSource();
-        _ = Task.Run(() => CheckAsync(), cts.Token);
+        _ = CheckAfterDelayAsync(cts);
     }
 
     [RelayCommand]
