@@ -9,8 +9,8 @@ using static PVersion.Desktop.Services.P4Service;
 /// </summary>
 public abstract class P4Test
 {
-    static readonly string Servers = Path.Combine(TestSetup.Home, "p4");
-    static readonly string Exe = FindExe();
+    internal static readonly string Servers = Path.Combine(TestSetup.Home, "p4");
+    internal static readonly string Exe = FindExe();
 
     static P4Test() => Environment.SetEnvironmentVariable("P4STUB_ROOT", Servers);
 

@@ -3,6 +3,10 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(TestSetup))]
+// One Application and one Dispatcher for the whole run, as the program has: a view model shared by several tests
+// keeps its background work (folder watcher checks, refreshes) on the UI thread, and under the default per-test
+// isolation what is still queued when a test ends is dropped, leaving it half done.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 /// <summary>
 /// Points the app's settings folder (XDG_CONFIG_HOME) and home (the trash lives there) at a temporary folder

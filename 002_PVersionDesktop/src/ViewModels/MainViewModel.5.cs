@@ -252,6 +252,8 @@ public partial class MainViewModel : ObservableObject
             Say(L.T("Giriş yapıldı: {0}", me.User.Email));
             await RefreshAsync();
             await SyncLanguageAsync();
+            // PollAsync fetched no guide while signed out and waits hours for its next pass.
+            try { await _guide.Refresh(CancellationToken.None); } catch (Exception e) { AppLog.Write("rehber alınamadı: " + e.Message); }
         }
         catch (Exception e) { SetStatus(L.T("Giriş olmadı: {0}", e.Message), "bad"); }
         finally { Busy = false; }
@@ -356,6 +358,8 @@ public partial class MainViewModel : ObservableObject
     {
         // _checking stops overlapping checks. It is cleared in finally, so every exit path resets
         // it, early returns included.
+        // A check asked for while another runs waits for it rather than being dropped.
+        await WaitForCheckAsync();
         if (Selected is null || _checking) return;
         // The early returns below do not clear this flag.
         _pickUnchecked = false;
