@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -12,6 +13,10 @@ namespace PVersion.Desktop.Views;
 
 public partial class MainWindow
 {
+    /// <summary>The file tile of the Files grid.</summary>
+    public static IDataTemplate FileTileTemplate { get; } =
+        new FuncDataTemplate<ViewModels.MainViewModel.FileTile>((_, _) => BuildVersionTile(null!));
+
     // Sürüm kutucuğu: küçük resim, durum rozetleri, başlık satırları ve sağ tık menüsü.
     static Control BuildVersionTile(IServiceProvider services)
     {
@@ -24,8 +29,8 @@ public partial class MainWindow
         };
         // The width comes from the list's view model, so all tiles resize together when TileSize
         // changes there.
-        tile.Bind(Layoutable.WidthProperty, FromList("TileSize"));
-        tile.Bind(Visual.OpacityProperty, new Binding("Opacity"));
+        tile.Bind(Layoutable.WidthProperty, FromList("ThumbSize"));
+        tile.Bind(Visual.OpacityProperty, new Binding("Dim"));
 
         // Builds one menu item. Its visibility follows a flag on the item, while its command lives
         // on the list's view model.
@@ -45,20 +50,20 @@ public partial class MainWindow
         {
             Items =
             {
-                Item(new TExtension("Aç").ProvideValue(services), "CanOpen", "OpenCommand", new Binding()),
-                Item(new TExtension("Geçmiş").ProvideValue(services), "HasHistory", "HistoryCommand", new Binding("Id")),
-                Item(new TExtension("Klasörde göster").ProvideValue(services), "IsLocal", "RevealCommand", new Binding("LocalPath")),
-                Item(FromList("ToggleHeader"), "CanToggle", "ToggleCommand", new Binding()),
+                Item(new TExtension("Aç").ProvideValue(services), "CanOpen", "OpenFileCommand", new Binding()),
+                Item(new TExtension("Geçmiş").ProvideValue(services), "CanHistory", "ShowHistoryCommand", new Binding("DepotPath")),
+                Item(new TExtension("Klasörde göster").ProvideValue(services), "Here", "RevealInExplorerCommand", new Binding("Local")),
+                Item(FromList("DeleteMenuText"), "CanDelete", "AskDeleteCommand", new Binding()),
             },
         };
 
         // Küçük resim alanı
         var frame = new Panel();
         // Height uses the same TileSize as the tile width, so the thumbnail area stays square.
-        frame.Bind(Layoutable.HeightProperty, FromList("TileSize"));
+        frame.Bind(Layoutable.HeightProperty, FromList("ThumbSize"));
 
         var thumb = new ThumbBox();
-        thumb.Bind(ThumbBox.LocalProperty, new Binding("LocalPath"));
+        thumb.Bind(ThumbBox.LocalProperty, new Binding("Local"));
         thumb.Px = 256;
         thumb.CornerRadius = new CornerRadius(8);
         // Children of a Panel overlap in the order they are added. The thumbnail goes first so the
@@ -69,10 +74,10 @@ public partial class MainWindow
         // one flag is true.
         var badge = new Border();
         badge.Classes.Add("badge");
-        badge.BindClass("ok", new Binding("IsOk"), null!);
-        badge.BindClass("warn", new Binding("IsWarn"), null!);
-        badge.BindClass("info", new Binding("IsInfo"), null!);
-        badge.BindClass("lock", new Binding("IsLocked"), null!);
+        badge.BindClass("ok", new Binding("BadgeOk"), null!);
+        badge.BindClass("warn", new Binding("BadgeWarn"), null!);
+        badge.BindClass("info", new Binding("BadgeInfo"), null!);
+        badge.BindClass("lock", new Binding("BadgeLock"), null!);
         badge.Margin = new Thickness(6);
         badge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
         var badgeRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3 };
@@ -88,7 +93,7 @@ public partial class MainWindow
         lockIcon.Bind(Visual.IsVisibleProperty, new Binding("IsLocked"));
         badgeRow.Children.Add(lockIcon);
         var badgeText = new TextBlock();
-        badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
         badgeRow.Children.Add(badgeText);
         badge.Child = badgeRow;
         frame.Children.Add(badge);
@@ -96,7 +101,7 @@ public partial class MainWindow
         var kind = new Border();
         kind.Classes.Add("kind");
         var kindText = new TextBlock();
-        kindText.Bind(TextBlock.TextProperty, new Binding("KindLabel"));
+        kindText.Bind(TextBlock.TextProperty, new Binding("Label"));
         kind.Child = kindText;
         frame.Children.Add(kind);
 
@@ -106,7 +111,7 @@ public partial class MainWindow
         var review = new Button();
         review.Classes.Add("tileact");
         review.Bind(Visual.IsVisibleProperty, new Binding("CanReview"));
-        review.Bind(Button.CommandProperty, FromList("ReviewCommand"));
+        review.Bind(Button.CommandProperty, FromList("OpenReviewCommand"));
         // An empty Binding passes the tile's own item as the parameter, so the command knows which
         // version to act on.
         review.Bind(Button.CommandParameterProperty, new Binding());
@@ -117,7 +122,7 @@ public partial class MainWindow
         var approve = new Button();
         approve.Classes.Add("tileact");
         approve.Bind(Visual.IsVisibleProperty, new Binding("CanApprove"));
-        approve.Bind(Button.CommandProperty, FromList("ApproveCommand"));
+        approve.Bind(Button.CommandProperty, FromList("ApproveTileCommand"));
         approve.Bind(Button.CommandParameterProperty, new Binding());
         SetOrBind(approve, ToolTip.TipProperty, new TExtension("Onayla: bu sürümü onaylandı olarak işaretle").ProvideValue(services));
         approve.Content = new PackIconLucide { Kind = PackIconLucideKind.Check, Width = 13, Height = 13 };
@@ -130,18 +135,18 @@ public partial class MainWindow
 
         // Başlık ve alt satır
         var title = new TextBlock();
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         title.FontWeight = FontWeight.Medium;
         title.FontSize = 12;
         title.TextTrimming = TextTrimming.CharacterEllipsis;
         // The title is trimmed with an ellipsis, so the tooltip shows the full text.
-        title.Bind(ToolTip.TipProperty, new Binding("Title"));
+        title.Bind(ToolTip.TipProperty, new Binding("Name"));
         tile.Children.Add(title);
 
         var subtitle = new TextBlock();
         subtitle.Classes.Add("faint");
         subtitle.FontSize = 11;
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Sub"));
         subtitle.TextTrimming = TextTrimming.CharacterEllipsis;
         tile.Children.Add(subtitle);
 
@@ -151,11 +156,10 @@ public partial class MainWindow
         var status = new Border();
         status.Classes.Add("pill");
         status.BindClass("draft", new Binding("IsDraft"), null!);
-        status.BindClass("review", new Binding("IsInReview"), null!);
+        status.BindClass("review", new Binding("IsReview"), null!);
         status.BindClass("approved", new Binding("IsApproved"), null!);
-        status.BindClass("changes", new Binding("HasChangesRequested"), null!);
+        status.BindClass("changes", new Binding("IsChanges"), null!);
         status.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
-        status.Bind(ToolTip.TipProperty, new Binding("StatusTip"));
         var statusText = new TextBlock();
         statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         status.Child = statusText;
@@ -166,8 +170,8 @@ public partial class MainWindow
         var notes = new Border();
         notes.Classes.Add("pill");
         notes.Classes.Add("notes");
-        notes.Bind(Visual.IsVisibleProperty, new Binding("HasNotes"));
-        notes.Bind(ToolTip.TipProperty, new Binding("NotesTip"));
+        notes.Bind(Visual.IsVisibleProperty, new Binding("HasOpenNotes"));
+        notes.Bind(ToolTip.TipProperty, new Binding("OpenNotesText"));
         var notesRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3 };
         notesRow.Children.Add(new PackIconLucide
         {
@@ -177,7 +181,7 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center,
         });
         var noteCount = new TextBlock();
-        noteCount.Bind(TextBlock.TextProperty, new Binding("NoteCount"));
+        noteCount.Bind(TextBlock.TextProperty, new Binding("OpenNotes"));
         notesRow.Children.Add(noteCount);
         notes.Child = notesRow;
         pills.Children.Add(notes);

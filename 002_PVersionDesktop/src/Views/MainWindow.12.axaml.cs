@@ -1,5 +1,6 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -15,13 +16,17 @@ namespace PVersion.Desktop.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>The file row of the Files list.</summary>
+    public static IDataTemplate FileRowTemplate { get; } =
+        new FuncDataTemplate<MainViewModel.FileTile>((_, _) => BuildFileRow(null!));
+
     private static Control BuildFileRow(IServiceProvider serviceProvider)
     {
         var row = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("44,12,2.4*,*,80,1.4*,1.4*")
         };
-        row.Bind(Visual.OpacityProperty, new Binding("RowOpacity"));
+        row.Bind(Visual.OpacityProperty, new Binding("Dim"));
         // A fully transparent background still makes the whole row hit-testable, so right-clicks
         // on empty cells open the context menu instead of falling through.
         row.Background = new ImmutableSolidColorBrush(0x00FFFFFF);
@@ -30,18 +35,18 @@ public partial class MainWindow : Window
         row.ContextMenu = menu;
         // An empty Binding passes the row item itself as the command parameter.
         menu.Items.Add(CreateRowMenuItem(new TExtension("Aç").ProvideValue(serviceProvider), "CanOpen", "OpenFileCommand", new Binding()));
-        menu.Items.Add(CreateRowMenuItem(new TExtension("Geçmiş").ProvideValue(serviceProvider), "HasHistory", "ShowHistoryCommand", new Binding("HistoryKey")));
-        menu.Items.Add(CreateRowMenuItem(new TExtension("Klasörde göster").ProvideValue(serviceProvider), "HasLocalFile", "ShowInFolderCommand", new Binding("LocalPath")));
+        menu.Items.Add(CreateRowMenuItem(new TExtension("Geçmiş").ProvideValue(serviceProvider), "CanHistory", "ShowHistoryCommand", new Binding("DepotPath")));
+        menu.Items.Add(CreateRowMenuItem(new TExtension("Klasörde göster").ProvideValue(serviceProvider), "Here", "RevealInExplorerCommand", new Binding("Local")));
         // The status header and the commands come from the ListBox's DataContext, while visibility
         // and parameters bind to the row item itself.
-        menu.Items.Add(CreateRowMenuItem(FromListBox("StatusActionHeader"), "CanChangeStatus", "StatusActionCommand", new Binding()));
+        menu.Items.Add(CreateRowMenuItem(FromListBox("DeleteMenuText"), "CanDelete", "AskDeleteCommand", new Binding()));
 
         var thumb = new ThumbBox
         {
             Width = 36,
             Height = 36
         };
-        thumb.Bind(ThumbBox.LocalProperty, new Binding("LocalPath"));
+        thumb.Bind(ThumbBox.LocalProperty, new Binding("Local"));
         // Px is set apart from the 36-pixel display size.
         thumb.Px = 128;
         row.Children.Add(thumb);
@@ -60,9 +65,9 @@ public partial class MainWindow : Window
         pill.BindClass("changes", new Binding("IsChanges"), null);
         pill.Margin = new Thickness(6, 0, 6, 0);
         pill.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
-        pill.Bind(ToolTip.TipProperty, new Binding("StatusTooltip"));
+        pill.Bind(ToolTip.TipProperty, new Binding("StatusText"));
         var statusText = new TextBlock();
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         pill.Child = statusText;
         nameDock.Children.Add(pill);
 
@@ -76,10 +81,10 @@ public partial class MainWindow : Window
 
         row.Children.Add(nameDock);
 
-        row.Children.Add(CreateRowCell(3, "VersionText", true, false));
+        row.Children.Add(CreateRowCell(3, "RevText", true, false));
         row.Children.Add(CreateRowCell(4, "SizeText", true, false));
-        row.Children.Add(CreateRowCell(5, "ModifiedBy", false, true));
-        row.Children.Add(CreateRowCell(6, "ModifiedText", true, true));
+        row.Children.Add(CreateRowCell(5, "LockedBy", false, true));
+        row.Children.Add(CreateRowCell(6, "Where", true, true));
 
         return row;
     }

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
@@ -11,6 +12,9 @@ namespace PVersion.Desktop.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>An AI tag of the picked file; a click searches the project for it.</summary>
+    public static IDataTemplate TagChipTemplate { get; } = new FuncDataTemplate<object>((_, _) => CreateTagChip());
+
     // ── Etiket paneli ──────────────────────────────
     private static Control CreateTagPanel() => new WrapPanel();
 
@@ -25,7 +29,7 @@ public partial class MainWindow : Window
             Classes = { "chip" },
             Margin  = new Thickness(0, 0, 6, 6),
             [!ContentControl.ContentProperty] = new Binding(),
-            [!Button.CommandProperty] = new Binding("DataContext.SearchByTagCommand")
+            [!Button.CommandProperty] = new Binding("DataContext.SearchProjectCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
             },

@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -18,6 +19,16 @@ namespace PVersion.Desktop.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>Cells of the grids of P4Service.FileRow (a server change's files, the team's files).</summary>
+    public static IDataTemplate FileThumbCellTemplate { get; } =
+        new FuncDataTemplate<object>((_, _) => FileGridCells.BuildThumbCell(null!));
+
+    public static IDataTemplate FileNameCellTemplate { get; } =
+        new FuncDataTemplate<object>((_, _) => FileGridCells.BuildNameCell(null!));
+
+    public static IDataTemplate FileActionsCellTemplate { get; } =
+        new FuncDataTemplate<object>((_, _) => FileGridCells.BuildActionsCell(null!));
+
     /// <summary>
     /// Builds the per-row cells of the file grid in code; every binding path resolves against the
     /// row's item, which the grid sets as each cell's DataContext.
@@ -100,12 +111,12 @@ public partial class MainWindow : Window
                 FontWeight = FontWeight.Medium,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            name.Bind(TextBlock.TextProperty, new Binding("FileName"));
+            name.Bind(TextBlock.TextProperty, new Binding("Name"));
             root.Children.Add(name);
 
             var detail = new TextBlock { FontSize = 11 };
             detail.Classes.Add("faint");
-            detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+            detail.Bind(TextBlock.TextProperty, new Binding("Folder"));
             root.Children.Add(detail);
 
             return root;
@@ -122,7 +133,7 @@ public partial class MainWindow : Window
 
             var history = new Button();
             history.Classes.Add("row");
-            history.Bind(Button.CommandProperty, GridCommand("ShowFileHistoryCommand"));
+            history.Bind(Button.CommandProperty, GridCommand("ShowHistoryCommand"));
             history.Bind(Button.CommandParameterProperty, new Binding());
             SetLocalized(history, ToolTip.TipProperty, "Bu dosyanın tüm sürümleri", services);
             history.Content = new PackIconLucide { Kind = PackIconLucideKind.History, Width = 14, Height = 14 };
@@ -131,7 +142,7 @@ public partial class MainWindow : Window
             var revert = new Button();
             revert.Classes.Add("row");
             SetLocalized(revert, ContentControl.ContentProperty, "Bu dosyayı geri al", services);
-            revert.Bind(Button.CommandProperty, GridCommand("RevertFileCommand"));
+            revert.Bind(Button.CommandProperty, GridCommand("AskUndoCommand"));
             revert.Bind(Button.CommandParameterProperty, new Binding());
             root.Children.Add(revert);
 

@@ -15,15 +15,6 @@ public partial class MainWindow : Window
 {
 
     /// <summary>
-    /// Preferences are initialised once, before the first window is created and before any template
-    /// runs.
-    /// </summary>
-    static MainWindow()
-    {
-        UiPreferences.Init();
-    }
-
-    /// <summary>
     /// Each template is built once and shared by every grid that references it. The factories
     /// ignore the data and the scope, because every binding inside resolves against the row at
     /// runtime.
@@ -74,7 +65,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 8, 0)
         };
         button.Classes.Add("row");
-        button.Bind(Button.CommandProperty, GridCommand(nameof(MainViewModel.NotifyMissingCommand)));
+        button.Bind(Button.CommandProperty, GridCommand(nameof(MainViewModel.NudgeCommand)));
         // An empty binding passes the whole row item as the parameter, not a single property of
         // it.
         button.Bind(Button.CommandParameterProperty, new Binding());
@@ -122,11 +113,10 @@ public partial class MainWindow : Window
 
         var reveal = new Button { Name = "RevealIssue" };
         reveal.Classes.Add("row");
-        reveal.Bind(Button.CommandProperty, GridCommand(nameof(MainViewModel.RevealInFolderCommand)));
+        reveal.Bind(Button.CommandProperty, GridCommand(nameof(MainViewModel.RevealInExplorerCommand)));
         // Unlike the notify and rename buttons, this one sends only the row's FilePath to the
         // command.
-        reveal.Bind(Button.CommandParameterProperty, new Binding("FilePath"));
-        reveal.Bind(ToolTip.TipProperty, new Binding("RevealHint"));
+        reveal.Bind(Button.CommandParameterProperty, new Binding("FullPath"));
 
         var revealContent = new StackPanel
         {
@@ -150,8 +140,8 @@ public partial class MainWindow : Window
         ApplyTranslated(rename, ContentControl.ContentProperty, "Yeniden adlandır");
         // Rows whose CanRename is false hide the button instead of disabling it, so the remaining
         // buttons stay packed to the right.
-        rename.Bind(Visual.IsVisibleProperty, new Binding("CanRename"));
-        rename.Bind(Button.CommandProperty, GridCommand(nameof(MainViewModel.RenameCommand)));
+        rename.Bind(Visual.IsVisibleProperty, new Binding("CanRenameHere"));
+        rename.Bind(Button.CommandProperty, GridCommand(nameof(MainViewModel.RenameIssueCommand)));
         rename.Bind(Button.CommandParameterProperty, new Binding());
         panel.Children.Add(rename);
 

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
@@ -66,14 +67,14 @@ public partial class MainWindow : Window
                         {
                             // Bindings resolve against the item's data context, so items need
                             // Title and Subtitle properties.
-                            [!TextBlock.TextProperty] = new Binding("Title"),
+                            [!TextBlock.TextProperty] = new Binding("Name"),
                             FontWeight = FontWeight.Medium,
                         },
                         new TextBlock
                         {
                             Classes = { "faint" },
                             FontSize = 11,
-                            [!TextBlock.TextProperty] = new Binding("Subtitle"),
+                            [!TextBlock.TextProperty] = new Binding("Detail"),
                         },
                     },
                 },
@@ -87,13 +88,13 @@ public partial class MainWindow : Window
             {
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("Title"),
+                    [!TextBlock.TextProperty] = new Binding("Name"),
                     FontWeight = FontWeight.Medium,
                 },
                 new TextBlock
                 {
                     Classes = { "muted" },
-                    [!TextBlock.TextProperty] = new Binding("Subtitle"),
+                    [!TextBlock.TextProperty] = new Binding("Detail"),
                 },
             },
         });

@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Controls.Documents;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -12,6 +13,10 @@ namespace PVersion.Desktop.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>A row of the "your shelf on another computer" list.</summary>
+    public static IDataTemplate PeerShelfRowTemplate { get; } =
+        new FuncDataTemplate<object>((_, _) => BuildPeerShelfRow(null!));
+
     /// <summary>Başka bilgisayardaki raf satırı: özet ve "bu bilgisayara al" düğmesi.</summary>
     private static Control BuildPeerShelfRow(IServiceProvider services)
     {
@@ -26,7 +31,7 @@ public partial class MainWindow : Window
         SetT(receive, ContentControl.ContentProperty, "Bu bilgisayara al", services);
         // The row's DataContext is one shelf item, so the command is looked up on the DataContext
         // of the enclosing ItemsControl instead.
-        receive.Bind(Button.CommandProperty, new Binding("DataContext.ReceivePeerShelfCommand")
+        receive.Bind(Button.CommandProperty, new Binding("DataContext.UnshelveCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
         });
@@ -54,14 +59,14 @@ public partial class MainWindow : Window
         text.Inlines!.Add(label);
 
         var peer = new Run { FontWeight = FontWeight.Medium };
-        peer.Bind(Run.TextProperty, new Binding("PeerName"));
+        peer.Bind(Run.TextProperty, new Binding("Machine"));
         text.Inlines.Add(peer);
 
         // This separator is set as literal text and is not looked up through SetT.
         text.Inlines.Add(new Run { Text = " · " });
 
         var files = new Run();
-        files.Bind(Run.TextProperty, new Binding("FileCount"));
+        files.Bind(Run.TextProperty, new Binding("Files"));
         text.Inlines.Add(files);
 
         var filesLabel = new Run();
@@ -69,7 +74,7 @@ public partial class MainWindow : Window
         text.Inlines.Add(filesLabel);
 
         var size = new Run();
-        size.Bind(Run.TextProperty, new Binding("SizeLabel"));
+        size.Bind(Run.TextProperty, new Binding("When"));
         text.Inlines.Add(size);
 
         return row;

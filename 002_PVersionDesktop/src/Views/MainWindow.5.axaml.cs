@@ -18,13 +18,8 @@ public partial class MainWindow : Window
     /// Shared template that builds each blocked-file row in code; the scope argument is the name
     /// scope of the row being built.
     /// </summary>
-    internal static readonly IDataTemplate BlockedItemTemplate =
+    public static readonly IDataTemplate BlockedItemTemplate =
         new FuncDataTemplate<object>((_, scope) => BuildBlockedRow(scope));
-
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
 
     private void OnResizeStart(object? sender, PointerPressedEventArgs e)
     {
@@ -44,7 +39,7 @@ public partial class MainWindow : Window
         Activate();
         Topmost = false;
         if (DataContext is MainViewModel vm)
-            vm.ShowInfo("PVersion burada — ana pencere üstte açıldı.");
+            vm.Note("PVersion burada — ana pencere üstte açıldı.");
     }
 
     private static Control BuildBlockedRow(INameScope scope)
@@ -76,7 +71,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(name, 1);
         name.Classes.Add("muted");
         name.Bind(TextBlock.TextProperty, new Binding("Name"));
-        name.Bind(ToolTip.TipProperty, new Binding("Path"));
+        name.Bind(ToolTip.TipProperty, new Binding("Local"));
         row.Children.Add(name);
 
         var detail = new TextBlock
@@ -87,7 +82,7 @@ public partial class MainWindow : Window
         };
         Grid.SetColumn(detail, 2);
         detail.Classes.Add("faint");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Folder"));
         row.Children.Add(detail);
 
         var warning = new TextBlock
@@ -113,8 +108,8 @@ public partial class MainWindow : Window
         reveal.Classes.Add("row");
         // The reveal button is hidden for items whose CanReveal is false.
         reveal.Bind(Visual.IsVisibleProperty, new Binding("CanReveal"));
-        reveal.Bind(Button.CommandProperty, ViewModelBinding(nameof(MainViewModel.RevealBlockedCommand)));
-        reveal.Bind(Button.CommandParameterProperty, new Binding("Path"));
+        reveal.Bind(Button.CommandProperty, ViewModelBinding(nameof(MainViewModel.RevealInExplorerCommand)));
+        reveal.Bind(Button.CommandParameterProperty, new Binding("Local"));
         reveal.Bind(ToolTip.TipProperty, new Binding("RevealTip"));
         reveal.Content = new PackIconLucide
         {
@@ -131,7 +126,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(fix, 5);
         fix.Classes.Add("link");
         SetLocalized(fix, ContentControl.ContentProperty, "Düzelt");
-        fix.Bind(Button.CommandProperty, ViewModelBinding(nameof(MainViewModel.OpenNamingRulesCommand)));
+        fix.Bind(Button.CommandProperty, ViewModelBinding(nameof(MainViewModel.ShowNamesCommand)));
         row.Children.Add(fix);
 
         return row;

@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using PVersion.Desktop.Models;
 using PVersion.Desktop.Services;
 using IconPacks.Avalonia.Lucide;
 using System.IO;
@@ -72,19 +71,19 @@ public partial class MainWindow : Window
                     {
                         Kind = PackIconLucideKind.FilePlus, Classes = { "add" },
                         Width = 11, Height = 11,
-                        [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding { Path = "IsEklendi" },
+                        [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding { Path = "IsNew" },
                     }, new TExtension("yeni").ProvideValue(null!)),
                     WithTip(new PackIconLucide
                     {
                         Kind = PackIconLucideKind.FilePen, Classes = { "edit" },
                         Width = 11, Height = 11,
-                        [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding { Path = "IsDegistiBinding" },
+                        [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding { Path = "IsEdit" },
                     }, new TExtension("değişti").ProvideValue(null!)),
                     WithTip(new PackIconLucide
                     {
                         Kind = PackIconLucideKind.FileMinus, Classes = { "del" },
                         Width = 11, Height = 11,
-                        [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding { Path = "IsSilindiBinding" },
+                        [!Visual.IsVisibleProperty] = new Avalonia.Data.Binding { Path = "IsDelete" },
                     }, new TExtension("silindi").ProvideValue(null!))
                 }
             }

@@ -1,7 +1,9 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using IconPacks.Avalonia.Lucide;
 using PVersion.Desktop.Services;
@@ -10,6 +12,10 @@ namespace PVersion.Desktop.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>The action buttons of a My changes row.</summary>
+    public static IDataTemplate FileRowActionsTemplate { get; } =
+        new FuncDataTemplate<object>((_, _) => BuildFileRowActions(null!));
+
     /// <summary>
     /// Builds the action buttons shown in each file row of the grid.
     /// Commands come from the grid's view model and receive the row item as parameter.
@@ -23,32 +29,31 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 8, 0)
         };
 
-        var compareButton = CreateRowButton("CompareWithServerCommand", "Sunucudaki sürümle seninkini yan yana gösterir", serviceProvider);
+        var compareButton = CreateRowButton("CompareCommand", "Sunucudaki sürümle seninkini yan yana gösterir", serviceProvider);
         compareButton.Bind(Visual.IsVisibleProperty, new Binding("CanCompare"));
         compareButton.Content = CreateIconLabel(PackIconLucideKind.Columns2, "Karşılaştır", serviceProvider);
         panel.Children.Add(compareButton);
 
-        var takeServerButton = CreateRowButton("TakeServerVersionCommand", "Ekibin gönderdiği sürüm gelir; seninki PVersion yedek klasörüne alınır", serviceProvider);
+        var takeServerButton = CreateRowButton("TakeTheirsCommand", "Ekibin gönderdiği sürüm gelir; seninki PVersion yedek klasörüne alınır", serviceProvider);
         SetTranslated(takeServerButton, ContentControl.ContentProperty, new TExtension("Sunucudakini al").ProvideValue(serviceProvider));
         // Taking the server copy and keeping yours only make sense for a conflict, so both buttons
         // share HasConflict.
-        takeServerButton.Bind(Visual.IsVisibleProperty, new Binding("HasConflict"));
+        takeServerButton.Bind(Visual.IsVisibleProperty, new Binding("Conflict"));
         panel.Children.Add(takeServerButton);
 
         var keepMineButton = CreateRowButton("KeepMineCommand", "Senin sürümün gider; ekibin sürümü geçmişte kalır, konsoldan geri alınabilir", serviceProvider);
         SetTranslated(keepMineButton, ContentControl.ContentProperty, new TExtension("Benimkini yaz").ProvideValue(serviceProvider));
-        keepMineButton.Bind(Visual.IsVisibleProperty, new Binding("HasConflict"));
+        keepMineButton.Bind(Visual.IsVisibleProperty, new Binding("Conflict"));
         panel.Children.Add(keepMineButton);
 
-        var sendButton = CreateRowButton("SendFileCommand", "Yalnızca bu dosyayı gönderir", serviceProvider);
+        var sendButton = CreateRowButton("SendOneCommand", "Yalnızca bu dosyayı gönderir", serviceProvider);
         // Send stays visible but is disabled when CanSend is false, unlike the other actions,
         // which disappear.
         sendButton.Bind(InputElement.IsEnabledProperty, new Binding("CanSend"));
         sendButton.Content = CreateIconLabel(PackIconLucideKind.Upload, "Gönder", serviceProvider);
         panel.Children.Add(sendButton);
 
-        var discardButton = CreateRowButton("DiscardChangesCommand", "Değişikliğini bırakır; yeni bir dosyaysa sorup listeden çıkarır ve Geri Dönüşüm Kutusu'na taşır", serviceProvider);
-        discardButton.Bind(Visual.IsVisibleProperty, new Binding("CanDiscard"));
+        var discardButton = CreateRowButton("RevertFileCommand", "Değişikliğini bırakır; yeni bir dosyaysa sorup listeden çıkarır ve Geri Dönüşüm Kutusu'na taşır", serviceProvider);
         discardButton.Content = CreateIconLabel(PackIconLucideKind.Undo2, "Bırak", serviceProvider);
         panel.Children.Add(discardButton);
 

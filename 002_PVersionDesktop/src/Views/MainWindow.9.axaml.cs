@@ -2,12 +2,12 @@ using System;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using IconPacks.Avalonia.Lucide;
-using PVersion.Desktop.Models;
 using PVersion.Desktop.Services;
 using PVersion.Desktop.ViewModels;
 
@@ -15,58 +15,15 @@ namespace PVersion.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
-    /// Closing is cancelled and the window hidden only when background running is on, no reload is
-    /// in progress, and the close came from the user or an OS shutdown; every other path reaches
-    /// base.OnClosing.
-    /// </summary>
-    protected override void OnClosing(WindowClosingEventArgs e)
-    {
-        // Arka plandan + pencerede canlı: kapatma = sadece ÖN PLANDAN KESİN çıkış
-        // (gizle DEĞİL; proses arka planda İLERLEMEYE DEVAM ederse "kapatamıyorum" sürer).
-        // "Kapat"/Reload zaten çıkar (IsReloading) + özel pencere kapatması AppTitlebar'da
-        // kendi kapamasıyla çakışmaz (onlar IsReloading=true olmadan gizler).
-        if (DataContext is MainViewModel vm
-            && vm.Settings.RunInBackground
-            && !vm.IsReloading
-            && e.CloseReason is WindowCloseReason.WindowClosing or WindowCloseReason.OSShutdown)
-        {
-            if (SessionGraceService.Within(vm))
-            {
-                // Aç/kapa şakasını ayrı sayma: az önce açıldı + bu gidişiyle
-                // SAYILDI (ajanı aç/kapa döngüsüyle dolandırmayı kıyıda keser).
-                SessionGraceService.Consume(vm, 1);
-                e.Cancel = true;
-                Hide();
-                return;
-            }
-            // Applications in the exit-limbo site (case-insensitive match) and those outside their
-            // downtime window are not counted as active.
-            var active = vm.EnrolledApplications.Count(a =>
-                !string.Equals(a.SiteCode, vm.ExitLimboSiteCode, StringComparison.OrdinalIgnoreCase)
-                && DowntimeService.State(a) != DowntimeState.OutsideWindow);
-            // Any decision other than CancelAndHide lets the window close normally.
-            if (BackgroundPolicy.DecideClose(active, goneInLimbo: DesktopWorkspaceState.IsExitLimbo(vm.ExitState))
-                == BackgroundPolicy.CloseDecision.CancelAndHide)
-            {
-                e.Cancel = true;
-                Hide();
-                return;
-            }
-        }
-        base.OnClosing(e);
-    }
+    /// <summary>The folder tile of the Files grid.</summary>
+    public static IDataTemplate FolderTileTemplate { get; } =
+        new FuncDataTemplate<MainViewModel.FolderTile>((_, _) => BuildApplicationTile());
 
     /// <summary>
     /// The tile's DataContext is the list item, so TileSize is read from the enclosing ListBox's
     /// DataContext.
     /// </summary>
-    private static Binding ListBoxTileSize() => new Binding($"DataContext.{nameof(MainViewModel.TileSize)}")
+    private static Binding ListBoxTileSize() => new Binding($"DataContext.{nameof(MainViewModel.ThumbSize)}")
     {
         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox) }
     };
@@ -104,7 +61,7 @@ public partial class MainWindow : Window
 
         var badge = new Border { Margin = new Thickness(6) };
         badge.Classes.Add("badge");
-        badge.Bind(Visual.IsVisibleProperty, new Binding("IsLocalOnly"));
+        badge.Bind(Visual.IsVisibleProperty, new Binding("LocalOnly"));
         tileContent.Children.Add(badge);
 
         var badgeText = new TextBlock();
@@ -130,7 +87,7 @@ public partial class MainWindow : Window
 
         var version = new TextBlock { FontSize = 11 };
         version.Classes.Add("faint");
-        version.Bind(TextBlock.TextProperty, new Binding("Version"));
+        version.Bind(TextBlock.TextProperty, new Binding("Note"));
         root.Children.Add(version);
 
         return root;

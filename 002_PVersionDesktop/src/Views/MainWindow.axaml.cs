@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         {
             if (sender is not TabControl nav ||
                 e.NameScope.Find<Border>("NavHover") is not { } hover ||
-                e.NameScope.Find<Visual>("tabStrip") is not { } rows) return;
+                e.NameScope.Find<Visual>("NavRows") is not { } rows) return;
             hover.Opacity = 0;
 
             // Registered with handledEventsToo so the hover still follows the pointer when a tab
@@ -106,6 +106,24 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
+    void Window_KeyDown(object? sender, KeyEventArgs e)
+    {
+        if (DataContext is not MainViewModel vm) return;
+        if (e.Key == Key.F5) vm.RefreshCommand.Execute(null);
+        else if (e.Key == Key.B && e.KeyModifiers.HasFlag(KeyModifiers.Control)) vm.ToggleNavCommand.Execute(null);
+        else return;
+        e.Handled = true;
+    }
+
+    /// Double-click on a Files entry: a folder is entered, a file is opened.
+    void FilesEntryOpen(object? sender, TappedEventArgs e)
+    {
+        if (DataContext is not MainViewModel vm ||
+            (e.Source as Visual)?.FindAncestorOfType<ListBoxItem>(true)?.DataContext is not { } entry) return;
+        if (entry is MainViewModel.FolderTile folder) vm.OpenFolderCommand.Execute(folder.Rel);
+        else if (entry is MainViewModel.FileTile file) vm.OpenFileCommand.Execute(file);
+    }
+
     void ProjectPicker_Closed(object? sender, System.EventArgs e) =>
         (DataContext as MainViewModel)?.ProjectPicked();
 
@@ -131,6 +149,13 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         WireNavHover();
+        ProjectPicker.ItemTemplate = IconEntryTemplate;
+        ((DataGridTemplateColumn)MyFilesGrid.Columns[0]).CellTemplate = new FuncDataTemplate<object>((_, _) => MakeThumb());
+        StatusBar.Content = MakeWarnIndicator(nameof(MainViewModel.Status), nameof(MainViewModel.ServerDown),
+            nameof(MainViewModel.Status), nameof(MainViewModel.UpdateReady));
+        FilesTiles.DataTemplates.Add(FolderTileTemplate);
+        FilesTiles.DataTemplates.Add(FileTileTemplate);
+        FilesRows.DataTemplates.Add(FileRowTemplate);
         foreach (var list in new[] { FilesTiles, FilesRows })
         {
             list.PropertyChanged += (_, a) =>

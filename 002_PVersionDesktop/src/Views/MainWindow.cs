@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -13,7 +14,11 @@ namespace PVersion.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-	private partial class XamlClosure_5
+	/// <summary>A server change in the Server page's timeline.</summary>
+	public static IDataTemplate ServerChangeTemplate { get; } =
+		new FuncDataTemplate<object>((_, _) => (Control)Templates.Build_23(null!));
+
+	private static class Templates
 	{
 		public static object Build_23(IServiceProvider serviceProvider)
 		{
@@ -49,7 +54,7 @@ public partial class MainWindow : Window
 			markerPanel.Children.Add(newDot);
 
 			Ellipse currentDot = CreateDot("PvOk", "PvOk");
-			currentDot.Bind(Visual.IsVisibleProperty, new Binding("IsCurrent"));
+			currentDot.Bind(Visual.IsVisibleProperty, new Binding("IsHere"));
 			markerPanel.Children.Add(currentDot);
 
 			StackPanel content = new StackPanel();
@@ -66,7 +71,7 @@ public partial class MainWindow : Window
 			DockPanel.SetDock(timeText, Dock.Right);
 			timeText.Classes.Add("faint");
 			timeText.FontSize = 11.5;
-			timeText.Bind(TextBlock.TextProperty, new Binding("TimeText"));
+			timeText.Bind(TextBlock.TextProperty, new Binding("Day"));
 			timeText.VerticalAlignment = VerticalAlignment.Center;
 			header.Children.Add(timeText);
 
@@ -94,7 +99,7 @@ public partial class MainWindow : Window
 			Border herePill = new Border();
 			herePill.Classes.Add("pill");
 			herePill.Classes.Add("here");
-			herePill.Bind(Visual.IsVisibleProperty, new Binding("IsCurrent"));
+			herePill.Bind(Visual.IsVisibleProperty, new Binding("IsHere"));
 			TextBlock hereText = new TextBlock();
 			SetTranslatedText(hereText, serviceProvider, "Şu an sende");
 			herePill.Child = hereText;
@@ -103,7 +108,7 @@ public partial class MainWindow : Window
 			Border flagPill = new Border();
 			flagPill.Classes.Add("pill");
 			flagPill.Classes.Add("flag");
-			flagPill.Bind(Visual.IsVisibleProperty, new Binding("HasTag"));
+			flagPill.Bind(Visual.IsVisibleProperty, new Binding("HasMilestone"));
 			titleRow.Children.Add(flagPill);
 
 			StackPanel flagContent = new StackPanel();
@@ -119,7 +124,7 @@ public partial class MainWindow : Window
 			flagContent.Children.Add(flagIcon);
 
 			TextBlock tagText = new TextBlock();
-			tagText.Bind(TextBlock.TextProperty, new Binding("TagText"));
+			tagText.Bind(TextBlock.TextProperty, new Binding("Milestones"));
 			// Capped at 150 so a long tag is cut with an ellipsis instead of pushing the other
 			// badges out of the row.
 			tagText.MaxWidth = 150.0;
@@ -127,10 +132,10 @@ public partial class MainWindow : Window
 			flagContent.Children.Add(tagText);
 
 			TextBlock messageText = new TextBlock();
-			messageText.Bind(TextBlock.TextProperty, new Binding("Message"));
+			messageText.Bind(TextBlock.TextProperty, new Binding("Short"));
 			// Long messages are trimmed to one line; the tooltip carries the text in full.
 			messageText.TextTrimming = TextTrimming.CharacterEllipsis;
-			messageText.Bind(ToolTip.TipProperty, new Binding("MessageToolTip"));
+			messageText.Bind(ToolTip.TipProperty, new Binding("Description"));
 			content.Children.Add(messageText);
 
 			StackPanel authorRow = new StackPanel();
@@ -141,14 +146,14 @@ public partial class MainWindow : Window
 			Border avatar = new Border();
 			avatar.Classes.Add("avatar");
 			TextBlock initialsText = new TextBlock();
-			initialsText.Bind(TextBlock.TextProperty, new Binding("AuthorInitials"));
+			initialsText.Bind(TextBlock.TextProperty, new Binding("Initial"));
 			avatar.Child = initialsText;
 			authorRow.Children.Add(avatar);
 
 			TextBlock authorText = new TextBlock();
 			authorText.Classes.Add("muted");
 			authorText.FontSize = 11.5;
-			authorText.Bind(TextBlock.TextProperty, new Binding("AuthorName"));
+			authorText.Bind(TextBlock.TextProperty, new Binding("User"));
 			authorText.VerticalAlignment = VerticalAlignment.Center;
 			authorRow.Children.Add(authorText);
 

@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -11,6 +12,10 @@ namespace PVersion.Desktop.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>A row of the "also on the server" list.</summary>
+    public static IDataTemplate ConflictRowTemplate { get; } =
+        new FuncDataTemplate<object>((_, _) => BuildConflictRow(null!));
+
     /// <summary>
     /// Builds one conflict row. Its bindings expect the item to expose FileName, RelativePath,
     /// Detail and Reason.
@@ -43,9 +48,9 @@ public partial class MainWindow : Window
         };
         grid.Children.Add(nameText);
         Grid.SetColumn(nameText, 1);
-        nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
         // The name may be cut off with an ellipsis, so the tooltip carries the full relative path.
-        nameText.Bind(ToolTip.TipProperty, new Binding("RelativePath"));
+        nameText.Bind(ToolTip.TipProperty, new Binding("DepotPath"));
 
         var detailText = new TextBlock
         {
@@ -56,7 +61,7 @@ public partial class MainWindow : Window
         grid.Children.Add(detailText);
         Grid.SetColumn(detailText, 2);
         detailText.Classes.Add("faint");
-        detailText.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detailText.Bind(TextBlock.TextProperty, new Binding("Folder"));
 
         var reasonText = new TextBlock
         {
@@ -67,9 +72,9 @@ public partial class MainWindow : Window
         grid.Children.Add(reasonText);
         Grid.SetColumn(reasonText, 3);
         reasonText.Classes.Add("warn");
-        reasonText.Bind(TextBlock.TextProperty, new Binding("Reason"));
+        reasonText.Bind(TextBlock.TextProperty, new Binding("Advice"));
         // The tooltip repeats the reason so trimmed text can still be read in full.
-        reasonText.Bind(ToolTip.TipProperty, new Binding("Reason"));
+        reasonText.Bind(ToolTip.TipProperty, new Binding("Advice"));
 
         var takeServerButton = new Button
         {
@@ -98,7 +103,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(sendMineButton, 5);
         sendMineButton.Classes.Add("row");
         sendMineButton.Content = new TExtension("Benimkini gönder").ProvideValue(serviceProvider);
-        sendMineButton.Bind(Button.CommandProperty, new Binding("DataContext.SendMyCopyCommand")
+        sendMineButton.Bind(Button.CommandProperty, new Binding("DataContext.KeepLocalCopyCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
         });

@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -11,6 +12,10 @@ namespace PVersion.Desktop.Views
 {
     public partial class SettingsWindow : Window
     {
+        /// <summary>The Projects section's row, one per ProjectItem.</summary>
+        public static IDataTemplate ProjectRowTemplate { get; } =
+            new FuncDataTemplate<object>((_, _) => BuildProjectRow(null!));
+
         /// <summary>
         /// Builds one project row in code: an icon, the name and path, then the open-folder and
         /// switch buttons. Every binding is relative to the row's DataContext, so this only works
@@ -51,7 +56,7 @@ namespace PVersion.Desktop.Views
 
             var nameText = new TextBlock();
             nameText.Classes.Add("label");
-            nameText.Bind(TextBlock.TextProperty, new Binding("Version"));
+            nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
             labelPanel.Children.Add(nameText);
 
             var pathText = new TextBlock
@@ -60,9 +65,9 @@ namespace PVersion.Desktop.Views
             };
             pathText.Classes.Add("mono");
             pathText.Bind(TextBlock.ForegroundProperty, pathText.GetResourceObservable("PvMuted"));
-            pathText.Bind(TextBlock.TextProperty, new Binding("LocalDir.LocalDir"));
+            pathText.Bind(TextBlock.TextProperty, new Binding("Setting.LocalRoot"));
             // The tooltip shows the full path when the text is trimmed.
-            pathText.Bind(ToolTip.TipProperty, new Binding("LocalDir.LocalDir"));
+            pathText.Bind(ToolTip.TipProperty, new Binding("Setting.LocalRoot"));
             labelPanel.Children.Add(pathText);
 
             var buttonPanel = new StackPanel
@@ -80,7 +85,7 @@ namespace PVersion.Desktop.Views
             // The command lives on the ItemsControl's DataContext, not on the item, so the binding
             // walks up to that ancestor. Without the ancestor, the command stays null and the
             // button does nothing.
-            openFolderButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenSelectedVersionDirectoryCommand")
+            openFolderButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenProjectFolderCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
             });
@@ -92,7 +97,7 @@ namespace PVersion.Desktop.Views
             var switchButton = new Button();
             switchButton.Classes.Add("ghost");
             SetContent(switchButton, new TExtension("Bu projeye geç").ProvideValue(serviceProvider));
-            switchButton.Bind(Button.CommandProperty, new Binding("DataContext.SetSelectedVersionAsActiveCommand")
+            switchButton.Bind(Button.CommandProperty, new Binding("DataContext.SelectProjectCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
             });

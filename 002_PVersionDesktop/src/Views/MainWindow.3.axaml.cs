@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace PVersion.Desktop.Views;
-
-public partial class MainWindow : Window
-{
-}
