@@ -1,5 +1,6 @@
 using Avalonia;
 using PVersion.Desktop.Services;
+using PVersion.Desktop.ViewModels;
 
 namespace PVersion.Desktop;
 
