@@ -6,7 +6,8 @@ using Avalonia.Headless;
 
 /// <summary>
 /// Points the app's settings folder (XDG_CONFIG_HOME) and home (the trash lives there) at a temporary folder
-/// before any test touches them, and gives Avalonia a headless platform that draws with Skia.
+/// before any test touches them, and runs the app's own App (its themes and styles) on a headless platform that
+/// draws with Skia.
 /// </summary>
 public static class TestSetup
 {
@@ -20,7 +21,7 @@ public static class TestSetup
         Environment.SetEnvironmentVariable("HOME", Home);
     }
 
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Application>()
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<PVersion.Desktop.App>()
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 

@@ -1,0 +1,54 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using PVersion.Desktop.Services;
+using PVersion.Desktop.ViewModels;
+using PVersion.Desktop.Views;
+using Xunit;
+
+/// <summary>The windows, opened on a view model built as App builds it.</summary>
+public class ViewsTests
+{
+    static MainViewModel NewVm()
+    {
+        var settings = AppSettings.Load();
+        var api = new ConsoleClient(settings);
+        return new MainViewModel(settings, api, new P4Service(settings), new Updater(api, settings));
+    }
+
+    [AvaloniaFact]
+    public void MainWindowOpensAndSwitchesPages()
+    {
+        var vm = NewVm();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        var nav = window.FindControl<TabControl>("Nav")!;
+        Assert.Equal(5, nav.ItemCount);
+        vm.NavIndex = 3;
+        Assert.Equal(3, nav.SelectedIndex);
+        nav.SelectedIndex = 4;
+        Assert.Equal(4, vm.NavIndex);
+        vm.ShowMyChangesCommand.Execute(null);
+        Assert.Equal(0, nav.SelectedIndex);
+        window.AllowClose();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void SettingsOpenOnTheSectionPicked()
+    {
+        var vm = NewVm();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        vm.SettingsSection = 5;
+        vm.OpenSettingsCommand.Execute(null);
+        var settings = Assert.IsType<SettingsWindow>(Assert.Single(window.OwnedWindows));
+        Assert.True(settings.IsVisible);
+        Assert.Equal(5, settings.Section);
+        Assert.Equal([settings.FindControl<Control>("BlenderSection")], settings.Sections.Where(s => s.IsVisible));
+        settings.Close();
+        Assert.False(settings.IsVisible);
+        Assert.False(vm.SettingsOpen);
+        window.AllowClose();
+        window.Close();
+    }
+}
