@@ -148,4 +148,27 @@ public class ServicesTests
         Notifier.Clear();
         Assert.Empty(ToastNotificationManagerCompat.History.Shown);
     }
+
+    [Fact]
+    public void UnityPackageIsMirroredIntoTheProject()
+    {
+        var root = TestSetup.Folder();
+        Assert.True(UnityPackage.Install(root) > 0);
+        Assert.Equal(UnityPackage.CarriedVersion(), UnityPackage.InProject(root));
+        Assert.True(File.Exists(Path.Combine(UnityPackage.FolderIn(root), "Editor", "PVersionBridge.cs.meta")));
+        File.WriteAllText(Path.Combine(UnityPackage.FolderIn(root), "left.txt"), "old");
+        Assert.Equal(1, UnityPackage.Install(root));
+    }
+
+    [Fact]
+    public async Task BlenderAddonIsCopiedToEachBlender()
+    {
+        BlenderAddon.ConfigRoot = TestSetup.Folder();
+        Directory.CreateDirectory(Path.Combine(BlenderAddon.ConfigRoot, "4.1"));
+        BlenderAddon.ProgramsForTests = [];
+        var done = await BlenderAddon.InstallAsync();
+        Assert.Equal(BlenderAddon.Result.Installed, done.Result);
+        var copied = Path.Combine(BlenderAddon.ConfigRoot, "4.1", "scripts", "addons", BlenderAddon.Name);
+        Assert.Equal(new Version(1, 0, 0), BlenderAddon.VersionIn(copied));
+    }
 }
