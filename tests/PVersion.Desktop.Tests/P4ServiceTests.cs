@@ -10,7 +10,7 @@ using static PVersion.Desktop.Services.P4Service;
 public abstract class P4Test
 {
     static readonly string Servers = Path.Combine(TestSetup.Home, "p4");
-    static readonly string Exe = FindExe();
+    internal static readonly string Exe = FindExe();
 
     static P4Test() => Environment.SetEnvironmentVariable("P4STUB_ROOT", Servers);
 

@@ -7,6 +7,7 @@ using PVersion.Desktop.Services;
 using SkiaSharp;
 using Xunit;
 
+[Collection("settings file")]
 public class ServicesTests
 {
     [Fact]

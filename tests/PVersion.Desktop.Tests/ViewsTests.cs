@@ -6,6 +6,7 @@ using PVersion.Desktop.Views;
 using Xunit;
 
 /// <summary>The windows, opened on a view model built as App builds it.</summary>
+[Collection("settings file")]
 public class ViewsTests
 {
     static MainViewModel NewVm()
