@@ -89,6 +89,9 @@ public class ProgramModesTests
         await again.RefreshServerCommand.ExecuteAsync(null);
         Assert.Equal("//Game/readme.txt", Assert.Single(again.MyFiles).DepotPath);
         Assert.Equal(("mert", "first files"), (Assert.Single(again.ServerChanges).User, again.ServerChanges[0].Short));
+        // the edit compares with the revision it started from, beside its local file
+        await again.CompareCommand.ExecuteAsync(again.MyFiles[0]);
+        Assert.Equal((Path.Combine(root, "readme.txt"), 1), (again.CompareLocal, again.CompareRev));
         await console.StopAsync();
     }
 

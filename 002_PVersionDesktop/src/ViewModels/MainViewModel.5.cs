@@ -437,7 +437,7 @@ public partial class MainViewModel : ObservableObject
             // path, so each file appears once.
             var rows = opened.Concat(offline.Where(r => !opened.Any(o => o.DepotPath == r.DepotPath))).ToList();
             var facts = await _p4.Facts(s, rows.Select(r => r.DepotPath), CancellationToken.None);
-            var items = rows.Select(r => new ChangeItem(r)).ToList();
+            var items = rows.Select(r => new ChangeItem(r) { Local = Path.Combine(s.LocalRoot, RelOf(s, r.DepotPath)) }).ToList();
             // This is true when at least one new file is not yet on the server, or has no server
             // facts at all. While it is true, every other edited file below is marked to wait for
             // the new ones.

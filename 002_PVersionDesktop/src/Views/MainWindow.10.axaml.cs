@@ -122,7 +122,7 @@ public partial class MainWindow
         var approve = new Button();
         approve.Classes.Add("tileact");
         approve.Bind(Visual.IsVisibleProperty, new Binding("CanApprove"));
-        approve.Bind(Button.CommandProperty, FromList("ApproveTileCommand"));
+        approve.Bind(Button.CommandProperty, FromList("ApproveCommand"));
         approve.Bind(Button.CommandParameterProperty, new Binding());
         SetOrBind(approve, ToolTip.TipProperty, new TExtension("Onayla: bu sürümü onaylandı olarak işaretle").ProvideValue(services));
         approve.Content = new PackIconLucide { Kind = PackIconLucideKind.Check, Width = 13, Height = 13 };
