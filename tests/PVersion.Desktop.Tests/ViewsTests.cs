@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using PVersion.Desktop.Services;
 using PVersion.Desktop.ViewModels;
@@ -30,6 +32,9 @@ public class ViewsTests
         Assert.Equal(4, vm.NavIndex);
         vm.ShowMyChangesCommand.Execute(null);
         Assert.Equal(0, nav.SelectedIndex);
+        var folded = vm.NavFolded;
+        window.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control);
+        Assert.NotEqual(folded, vm.NavFolded);
         window.AllowClose();
         window.Close();
     }
