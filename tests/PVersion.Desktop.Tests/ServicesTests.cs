@@ -171,4 +171,40 @@ public class ServicesTests
         var copied = Path.Combine(BlenderAddon.ConfigRoot, "4.1", "scripts", "addons", BlenderAddon.Name);
         Assert.Equal(new Version(1, 0, 0), BlenderAddon.VersionIn(copied));
     }
+
+    [Fact]
+    public async Task PluginBuildRunsUnrealsToolAndKeepsThePackage()
+    {
+        var engine = TestSetup.Folder();
+        var root = TestSetup.Folder();
+        File.WriteAllText(Path.Combine(root, "Game.uproject"), "{\"EngineAssociation\": \"5.4\"}");
+        var (target, reason) = PluginBuild.Resolve(root, [new UnrealTools.Install("5.4", engine)]);
+        Assert.Null(reason);
+        var plan = PluginBuild.MakePlan(target!.EngineDir, target.Version, null, TestSetup.Folder());
+        Assert.True(File.Exists(plan.Plugin));
+
+        var args = new List<string>();
+        var built = await PluginBuild.Run(plan, null, default, (psi, line, _) =>
+        {
+            args.AddRange(psi.ArgumentList);
+            Directory.CreateDirectory(Path.Combine(plan.Package, "Binaries", "Win64"));
+            File.Copy(plan.Plugin, Path.Combine(plan.Package, "PVersion.uplugin"));
+            File.WriteAllText(Path.Combine(plan.Package, "Binaries", "Win64", "PVersion.dll"), "x");
+            line("BUILD SUCCESSFUL");
+            return Task.FromResult(0);
+        }, 4);
+        Assert.True(built.Ok);
+        Assert.Contains("-Plugin=" + plan.Plugin, args);
+        Assert.Contains("BUILD SUCCESSFUL", File.ReadAllText(built.Log));
+        var cache = TestSetup.Folder();
+        Assert.Equal(PluginBuild.Store(plan.Package, "5.4", cache), PluginBuild.Cached("5.4.2", cache, TestSetup.Folder()));
+
+        var crashed = await PluginBuild.Run(plan, null, default, (_, line, _) =>
+        {
+            line("UnrealHeaderTool: Unhandled exception");
+            return Task.FromResult(3);
+        }, 2);
+        Assert.True(crashed is { Ok: false, Retryable: true, UhtCrash: true });
+        Assert.Contains("UnrealHeaderTool", PluginBuild.FailureNote(crashed, sent: false));
+    }
 }
