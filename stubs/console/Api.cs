@@ -1,7 +1,8 @@
 // Stand-in for the product's web console (the maker's server, which can't be had), the REST API that
 // PVersion Desktop's ConsoleClient talks to at AppSettings.ConsoleUrl. It listens on 127.0.0.1 only (port
 // from --urls), starts from a seed file (--seed) and keeps what clients change in memory. Sign-in approves
-// the device code for the seed's user; AI tags/search and the assistant are off; billing answers unpaid
+// the device code for the seed's user; AI tags/search and the assistant are off unless the seed turns them
+// on for an org (then answered from the seed's records and the request); billing answers unpaid
 // unless the seed says otherwise; p4 work is done by running the p4 stand-in (--p4 or the seed's p4_exe).
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -433,11 +434,56 @@ public static class Stub
             }
         });
 
-        // ---- AI and the assistant: no model is served here, so they are off ----
-        pj.MapGet("/ai/tags", () => Err(403, "AI features are off for this studio"));
-        pj.MapGet("/ai/search", () => Err(403, "AI features are off for this studio"));
-        v1.MapGet("/assistant/status", () => Ok(new { enabled = false, model = "" }));
-        v1.MapPost("/assistant/chat", () => Err(503, "the assistant is off"));
+        // ---- AI and the assistant: no model is served here; where an org turns them on they answer from the
+        // project's seed records, its depot file names and the guide the request sends ----
+        var aiOff = Err(403, "AI features are off for this studio");
+        pj.MapGet("/ai/tags", (HttpContext c, string? prefix) =>
+            st.AiOn(Proj(c)) ? Ok(new { tags = Proj(c).AiTags.Where(t => Under((string?)t["depot_file"] ?? "", prefix)) }) : aiOff);
+        pj.MapGet("/ai/search", async (HttpContext c, string? q, int? limit) =>
+        {
+            var p = Proj(c);
+            if (!st.AiOn(p)) return aiOff;
+            var words = Words(q ?? "").Distinct().ToList();
+            // Each file once: its newest record, else the depot's head revision.
+            var files = p.AiTags.GroupBy(t => (string?)t["depot_file"] ?? "")
+                .ToDictionary(g => g.Key, g => (JsonObject)g.MaxBy(t => (int?)t["rev"] ?? 0)!.DeepClone());
+            if (P4Of(c) is { } p4)
+                foreach (var f in P4.Tagged((await p4.Run(null, null, "-ztag", "fstat", "-T", "depotFile,headRev,headAction", $"//{p.Depot}/...")).Out))
+                    if (!f.GetValueOrDefault("headAction", "").Contains("delete") && !files.ContainsKey(f["depotFile"]))
+                        files[f["depotFile"]] = new JsonObject { ["depot_file"] = f["depotFile"], ["rev"] = int.Parse(f["headRev"]) };
+            var hits = new List<JsonObject>();
+            foreach (var (file, hit) in files)
+            {
+                var tags = new[] { hit, hit["en"] }.SelectMany(x => new[] { "objects", "places", "colors", "styles" }
+                    .SelectMany(k => x?[k]?.AsArray().Select(t => (string?)t ?? "") ?? [])).SelectMany(Words).ToHashSet();
+                var text = Words($"{hit["description"]} {hit["en"]?["description"]} {file[(file.LastIndexOf('/') + 1)..]}").ToHashSet();
+                // A word found among the tags counts whole, one in the description or the file's name half.
+                var each = words.Select(w => (W: w, S: tags.Any(t => Like(t, w)) ? 1.0 : text.Any(t => Like(t, w)) ? 0.5 : 0)).OrderByDescending(x => x.S).ToList();
+                if (each.Count == 0 || each[0].S == 0) continue;
+                hit["score"] = each.Sum(x => x.S) / words.Count;
+                hit["match"] = each[0].W;
+                hits.Add(hit);
+            }
+            return Ok(new { semantic = false, results = hits.OrderByDescending(h => (double)h["score"]!).Take(limit ?? 120) });
+        });
+        v1.MapGet("/assistant/status", (HttpContext c) =>
+            st.MyProjects(Me(c)).Any(x => st.AiOn(x.P)) ? Ok(new { enabled = true, model = st.Seed.AssistantModel }) : Ok(new { enabled = false, model = "" }));
+        v1.MapPost("/assistant/chat", (HttpContext c, ChatIn w) =>
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            if (st.ProjectOf(Me(c), w.ProjectId ?? "") is not { } p) return Err(404, "no such project");
+            if (!st.AiOn(p)) return Err(503, "the assistant is off");
+            var asked = Words(w.Messages?.LastOrDefault(m => m.Role == "user")?.Content ?? "").Distinct().ToList();
+            // The sent guide entry that shares the most words with the question (the first of equals).
+            var best = (w.Guide ?? new()).Select(g => (G: g, N: asked.Count(a => Words($"{g.Title} {g.Explanation} {g.Steps}").Any(x => Like(x, a)))))
+                .Where(x => x.N > 0).OrderByDescending(x => x.N).Select(x => x.G).FirstOrDefault();
+            if (best == null) return Ok(new { text = "Nothing in the guide matches the question.", ms = clock.ElapsedMilliseconds });
+            return Ok(new
+            {
+                text = $"{best.Explanation}\n{best.Steps}".Trim(), action = best.Action,
+                action_label = best.Action != null ? (string?)st.Seed.Guide?["actions"]?[best.Action] : null, ms = clock.ElapsedMilliseconds,
+            });
+        });
 
         // ---- guide, tickets ----
         v1.MapGet("/guide", () => Ok(st.Seed.Guide ?? new JsonObject { ["entries"] = new JsonArray(), ["actions"] = new JsonObject() }));
@@ -472,6 +518,15 @@ public static class Stub
         });
         return app;
     }
+
+    /// <summary>Lower-case words without accents ("Kılıç" and "kilic" are one), two letters or more.</summary>
+    static IEnumerable<string> Words(string text) =>
+        Regex.Split(new string(text.ToLowerInvariant().Replace('ı', 'i').Normalize(System.Text.NormalizationForm.FormD)
+            .Where(ch => char.GetUnicodeCategory(ch) != System.Globalization.UnicodeCategory.NonSpacingMark).ToArray()), @"[^\p{L}\p{N}]+")
+            .Where(x => x.Length >= 2);
+
+    /// <summary>The same word, or one is the other with an ending ("parola" / "parolam").</summary>
+    static bool Like(string a, string b) => a == b || a.Length >= 4 && b.Length >= 4 && (a.StartsWith(b) || b.StartsWith(a));
 }
 
 public sealed record WorkspaceIn(string? ProjectId, string? Machine, string? Root);
@@ -483,3 +538,6 @@ public sealed record NoteIn(string? DepotFile, int Rev, string? Body, long? AtMs
 public sealed record ResolveIn(bool Resolved);
 public sealed record TicketIn(string? Subject, string? Body, string? ProjectId, string? Category, string? Priority);
 public sealed record UndoIn(string? DepotFile);
+public sealed record ChatIn(string? ProjectId, List<ChatGuideIn>? Guide, List<ChatMessageIn>? Messages);
+public sealed record ChatGuideIn(string? Action, string? Title, string? Explanation, string? Steps);
+public sealed record ChatMessageIn(string? Role, string? Content);

@@ -24,6 +24,8 @@ public sealed class Seed
     public Release? P4v { get; set; }
     /// <summary>Engine ("5.4") → plug-in package zip.</summary>
     public Dictionary<string, string> Plugins { get; set; } = new();
+    /// <summary>The model the assistant status names.</summary>
+    public string AssistantModel { get; set; } = "";
 }
 
 public sealed class User
@@ -43,6 +45,8 @@ public sealed class Org
     public string Name { get; set; } = "";
     public string Owner { get; set; } = "";
     public Billing Billing { get; set; } = new();
+    /// <summary>AI tags, AI search and the assistant for the org's projects; off when unset.</summary>
+    public bool Ai { get; set; }
 }
 
 public sealed class Billing
@@ -64,6 +68,8 @@ public sealed class Project
     public bool CaSigned { get; set; }
     public bool Hosted { get; set; }
     public bool Previews { get; set; } = true;
+    /// <summary>The AI analysis records ({depot_file, rev, objects, places, colors, styles, description, en, model}), served as written.</summary>
+    public List<JsonObject> AiTags { get; set; } = new();
 }
 
 /// <summary>A user's place in a project: their workspace's base name and default root.</summary>
@@ -177,6 +183,8 @@ public sealed class State
     /// <summary>The project when the user has an account on it.</summary>
     public Project? ProjectOf(User u, string id) =>
         AccountOf(u, id) != null ? Seed.Projects.FirstOrDefault(p => p.Id == id) : null;
+
+    public bool AiOn(Project p) => Seed.Orgs.Any(o => o.Id == p.Org && o.Ai);
 
     public IEnumerable<(Account A, Project P)> MyProjects(User u) =>
         from a in Seed.Accounts where a.User == u.Id

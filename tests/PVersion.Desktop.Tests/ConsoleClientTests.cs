@@ -27,8 +27,12 @@ public sealed class ConsoleStandIn : IAsyncLifetime
         File.WriteAllText(seed, JsonSerializer.Serialize(new Dictionary<string, object>
         {
             ["users"] = new[] { new { id = "u1", email = "ayse@studio.test", name = "Ayşe", p4_user = "ayse" } },
-            ["orgs"] = new[] { new { id = "o1", name = "Studio", owner = "u1" } },
-            ["projects"] = new[] { new { id = "p1", name = "Game", org = "o1", p4_port = "game", depot = "Game" } },
+            ["orgs"] = new[] { new { id = "o1", name = "Studio", owner = "u1", ai = true } },
+            ["projects"] = new[] { new { id = "p1", name = "Game", org = "o1", p4_port = "game", depot = "Game", ai_tags = new object[]
+            {
+                new { depot_file = "//Game/Props/sword_rack.png", rev = 1, objects = new[] { "rack" } },
+                new { depot_file = "//Game/Art/hero.png", rev = 3, objects = new[] { "knight", "sword" }, en = new { description = "A knight." } },
+            } } },
             ["accounts"] = new[] { new { user = "u1", project = "p1" } },
             ["guide"] = new
             {
@@ -159,8 +163,31 @@ public class ConsoleClientTests(ConsoleStandIn stub) : IClassFixture<ConsoleStan
         Assert.StartsWith("T-", await console.CreateTicket("o1", "p1", "Bağlanamıyorum", "ayrıntı"));
         var e = await Assert.ThrowsAsync<ConsoleException>(() => console.CreateTicket("o9", null, "x", "y"));
         Assert.Equal((404, "no such organisation"), (e.Status, e.Message));
-        Assert.Equal(403, (await Assert.ThrowsAsync<ConsoleException>(() => console.AiTags("p1", "//Game"))).Status);
-        Assert.False((await console.GetAssistantStatus()).Enabled);
+    }
+
+    [Fact]
+    public async Task AiTagsByPrefixAndASearchRanksATagMatchFirst()
+    {
+        var console = await stub.SignedIn();
+        var tag = Assert.Single(await console.AiTags("p1", "//Game/Art"));
+        Assert.Equal(("//Game/Art/hero.png", 3, "A knight."), (tag.DepotFile, tag.Rev, tag.En!.Description));
+        var found = await console.AiSearch("p1", "Sword");
+        Assert.Equal(["//Game/Art/hero.png", "//Game/Props/sword_rack.png"], found.Results.Select(h => h.DepotFile));
+        Assert.Equal("sword", found.Results[0].Match);
+    }
+
+    [Fact]
+    public async Task AssistantAnswersWithTheActionOfTheMatchingGuideEntry()
+    {
+        var console = await stub.SignedIn();
+        Assert.True((await console.GetAssistantStatus()).Enabled);
+        ConsoleClient.ChatGuide[] guide =
+        [
+            new() { Title = "Dosya kilitli", Explanation = "Biri açmış.", Steps = "Haber ver", Action = "send" },
+            new() { Title = "Parola soruluyor", Explanation = "Oturum kapandı.", Steps = "Parolanı yaz", Action = "setup" },
+        ];
+        var r = await console.Chat("p1", "", guide, [new() { Content = "parolam soruluyor" }]);
+        Assert.Equal(("Oturum kapandı.\nParolanı yaz", "setup", "Kur"), (r.Text, r.Action, r.ActionLabel));
     }
 
     [Fact]
