@@ -474,8 +474,10 @@ public static class Stub
             if (st.ProjectOf(Me(c), w.ProjectId ?? "") is not { } p) return Err(404, "no such project");
             if (!st.AiOn(p)) return Err(503, "the assistant is off");
             var asked = Words(w.Messages?.LastOrDefault(m => m.Role == "user")?.Content ?? "").Distinct().ToList();
-            // The sent guide entry that shares the most words with the question (the first of equals).
-            var best = (w.Guide ?? new()).Select(g => (G: g, N: asked.Count(a => Words($"{g.Title} {g.Explanation} {g.Steps}").Any(x => Like(x, a)))))
+            // The sent guide entry that shares the most words with the question (the first of equals); the seed
+            // guide's keywords of an entry with the same title count too.
+            string Keys(string? title) => string.Join(' ', st.Seed.Guide?["entries"]?.AsArray().FirstOrDefault(e => (string?)e?["title"] == title)?["keywords"]?.AsArray() ?? []);
+            var best = (w.Guide ?? new()).Select(g => (G: g, N: asked.Count(a => Words($"{g.Title} {g.Explanation} {g.Steps} {Keys(g.Title)}").Any(x => Like(x, a)))))
                 .Where(x => x.N > 0).OrderByDescending(x => x.N).Select(x => x.G).FirstOrDefault();
             if (best == null) return Ok(new { text = "Nothing in the guide matches the question.", ms = clock.ElapsedMilliseconds });
             return Ok(new
