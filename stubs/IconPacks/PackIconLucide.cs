@@ -1,8 +1,11 @@
 // Stand-in for the IconPacks.Avalonia.Lucide package (the Lucide icon control), which no registry serves. Only what
 // the app uses: the PackIconLucide control with its Kind property, and the kinds the app names. The icon keeps its
-// size (16 by 16 unless Width/Height say otherwise) and draws nothing.
+// size (16 by 16 unless Width/Height say otherwise) and draws a plain placeholder in it: an outlined square with the
+// kind's first letter, in the control's foreground.
+using System.Globalization;
 using Avalonia;
 using Avalonia.Controls.Primitives;
+using Avalonia.Media;
 
 namespace IconPacks.Avalonia.Lucide;
 
@@ -17,7 +20,20 @@ public class PackIconLucide : TemplatedControl
         set => SetValue(KindProperty, value);
     }
 
+    static PackIconLucide() => AffectsRender<PackIconLucide>(KindProperty, ForegroundProperty);
+
     protected override Size MeasureOverride(Size availableSize) => new(16, 16);
+
+    public override void Render(DrawingContext context)
+    {
+        var brush = Foreground ?? Brushes.Gray;
+        var r = new Rect(Bounds.Size).Deflate(1);
+        if (r.Width <= 0 || r.Height <= 0) return;
+        context.DrawRectangle(null, new Pen(brush), r);
+        var letter = new FormattedText(Kind.ToString()[..1], CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
+            Typeface.Default, r.Height * 0.7, brush);
+        context.DrawText(letter, new Point(r.X + (r.Width - letter.Width) / 2, r.Y + (r.Height - letter.Height) / 2));
+    }
 }
 
 /// <summary>The kinds the app names; the four it casts from numbers keep those numbers.</summary>

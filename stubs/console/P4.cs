@@ -9,6 +9,10 @@ namespace ConsoleStub;
 
 public sealed class P4(string exe, Project project, User user)
 {
+    // The console's own tickets file, as the real console keeps its logins on its own server: a desktop on the same
+    // machine is not logged in by them.
+    static readonly string Tickets = Path.Combine(Path.GetTempPath(), $"console-stub-{Environment.ProcessId}.p4tickets");
+
     public sealed record Result(int Code, string Out, string Err)
     {
         public bool Ok => Code == 0;
@@ -34,6 +38,7 @@ public sealed class P4(string exe, Project project, User user)
             StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8, UseShellExecute = false,
         };
         foreach (var v in new[] { "P4CONFIG", "P4ENVIRO", "P4PASSWD", "P4CLIENT", "P4PORT", "P4USER" }) psi.Environment.Remove(v);
+        psi.Environment["P4TICKETS"] = Tickets;
         psi.ArgumentList.Add("-p"); psi.ArgumentList.Add(project.P4Port);
         psi.ArgumentList.Add("-u"); psi.ArgumentList.Add(user.P4User);
         if (client != null) { psi.ArgumentList.Add("-c"); psi.ArgumentList.Add(client); }

@@ -61,7 +61,7 @@ sealed partial class P4
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "p4stub");
         Dir = Path.Combine(root, Regex.Replace(Port, "[^A-Za-z0-9._-]", "_"));
         Directory.CreateDirectory(Path.Combine(Dir, "archive"));
-        using (Lock())
+        using (Lock(Path.Combine(Dir, "lock")))
         {
             Srv = Load<Server>("server.json") ?? new();
             Users = Load<Dictionary<string, User>>("users.json") ?? [];
@@ -112,7 +112,7 @@ sealed partial class P4
                 throw new Fail(S.Trusted == null
                     ? $"The authenticity of '{Port}' can't be established; its key's fingerprint is\n{Srv.Fingerprint}\nTo allow connection use the 'p4 trust' command."
                     : $"WARNING P4PORT IDENTIFICATION HAS CHANGED! The key's fingerprint is now\n{Srv.Fingerprint}\nTo allow connection use the 'p4 trust' command.");
-            if (Cmd is not ("login" or "trust") && !(Users.TryGetValue(UserName, out var u) && (u.Password == "" || (u.Ticket != null && u.Expires > Now))))
+            if (Cmd is not ("login" or "trust") && !(Users.TryGetValue(UserName, out var u) && (u.Password == "" || Held(u))))
                 throw new Fail("Perforce password (P4PASSWD) invalid or unset.");
         }
         switch (Cmd)
@@ -157,15 +157,17 @@ sealed partial class P4
         if (known && u!.Password == "") { Info("'login' not necessary, no password set for this user."); return; }
         if (Args.Contains("-s"))
         {
-            if (!known || u!.Ticket == null || u.Expires <= Now) throw new Fail("Perforce password (P4PASSWD) invalid or unset.");
+            if (!known || !Held(u!)) throw new Fail("Perforce password (P4PASSWD) invalid or unset.");
             var left = TimeSpan.FromSeconds(u.Expires - Now);
             Info($"User {UserName} ticket expires in {(int)left.TotalHours} hours {left.Minutes} minutes.");
             return;
         }
         if (!known || u!.Password != Stdin.Split('\n')[0].TrimEnd('\r')) throw new Fail("Password invalid.");
-        u.Ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+        // A ticket still valid on the server is handed out again (and extended), so another client's login keeps it.
+        if (u.Ticket == null || u.Expires <= Now) u.Ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
         u.Expires = Now + 12 * 3600;
         UsersDirty = true;
+        Tickets(u.Ticket);
         Info($"User {UserName} logged in.");
     }
 

@@ -58,14 +58,33 @@ sealed partial class P4
         File.Move(f + ".tmp", f, true);
     }
 
-    /// <summary>One lock file serialises every p4 process working on the same server folder.</summary>
-    FileStream Lock()
+    /// <summary>One lock file serialises every p4 process working on the same server folder (or tickets file).</summary>
+    FileStream Lock(string file)
     {
         var until = DateTime.UtcNow.AddMinutes(10);
         while (true)
-            try { return new FileStream(Path.Combine(Dir, "lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            try { return new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
             catch (IOException) when (DateTime.UtcNow < until) { Thread.Sleep(15); }
     }
+
+    /// <summary>The ticket this client holds for the user on this server, from its tickets file (P4TICKETS, else
+    /// .p4tickets in the caller's home; "port=user:ticket" a line); with <paramref name="set"/>, keeps that one there.</summary>
+    string? Tickets(string? set = null)
+    {
+        var file = Environment.GetEnvironmentVariable("P4TICKETS") is { Length: > 0 } t ? t
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".p4tickets");
+        using var s = Lock(file);
+        var key = $"{Port}={UserName}:";
+        var lines = new StreamReader(s, leaveOpen: true).ReadToEnd().Split('\n').Where(l => l.Length > 0).ToList();
+        if (set == null) return lines.FirstOrDefault(l => l.StartsWith(key))?[key.Length..];
+        s.SetLength(0);
+        using var w = new StreamWriter(s);
+        foreach (var l in lines.Where(l => !l.StartsWith(key)).Append(key + set)) w.Write(l + "\n");
+        return set;
+    }
+
+    /// <summary>Whether this client holds the user's ticket and it has not expired.</summary>
+    bool Held(User u) => u.Ticket != null && u.Expires > Now && Tickets() == u.Ticket;
 
     Client? C => S.Clients.GetValueOrDefault(ClientName);
     Client Cl() => C ?? throw new Fail($"Client '{ClientName}' unknown - use 'client' command to create it.");

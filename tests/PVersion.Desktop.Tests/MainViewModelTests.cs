@@ -122,6 +122,7 @@ public sealed class VmStand : IAsyncLifetime
         await vm.SignInCommand.ExecuteAsync(null);
         AfterSignIn = (vm.NeedsSetup, vm.Status);
         vm.LocalRoot = Root;
+        vm.Password = "pw-ayse"; // typed on the setup page
         await vm.InstallProjectCommand.ExecuteAsync(null);
         return vm;
     }

@@ -91,6 +91,10 @@ public class P4SessionTests : P4Test
     public async Task LoginOpensTheSessionAndTheServerKeyIsTrusted()
     {
         var p = Project("alice");
+        // Another client (a tickets file of its own) logs in as alice first: that doesn't log this one in.
+        var other = new System.Diagnostics.ProcessStartInfo(Exe, ["-p", p.Port, "-u", "alice", "login"]) { RedirectStandardInput = true, RedirectStandardOutput = true };
+        other.Environment["P4TICKETS"] = Path.Combine(TestSetup.Folder(), "tickets");
+        using (var login = System.Diagnostics.Process.Start(other)!) { login.StandardInput.WriteLine("pw-alice"); login.StandardInput.Close(); login.WaitForExit(); Assert.Equal(0, login.ExitCode); }
         Assert.Equal(Session.Refused, await P4.SessionState(p));
         Assert.Contains("Password invalid", (await P4.Login(p, "wrong")).Err);
         Assert.True((await P4.Login(p, "pw-alice")).Ok);
