@@ -9,9 +9,10 @@ namespace ConsoleStub;
 
 public sealed class P4(string exe, Project project, User user)
 {
-    // The console's own tickets file, as the real console keeps its logins on its own server: a desktop on the same
-    // machine is not logged in by them.
-    static readonly string Tickets = Path.Combine(Path.GetTempPath(), $"console-stub-{Environment.ProcessId}.p4tickets");
+    // The console's own tickets file, beside the p4 servers' state, as the real console keeps its logins on its own
+    // server: a desktop on the same machine is not logged in by them.
+    static readonly string Tickets = Path.Combine(
+        Environment.GetEnvironmentVariable("P4STUB_ROOT") is { Length: > 0 } r ? r : Path.GetTempPath(), "console.p4tickets");
 
     public sealed record Result(int Code, string Out, string Err)
     {
