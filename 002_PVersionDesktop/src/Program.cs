@@ -104,8 +104,9 @@ internal static class Program
                 case "fixnames":
                     // Longest paths are renamed first, so children are handled before their parent
                     // folders change name.
+                    // What the app may not rename here (Unreal assets) is left to Unreal, as the window's fix-all does.
                     foreach (var x in NameCheck.Scan(pr.LocalRoot).OrderByDescending(x => x.FullPath.Length))
-                        Console.WriteLine($"{x.Relative} → {x.Suggested}: {NameCheck.Rename(x) ?? "tamam"}");
+                        Console.WriteLine($"{x.Relative} → {x.Suggested}: {(x.CanRenameHere ? NameCheck.Rename(x) ?? "tamam" : L.T("Unreal'da: İçerik Tarayıcısı → sağ tık → Rename"))}");
                     break;
                 default:
                     Console.WriteLine("bilinmeyen işlem");

@@ -276,6 +276,15 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
     }
 
     [AvaloniaFact]
+    public async Task TheAppsOwnUnrealSettingsFileIsNeverInMyChanges()
+    {
+        var vm = await stand.Vm();
+        stand.Mine("Saved/Config/WindowsEditor/SourceControlSettings.ini", "Provider=Perforce");
+        await vm.CheckCommand.ExecuteAsync(null);
+        Assert.DoesNotContain(vm.MyFiles, f => f.Name == "SourceControlSettings.ini");
+    }
+
+    [AvaloniaFact]
     public async Task FilesBrowserOpensAFolderFiltersAndShowsTheWayBack()
     {
         var vm = await stand.Vm();

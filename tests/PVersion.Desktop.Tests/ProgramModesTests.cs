@@ -95,6 +95,22 @@ public class ProgramModesTests
         await console.StopAsync();
     }
 
+    /// <summary>--try fixnames renames what the app may rename and leaves Unreal's assets to Unreal.</summary>
+    [Fact]
+    public void TryFixnamesLeavesUnrealAssetsToUnreal()
+    {
+        var root = TestSetup.Folder();
+        File.WriteAllText(Path.Combine(root, "Game.uproject"), "{}");
+        Directory.CreateDirectory(Path.Combine(root, "Content"));
+        File.WriteAllText(Path.Combine(root, "Content", "Kılıç.uasset"), "a");
+        File.WriteAllText(Path.Combine(root, "Şablon.txt"), "t");
+        new AppSettings { Language = "tr", Projects = { ["fx"] = new ProjectSetting { ProjectId = "fx", LocalRoot = root } } }.Save();
+
+        PVersion.Desktop.Program.Main(["--try", "fx", "fixnames"]);
+        Assert.True(File.Exists(Path.Combine(root, "Content", "Kılıç.uasset")));
+        Assert.True(File.Exists(Path.Combine(root, "Sablon.txt")));
+    }
+
     static MainViewModel NewVm(AppSettings settings)
     {
         var api = new ConsoleClient(settings);

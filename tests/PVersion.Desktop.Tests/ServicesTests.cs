@@ -29,6 +29,16 @@ public class ServicesTests
         Assert.Equal(new Launch(true, true, true, true), Launch.From([Launch.Tray, Launch.AfterUpdate], false));
     }
 
+    /// <summary>Run as `dotnet PVersion.Desktop.dll` (as here, under the dotnet host), the entry starts the app itself.</summary>
+    [Fact]
+    public void AutostartEntryStartsTheAppItself()
+    {
+        Autostart.Set(true);
+        var entry = File.ReadAllText(Path.Combine(TestSetup.Home, "config", "autostart", "pversion.desktop"));
+        Autostart.Set(false);
+        Assert.Contains($"Exec=\"{Path.Combine(AppContext.BaseDirectory, "PVersion.Desktop")}\" --tray", entry);
+    }
+
     [Fact]
     public void NameCheckFindsBadNamesAndRenamesThem()
     {

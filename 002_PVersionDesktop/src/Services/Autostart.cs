@@ -11,7 +11,10 @@ public static class Autostart
     private const string Name = "PVersion";
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
-    private static string Exe => Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "PVersion.Desktop");
+    // Run as `dotnet PVersion.Desktop.dll` the process is the dotnet host, which can't start the app by itself: the
+    // app host built beside the assembly can.
+    private static string Exe => Environment.ProcessPath is { } p && Path.GetFileNameWithoutExtension(p) != "dotnet"
+        ? p : Path.Combine(AppContext.BaseDirectory, "PVersion.Desktop" + (OperatingSystem.IsWindows() ? ".exe" : ""));
 
     private static string Entry => OperatingSystem.IsMacOS()
         ? Path.Combine(Os.Home, "Library", "LaunchAgents", "com.pversion.desktop.plist")

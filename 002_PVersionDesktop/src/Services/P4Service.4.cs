@@ -208,7 +208,7 @@ public sealed partial class P4Service
     {
         var r = await Run(p, null, ct, "-ztag", "reconcile", "-n", "-m", "//" + p.Depot + "/...");
         var rows = Tagged(r.Out)
-            .Where(t => t.ContainsKey("depotFile") && !TestPluginPath(p, t["depotFile"]))
+            .Where(t => t.ContainsKey("depotFile") && !TestPluginPath(p, t["depotFile"]) && !NeverSent(p, t["depotFile"]))
             .Select(t => new FileRow(t["depotFile"], t.GetValueOrDefault("action", ""), p.User, p.Workspace, "offline")
             {
                 ClientFile = t.GetValueOrDefault("clientFile", ""),

@@ -54,7 +54,7 @@ public sealed partial class P4Service
 
         // Files settled as server copies are left out here so they are not opened a second time.
         var files = found.Where(t => !IsBlockedAdd(t.GetValueOrDefault("action", ""), t["depotFile"])
-            && !TestPluginPath(p, t["depotFile"]) && !atHead.Contains(t["depotFile"]))
+            && !TestPluginPath(p, t["depotFile"]) && !atHead.Contains(t["depotFile"]) && !NeverSent(p, t["depotFile"]))
             .Select(t => t["depotFile"]).ToList();
         // New files whose name breaks the rule are not opened; they are only logged.
         var bad = found.Count(t => IsBlockedAdd(t.GetValueOrDefault("action", ""), t["depotFile"]));
