@@ -1,9 +1,16 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using CommunityToolkit.Mvvm.Input;
 using PVersion.Desktop.Services;
 using PVersion.Desktop.ViewModels;
+using PVersion.Desktop.Views;
 using Xunit;
 
 /// <summary>
@@ -21,6 +28,7 @@ public sealed class VmStand : IAsyncLifetime
     ProjectSetting _bob = null!, _laptop = null!;
     Microsoft.AspNetCore.Builder.WebApplication? _app;
     Task<MainViewModel>? _vm;
+    MainWindow? _window;
 
     public async Task InitializeAsync()
     {
@@ -114,6 +122,13 @@ public sealed class VmStand : IAsyncLifetime
     /// <summary>The view model as Program/App build it, signed in through the device flow and the project installed.</summary>
     public Task<MainViewModel> Vm() => _vm ??= Start();
 
+    /// <summary>The main window as App opens it on the view model, left open for the run.</summary>
+    public async Task<MainWindow> Window()
+    {
+        if (_window is null) (_window = new MainWindow { DataContext = await Vm() }).Show();
+        return _window;
+    }
+
     async Task<MainViewModel> Start()
     {
         var settings = new AppSettings(); // a first start: nothing saved yet
@@ -142,6 +157,17 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
     }
 
     static MainViewModel.ChangeItem Row(MainViewModel vm, string name) => vm.MyFiles.Single(f => f.Name == name);
+
+    /// <summary>A mouse click on the window's shown button with that text; waits for the command it runs.</summary>
+    static async Task Click(MainWindow window, string text)
+    {
+        window.UpdateLayout();
+        var button = window.GetVisualDescendants().OfType<Button>().Single(b => b.IsEffectivelyVisible && b.Content as string == text);
+        var at = button.TranslatePoint(button.Bounds.Center - button.Bounds.Position, window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        if (button.Command is IAsyncRelayCommand { ExecutionTask: { } running }) await running;
+    }
 
     [AvaloniaFact]
     public async Task SignInListsTheConsolesProjects()
@@ -204,14 +230,41 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
         await vm.CheckCommand.ExecuteAsync(null);
         Assert.Contains(vm.BlockedFiles, b => b.Name == "şey.txt");
 
+        vm.SubmitDescription = "s, not şey";
         await vm.SendCommand.ExecuteAsync(null);
         Assert.True(vm.SendArmed);
         Assert.Null(await stand.Facts("send/s.txt"));
-        await vm.SendIncompleteCommand.ExecuteAsync(null);
+        vm.NavIndex = MainViewModel.NavChanges;
+        await Click(await stand.Window(), "Eksik gönder");
         Assert.Equal(1, (await stand.Facts("send/s.txt"))!.HeadRev);
         Assert.StartsWith("Gönderildi; 1 dosya adları yüzünden gönderilmedi", vm.Status);
         Assert.DoesNotContain(vm.MyFiles, f => f.Name == "s.txt");
+        Assert.Equal("", vm.SubmitDescription);
         File.Delete(bad);
+    }
+
+    [AvaloniaFact]
+    public async Task DiscardOfANewFileConfirmedTakesItOffTheListIntoTheTrash()
+    {
+        var vm = await stand.Vm();
+        var file = stand.Mine("drop/gone.txt", "drop me");
+        await vm.CheckCommand.ExecuteAsync(null);
+        vm.NavIndex = MainViewModel.NavChanges;
+        await vm.RevertFileCommand.ExecuteAsync(Row(vm, "gone.txt"));
+        await Click(await stand.Window(), "Evet, kaldır");
+        Assert.DoesNotContain(vm.MyFiles, f => f.Name == "gone.txt");
+        Assert.False(File.Exists(file));
+        Assert.Contains(Directory.GetFiles(Path.Combine(TestSetup.Home, ".Trash")), f => File.ReadAllText(f) == "drop me");
+    }
+
+    [AvaloniaFact]
+    public async Task TheLogPageShowsTheLog()
+    {
+        var vm = await stand.Vm();
+        var window = await stand.Window();
+        vm.NavIndex = MainViewModel.NavLog;
+        window.UpdateLayout();
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == vm.Log[0]);
     }
 
     [AvaloniaFact]

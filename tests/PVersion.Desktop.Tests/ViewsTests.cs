@@ -25,7 +25,7 @@ public class ViewsTests
         var window = new MainWindow { DataContext = vm };
         window.Show();
         var nav = window.FindControl<TabControl>("Nav")!;
-        Assert.Equal(5, nav.ItemCount);
+        Assert.Equal(6, nav.ItemCount);
         vm.NavIndex = 3;
         Assert.Equal(3, nav.SelectedIndex);
         nav.SelectedIndex = 4;

@@ -107,6 +107,9 @@ public partial class MainViewModel
                 SetStatus(L.T("Gönderilemedi: {0}", LastLine(r.Text)), "bad");
                 return new SendOutcome(false, 0, held, false, Status);
             }
+            // The box's description went with this send, and the send spent the shelf of the files it took.
+            if (editor?.Description is not { Length: > 0 }) SubmitDescription = "";
+            await LoadShelvesAsync();
             SentStatus(held);
             return new SendOutcome(true, paths.Count, held, false, Status, P4Service.SubmittedChange(r));
         }

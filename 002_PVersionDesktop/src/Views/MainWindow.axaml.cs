@@ -153,6 +153,7 @@ public partial class MainWindow : Window
         ((DataGridTemplateColumn)MyFilesGrid.Columns[0]).CellTemplate = new FuncDataTemplate<object>((_, _) => MakeThumb());
         StatusBar.Content = MakeWarnIndicator(nameof(MainViewModel.Status), nameof(MainViewModel.ServerDown),
             nameof(MainViewModel.Status), nameof(MainViewModel.UpdateReady));
+        TeamEngineText.Content = MakeTipBlock(nameof(MainViewModel.TeamEngineNote));
         FilesTiles.DataTemplates.Add(FolderTileTemplate);
         FilesTiles.DataTemplates.Add(FileTileTemplate);
         FilesRows.DataTemplates.Add(FileRowTemplate);
