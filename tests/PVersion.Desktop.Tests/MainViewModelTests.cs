@@ -1,9 +1,13 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using PVersion.Desktop.Services;
 using PVersion.Desktop.ViewModels;
+using PVersion.Desktop.Views;
 using Xunit;
 
 /// <summary>
@@ -30,7 +34,7 @@ public sealed class VmStand : IAsyncLifetime
         File.WriteAllText(Path.Combine(server, "server.json"), """{"Typemap": ["binary+l //....uasset"]}""");
         _bob = await Workspace("bob", "bob-pc", "pw-bob");
         await Bob("first", ("a.txt", "a"), ("Art/hero.png", "png"), ("Art/notes.txt", "n"), ("Art/Old/c.txt", "c"), ("hist/h.txt", "one"),
-            ("check/locked.uasset", "l"), ("check/c.txt", "c"), ("team/t.uasset", "t"), ("shelf/l.txt", "l"));
+            ("check/locked.uasset", "l"), ("check/c.txt", "c"), ("team/t.uasset", "t"), ("shelf/l.txt", "l"), ("del/d.txt", "d"), ("mark/m.txt", "m"));
         await Bob("second", ("hist/h.txt", "two"));
 
         // The browser the device sign-in opens: a stand-in that notes the address it was given.
@@ -294,6 +298,80 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
         vm.FilesUpCommand.Execute(null);
         await Until(() => Shown().Contains("Art"), "the project's top is listed");
         Assert.Equal("Game", Assert.Single(vm.FilesCrumbs).Name);
+    }
+
+    [AvaloniaFact]
+    public async Task DeleteTakesASubmittedFileOffTheDiskAndTheDepot()
+    {
+        var vm = await stand.Vm();
+        vm.OpenFolderCommand.Execute("del");
+        await Until(() => vm.FilesEntries.Any(e => e.Name == "d.txt"), "del is listed");
+        vm.AskDeleteCommand.Execute(vm.FilesEntries.Single(e => e.Name == "d.txt"));
+        Assert.Equal("d.txt bilgisayarından ve sunucudan silinsin mi?", vm.DeleteQuestion);
+        await vm.ConfirmDeleteCommand.ExecuteAsync(null);
+
+        Assert.False(File.Exists(Path.Combine(stand.Root, "del", "d.txt")));
+        Assert.True(File.Exists(Path.Combine(TestSetup.Home, ".Trash", "d.txt")));
+        Assert.Equal("delete", (await stand.Facts("del/d.txt"))!.HeadAction);
+        Assert.DoesNotContain(vm.MyFiles, f => f.Name == "d.txt");
+    }
+
+    [AvaloniaFact]
+    public async Task TheTilesMenuRunsItsCommand()
+    {
+        var vm = await stand.Vm();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        vm.NavIndex = 1;
+        vm.OpenFolderCommand.Execute("Art");
+        await Until(() => window.GetVisualDescendants().OfType<StackPanel>().Any(t => t.ContextMenu != null && t.DataContext is MainViewModel.FileTile { Name: "hero.png" }), "the tile is drawn");
+        var tile = window.GetVisualDescendants().OfType<StackPanel>().First(t => t.ContextMenu != null && t.DataContext is MainViewModel.FileTile { Name: "hero.png" });
+        tile.ContextMenu!.Open(tile);
+        var items = tile.ContextMenu.Items.OfType<MenuItem>().ToList();
+        Assert.Equal("Sil", items[3].Header);
+        items[1].RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await Until(() => vm.HistoryRows.Count > 0, "the history is listed");
+        Assert.True(vm.HistoryOpen);
+        Assert.Equal("first", vm.HistoryRows[0].Description);
+
+        tile.ContextMenu.Close();
+        vm.HistoryOpen = false;
+        vm.NavIndex = 0; // the window stays open, as in the program: it keeps its hold on the shared view model
+    }
+
+    [AvaloniaFact]
+    public async Task AMarkSavedReachesTheConsoleAndComesBackAfterAReload()
+    {
+        var vm = await stand.Vm();
+        vm.OpenFolderCommand.Execute("mark");
+        await Until(() => vm.FilesEntries.Any(e => e.Name == "m.txt"), "mark is listed");
+        vm.SelectedTile = (MainViewModel.FileTile)vm.FilesEntries.Single(e => e.Name == "m.txt");
+        vm.SetMarkStatusCommand.Execute("review");
+        (vm.MarkTags, vm.MarkNote) = ("gece, final", "renk");
+        await vm.SaveMarkCommand.ExecuteAsync(null);
+
+        await vm.ReloadFilesCommand.ExecuteAsync(null);
+        var tile = (MainViewModel.FileTile)vm.FilesEntries.Single(e => e.Name == "m.txt");
+        Assert.Equal(("review", "gece · final", "renk"), (tile.StatusKey, tile.TagsText, tile.Mark.Note));
+        Assert.Equal((true, "gece, final", "renk"), (vm.MarkReview, vm.MarkTags, vm.MarkNote));
+    }
+
+    [AvaloniaFact]
+    public async Task AMilestoneIsAddedToAServerChangeAndRemoved()
+    {
+        var vm = await stand.Vm();
+        var demo = await stand.Bob("demo", ("ms/a.txt", "a"));
+        await vm.RefreshServerCommand.ExecuteAsync(null);
+        vm.SelectedChange = vm.ServerChanges.Single(c => c.Number == demo);
+        vm.OpenMilestoneFormCommand.Execute(null);
+        vm.MilestoneName = "Demo v1";
+        await vm.AddMilestoneCommand.ExecuteAsync(null);
+        await vm.RefreshServerCommand.ExecuteAsync(null); // read back from the console
+        Assert.Equal(("Demo v1", "Demo v1", false), (vm.ServerChanges.Single(c => c.Number == demo).Milestones, vm.ChangeMilestone?.Name, vm.CanAddMilestone));
+
+        await vm.RemoveMilestoneCommand.ExecuteAsync(null);
+        await vm.RefreshServerCommand.ExecuteAsync(null);
+        Assert.Equal(("", null, true), (vm.ServerChanges.Single(c => c.Number == demo).Milestones, vm.ChangeMilestone, vm.CanAddMilestone));
     }
 
     [AvaloniaFact]

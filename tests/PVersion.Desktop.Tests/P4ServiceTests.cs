@@ -274,7 +274,8 @@ public class P4SendTests : P4Test
 
         var deleted = await P4.DeleteNow(alice, ["//Game/b.txt"], "remove b");
         Assert.True(deleted.Ok, deleted.Why);
-        Assert.Equal(["//Game/b.txt"], deleted.Left);
+        Assert.Empty(deleted.Left);
+        Assert.False(File.Exists(Local(alice, "b.txt")));
         Assert.Equal("delete", (await P4.FactsOf(alice, "//Game/b.txt"))!.HeadAction);
 
         Write(alice, "a.txt", "3");

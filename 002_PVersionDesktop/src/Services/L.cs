@@ -868,6 +868,7 @@ public static class L
         ["Arama: {0}"] = "Search: {0}",
         ["Arama yapılamadı: {0}"] = "Could not search: {0}",
         ["Klasörü yeniden oku"] = "Read the folder again",
+        ["Üst klasör"] = "Up one folder",
         ["Küçük resim boyutu"] = "Thumbnail size",
         ["Izgara"] = "Grid",
 

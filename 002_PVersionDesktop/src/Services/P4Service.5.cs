@@ -180,7 +180,7 @@ public sealed partial class P4Service
     }
 
     /// <summary>
-    /// Delete those files on the server and submit the deletion, keeping the local copies (delete -k). Files that
+    /// Delete those files on the server and submit the deletion (delete -k), then move the local copies to the Recycle Bin. Files that
     /// somebody else has open, that are moved and not yet submitted, or that another program holds open are refused
     /// before anything changes. Files already open are reverted first and files behind the head are marked as synced
     /// without touching the disk, then the deletion is staged in a new numbered change and submitted.
@@ -227,7 +227,8 @@ public sealed partial class P4Service
             return await Discard(LastLineOf(marked.Text));
         var sent = await Run(p, null, ct, "submit", "-c", no.ToString());
         if (!sent.Ok) return await Discard(LastLineOf(sent.Text));
-        var left = await Task.Run(() => paths.Where(d => DepotFile.TryClient(p, d, out var f) && File.Exists(f)).ToList());
+        // The local copies go to the Recycle Bin; Left holds those that could not be moved there.
+        var left = await Task.Run(() => paths.Where(d => DepotFile.TryClient(p, d, out var f) && Trash.Recycle(f) is not null).ToList());
         return new(true, SubmittedChange(sent), "", Left: left);
 
         // A refused delete leaves nothing open: the files leave the numbered change, kept as they are on disk, and the change goes.

@@ -105,6 +105,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     internal Func<string, ConsoleClient.AiSearchResult>? AiSearchFake { get; set; }
 
+    /// <summary>The note of the last failed project search; emptying the search box takes it away.</summary>
+    private string? _searchError;
+
     public bool InProjectSearch
     {
         get => ProjectSearch.Length > 0;
@@ -175,7 +178,7 @@ public sealed partial class MainViewModel : ObservableObject
             FilesNote = tiles.Count == 0 ? ProjectSearchLine : "";
             if (tiles.Count > 0) await LoadMarksAsync(p, "//" + p.Depot + "/", gen);
         }
-        catch (Exception ex) { FilesNote = L.T("Arama yapılamadı: {0}", ex.Message); }
+        catch (Exception ex) { FilesNote = _searchError = L.T("Arama yapılamadı: {0}", ex.Message); }
         finally { _searching = false; if (gen == _filesGen) FilesLoading = false; }
     }
 

@@ -190,10 +190,11 @@ public partial class MainWindow
         return tile;
     }
 
-    // Listenin (ListBox) görünüm modeline bağlanır.
+    // Listenin (ListBox) görünüm modeline bağlanır. The ListBox is found through the logical tree, which also
+    // reaches it from the context menu's popup, outside the visual tree.
     static Binding FromList(string path) => new("DataContext." + path)
     {
-        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox) },
+        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox), Tree = TreeType.Logical },
     };
 
     // Çeviri uzantısı bağlama ya da düz değer döndürebilir.

@@ -106,11 +106,12 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Menu items bind relative to the ListBox ancestor; this depends on the row being hosted
-    /// inside a ListBox, and the binding yields no value otherwise.
+    /// inside a ListBox, and the binding yields no value otherwise. The ancestor is looked up in
+    /// the logical tree, since the context menu lives in a popup outside the visual tree.
     /// </summary>
     private static Binding FromListBox(string path) => new Binding("DataContext." + path)
     {
-        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox) }
+        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox), Tree = TreeType.Logical }
     };
 
     /// <summary>

@@ -29,6 +29,10 @@ public partial class MainWindow : Window
     public static IDataTemplate FileActionsCellTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => FileGridCells.BuildActionsCell(null!));
 
+    /// <summary>The lock of a team file (FileRow.Locked).</summary>
+    public static IDataTemplate FileLockCellTemplate { get; } =
+        new FuncDataTemplate<object>((_, _) => FileGridCells.BuildWarnCell(null!));
+
     /// <summary>
     /// Builds the per-row cells of the file grid in code; every binding path resolves against the
     /// row's item, which the grid sets as each cell's DataContext.
@@ -157,6 +161,7 @@ public partial class MainWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Center
             };
             icon.Classes.Add("warn");
+            icon.Bind(Visual.IsVisibleProperty, new Binding("Locked"));
             return icon;
         }
 

@@ -19,6 +19,12 @@ public partial class MainViewModel : ObservableObject
             EndProjectSearch();
             return;
         }
+        // After a failed search, emptying the box reads the folder again, which puts back its own note.
+        if (value.Trim().Length == 0 && FilesNote == _searchError)
+        {
+            _ = LoadFilesAsync();
+            return;
+        }
         if (!_projectSearchMode)
             ApplyFilesFilter();
     }
