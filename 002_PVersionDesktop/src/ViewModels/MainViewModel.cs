@@ -203,6 +203,8 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (!_projectSearchMode) return;
         _projectSearchMode = false;
+        // The box is emptied too, or the folder would come back filtered by the search words.
+        FilesSearch = "";
         ProjectSearch = "";
         ProjectSearchLine = "";
         LoadFilesAsync();
