@@ -84,7 +84,13 @@ sealed partial class P4
                 if (!keep)
                 {
                     if (want == 0) Remove(local);
-                    else Put(local, RevOf(f, want)!.Blob, RevOf(f, want)!.Type, allw);
+                    else try { Put(local, RevOf(f, want)!.Blob, RevOf(f, want)!.Type, allw); }
+                        // A file where a folder must go (or the reverse): this file fails, the others go on.
+                        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                        {
+                            Error($"open for write: {local}: {(Directory.Exists(local) ? "Is a directory" : "Not a directory")}");
+                            continue;
+                        }
                 }
                 if (want == 0) c.Have.Remove(f);
                 else c.Have[f] = want;

@@ -154,6 +154,20 @@ public class P4PullTests : P4Test
     }
 
     [Fact]
+    public async Task AFileWhereTheDepotHasAFolderFailsAloneAndIsReported()
+    {
+        var alice = await Join("alice");
+        await Send(alice, "first", ("a.txt", "a"), ("Art/b.txt", "b"));
+        var bob = await Join("bob");
+        Write(bob, "Art", "bob's file");
+
+        var (r, _) = await P4.SyncWithProgress(bob, new Seen<SyncState>(), default);
+        Assert.False(r.Ok);
+        Assert.Equal("a", Read(bob, "a.txt"));
+        Assert.Equal(Local(bob, "Art/b.txt"), FailureFile(Assert.Single(SyncFailures(r))));
+    }
+
+    [Fact]
     public async Task AServerCopyIsTakenOrTheLocalOneKept()
     {
         var alice = await Join("alice");
