@@ -361,6 +361,21 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
     }
 
     [AvaloniaFact]
+    public async Task AProjectSearchThatLeavesOutThePickedFileEmptiesThePanel()
+    {
+        var vm = await stand.Vm();
+        vm.OpenFolderCommand.Execute("Art");
+        await Until(() => vm.FilesEntries.Any(e => e.Name == "hero.png"), "Art is listed");
+        vm.SelectedTile = (MainViewModel.FileTile)vm.FilesEntries.Single(e => e.Name == "hero.png");
+        vm.AiSearchFake = _ => new() { Results = [new() { DepotFile = "//Game/Art/notes.txt", Rev = 1 }] };
+        await vm.SearchProjectCommand.ExecuteAsync("notes");
+        vm.AiSearchFake = null;
+        Assert.Equal("notes.txt", Assert.Single(vm.FilesEntries).Name);
+        Assert.True(vm.ShowTileHint);
+        vm.EndProjectSearchCommand.Execute(null);
+    }
+
+    [AvaloniaFact]
     public async Task DeleteTakesASubmittedFileOffTheDiskAndTheDepot()
     {
         var vm = await stand.Vm();

@@ -580,7 +580,6 @@ public static class L
         ["Bu bilgisayarda çıkış yap"] = "Sign out on this computer",
         ["Çıkış yapınca bu bilgisayarın oturumu konsolda da kapanır; tekrar kullanmak için tarayıcıdan onay gerekir. Diğer bilgisayarlardaki oturumları konsolda Hesabım → Oturumlarım'dan kapatabilirsin."] = "Signing out also closes this computer's session in the console; to use it again you approve in the browser. You can close sessions on other computers in the console under My account → My sessions.",
         ["Güncellemeyi denetle"] = "Check for updates",
-        ["Derle ve kur"] = "Build and install",
 
         // --- Windows (PVersion.Desktop/ActionPipe.cs) ----------------------
         [" ve {0} dosya daha"] = " and {0} more",

@@ -175,6 +175,7 @@ public sealed partial class MainViewModel : ObservableObject
             CountStatusChips();
             _filesLimit = FilesPage;
             ApplyFilesFilter();
+            SelectedTile = _allTiles.FirstOrDefault(t => t.DepotPath.Equals(SelectedTile?.DepotPath, StringComparison.OrdinalIgnoreCase));
             FilesNote = tiles.Count == 0 ? ProjectSearchLine : "";
             if (tiles.Count > 0) await LoadMarksAsync(p, "//" + p.Depot + "/", gen);
         }
