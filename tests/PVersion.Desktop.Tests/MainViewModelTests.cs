@@ -24,6 +24,7 @@ public sealed class VmStand : IAsyncLifetime
     public readonly string Browser = Path.Combine(TestSetup.Folder(), "opened.txt");
     public string Url = "";
     public (bool NeedsSetup, string Status) AfterSignIn;
+    public int ServerChangesAfterInstall;
     readonly string _port = "vm" + Guid.NewGuid().ToString("N")[..10];
     readonly P4Service _p4 = new(new AppSettings { P4Exe = P4Test.Exe });
     ProjectSetting _bob = null!, _laptop = null!;
@@ -140,6 +141,7 @@ public sealed class VmStand : IAsyncLifetime
         vm.LocalRoot = Root;
         vm.Password = "pw-ayse"; // typed on the setup page
         await vm.InstallProjectCommand.ExecuteAsync(null);
+        ServerChangesAfterInstall = vm.ServerChanges.Count;
         return vm;
     }
 }
@@ -192,6 +194,7 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
         Assert.Equal("ayse_p1", vm.Selected.Setting.Workspace);
         Assert.Equal("n", File.ReadAllText(Path.Combine(stand.Root, "Art", "notes.txt")));
         Assert.NotNull(vm.Selected.Setting.LastSync);
+        Assert.Equal(2, stand.ServerChangesAfterInstall); // the Server page is filled without a Refresh
     }
 
     [AvaloniaFact]
@@ -231,6 +234,7 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
         var bad = stand.Mine("send/şey.txt", "x");
         await vm.CheckCommand.ExecuteAsync(null);
         Assert.Contains(vm.BlockedFiles, b => b.Name == "şey.txt");
+        Assert.DoesNotContain(vm.MyFiles, f => f.Name == "şey.txt"); // listed once, under the blocked ones
 
         vm.SubmitDescription = "s, not şey";
         await vm.SendCommand.ExecuteAsync(null);

@@ -183,6 +183,11 @@ public class P4PullTests : P4Test
             (await P4.RecentChanges(bob, 10)).Select(c => (c.Number, c.User, c.Description)));
         Assert.Equal(1, await P4.Behind(bob));
         Assert.Equal(first, await P4.HaveChange(bob));
+
+        // A delete leaves the have list: once up to date the workspace stands at it, not behind it.
+        await Pull(bob);
+        var gone = await P4.DeleteNow(bob, ["//Game/a.txt"], "gone");
+        Assert.Equal((0, gone.Change), (await P4.Behind(bob), await P4.HaveChange(bob)));
     }
 
     [Fact]

@@ -282,7 +282,10 @@ public sealed partial class P4Service
 
     public async Task<int> HaveChange(ProjectSetting p, CancellationToken ct = default)
     {
-        var r = await Run(p, null, ct, "-ztag", "changes", "-m", "1", "-s", "submitted", "//" + p.Depot + "/...#have");
+        // A synced delete leaves the have list, so #have never finds a change that only deleted files: with nothing
+        // left to sync, the workspace stands at the depot's newest change.
+        var sync = await Run(p, null, ct, "-ztag", "sync", "-n", "//" + p.Depot + "/...");
+        var r = await Run(p, null, ct, "-ztag", "changes", "-m", "1", "-s", "submitted", "//" + p.Depot + "/..." + (sync.Ok && sync.Out.Trim().Length == 0 ? "" : "#have"));
         // Returns 0 when nothing is synced or the command output can't be parsed.
         int.TryParse(Tagged(r.Out).FirstOrDefault()?.GetValueOrDefault("change"), out var change);
         return change;

@@ -8,9 +8,8 @@ public sealed partial class P4Service
     public async Task<int> Behind(ProjectSetting p, CancellationToken ct = default)
     {
         var head = await Run(p, null, ct, "-ztag", "changes", "-m", "1", "-s", "submitted", $"//{p.Depot}/...");
-        var on = await Run(p, null, ct, "-ztag", "changes", "-m", "1", "-s", "submitted", $"//{p.Depot}/...#have");
         int.TryParse(Tagged(head.Out).FirstOrDefault()?.GetValueOrDefault("change"), out var h);
-        int.TryParse(Tagged(on.Out).FirstOrDefault()?.GetValueOrDefault("change"), out var o);
+        var o = await HaveChange(p, ct);
         // h is 0 when no submitted change exists or the output has no parsable number, and h <= o
         // means the workspace already has the newest change. Either way nothing is behind.
         if (h == 0 || h <= o) return 0;

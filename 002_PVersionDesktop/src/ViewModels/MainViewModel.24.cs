@@ -174,7 +174,7 @@ public partial class MainViewModel : ObservableObject
             NeedsSetup = false;
             _rootElsewhere = null;
             Say(L.T("Hazır: {0} → {1}", s.Name, s.LocalRoot));
-            await CheckAsync();
+            await CheckPickedAsync();
         }
         catch (Exception ex)
         {

@@ -435,6 +435,8 @@ public partial class MainViewModel : ObservableObject
             // Files under another root are removed from the list here and kept apart in
             // _offlineBlocked, with deletes left out.
             offline = offline.Except(underOtherRoot).ToList();
+            // New files with refused names stay out of the list as reconcile left them out: they are listed as blocked.
+            offline.RemoveAll(r => P4Service.IsBlockedAdd(r.Action, r.DepotPath));
             _offlineBlocked = underOtherRoot.Where(r => !r.IsDelete).Select(r => RelOf(s, r.DepotPath)).ToList();
             var opened = await _p4.MyOpened(s, CancellationToken.None);
             // Opened rows win. An offline row is added only when no opened row has the same depot
