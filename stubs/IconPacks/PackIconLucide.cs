@@ -20,9 +20,13 @@ public class PackIconLucide : TemplatedControl
         set => SetValue(KindProperty, value);
     }
 
-    static PackIconLucide() => AffectsRender<PackIconLucide>(KindProperty, ForegroundProperty);
-
-    protected override Size MeasureOverride(Size availableSize) => new(16, 16);
+    // 16 by 16 unless Width/Height say otherwise, also where the parent would stretch it (a grid cell, a row).
+    static PackIconLucide()
+    {
+        AffectsRender<PackIconLucide>(KindProperty, ForegroundProperty);
+        WidthProperty.OverrideDefaultValue<PackIconLucide>(16);
+        HeightProperty.OverrideDefaultValue<PackIconLucide>(16);
+    }
 
     public override void Render(DrawingContext context)
     {
