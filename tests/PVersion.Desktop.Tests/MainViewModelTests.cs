@@ -124,11 +124,11 @@ public sealed class VmStand : IAsyncLifetime
     /// <summary>The view model as Program/App build it, signed in through the device flow and the project installed.</summary>
     public Task<MainViewModel> Vm() => _vm ??= Start();
 
-    /// <summary>The main window as App opens it on the view model, left open for the run.</summary>
+    /// <summary>The main window as App opens it on the view model (before the setup), left open for the run.</summary>
     public async Task<MainWindow> Window()
     {
-        if (_window is null) (_window = new MainWindow { DataContext = await Vm() }).Show();
-        return _window;
+        await Vm();
+        return _window!;
     }
 
     async Task<MainViewModel> Start()
@@ -138,6 +138,7 @@ public sealed class VmStand : IAsyncLifetime
         var vm = new MainViewModel(settings, api, new P4Service(settings), new Updater(api, settings)) { ConsoleUrl = Url };
         await vm.SignInCommand.ExecuteAsync(null);
         AfterSignIn = (vm.NeedsSetup, vm.Status);
+        (_window = new MainWindow { DataContext = vm }).Show();
         vm.LocalRoot = Root;
         vm.Password = "pw-ayse"; // typed on the setup page
         await vm.InstallProjectCommand.ExecuteAsync(null);
@@ -195,6 +196,8 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
         Assert.Equal("n", File.ReadAllText(Path.Combine(stand.Root, "Art", "notes.txt")));
         Assert.NotNull(vm.Selected.Setting.LastSync);
         Assert.Equal(2, stand.ServerChangesAfterInstall); // the Server page is filled without a Refresh
+        var card = (await stand.Window()).GetVisualDescendants().OfType<ComboBox>().First().GetVisualDescendants().OfType<TextBlock>();
+        Assert.Contains(card, t => t.Text == vm.Selected.Detail && t.Text.EndsWith(stand.Root)); // the folder set up, not the console's
     }
 
     [AvaloniaFact]
@@ -286,6 +289,18 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
         Assert.True(vm.Behind);
         Assert.Equal($"Sunucu ({vm.BehindCount} yeni)", vm.ServerHeader);
         Assert.Contains(vm.TeamFiles, f => f.Name == "t.uasset" && f.User == "bob" && f.Locked);
+    }
+
+    [AvaloniaFact]
+    public async Task UpdateAndOpenTakesTheTeamsNewChangesOffTheServerPage()
+    {
+        var vm = await stand.Vm();
+        await stand.Bob("for open", ("open/o.txt", "o"));
+        await vm.RefreshServerCommand.ExecuteAsync(null);
+        Assert.True(vm.Behind);
+        await vm.OpenCommand.ExecuteAsync(null);
+        Assert.Equal("o", File.ReadAllText(Path.Combine(stand.Root, "open", "o.txt")));
+        Assert.Equal((false, "Sunucu"), (vm.Behind, vm.ServerHeader));
     }
 
     [AvaloniaFact]

@@ -79,6 +79,7 @@ public partial class MainViewModel : ObservableObject
                 SetStatus(got == 0 ? L.T("Güncel.") : L.T("{0:N0} dosya güncellendi.", got), "ok");
                 Say(got == 0 ? L.T("Her şey güncel.") : L.T("{0:N0} dosya güncellendi.", got));
             }
+            await RefreshServerAsync();
             if (IsUnrealProject)
             {
                 // The plugin retry throttle is cleared for this project so the plugin check runs

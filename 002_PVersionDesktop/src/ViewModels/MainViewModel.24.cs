@@ -112,6 +112,8 @@ public partial class MainViewModel : ObservableObject
             {
                 await _console.SetWorkspaceRoot(s.ProjectId, root);
                 s.LocalRoot = root;
+                // The header's project card reads the folder once; a fresh record in the list shows the new one.
+                if (Selected is { } shown) Selected = Projects[Projects.IndexOf(shown)] = shown with { };
             }
             var ws2 = s;
             var created = await _console.EnsureWorkspace(s.ProjectId);
