@@ -414,8 +414,7 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
     public async Task TheTilesMenuRunsItsCommand()
     {
         var vm = await stand.Vm();
-        var window = new MainWindow { DataContext = vm };
-        window.Show();
+        var window = await stand.Window();
         vm.NavIndex = 1;
         vm.OpenFolderCommand.Execute("Art");
         await Until(() => window.GetVisualDescendants().OfType<StackPanel>().Any(t => t.ContextMenu != null && t.DataContext is MainViewModel.FileTile { Name: "hero.png" }), "the tile is drawn");
@@ -430,7 +429,7 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
 
         tile.ContextMenu.Close();
         vm.HistoryOpen = false;
-        vm.NavIndex = 0; // the window stays open, as in the program: it keeps its hold on the shared view model
+        vm.NavIndex = 0;
     }
 
     [AvaloniaFact]
