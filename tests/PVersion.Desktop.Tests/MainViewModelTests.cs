@@ -209,6 +209,7 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
         await stand.Bob("bob's c", ("check/c.txt", "bob"));
         await stand.BobOpens("check/locked.uasset");
         stand.Mine("check/locked.uasset", "mine too");
+        var redirector = stand.Mine("check/Old.uasset", "ObjectRedirector");
         await vm.CheckCommand.ExecuteAsync(null);
 
         Assert.Equal(("", true), (Row(vm, "new.txt").Reason, Row(vm, "new.txt").CanSend));
@@ -216,6 +217,8 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
         Assert.Equal("bob'de · senin kaydın bilgisayarında, o gönderince sana geçer", Row(vm, "locked.uasset").Reason);
         Assert.False(Row(vm, "locked.uasset").CanSend);
         Assert.Equal(($"Sunucuya gönderilmemiş {vm.MyFiles.Count} dosya var.", "warn"), (vm.Status, vm.StatusTone));
+        Assert.Equal(("eski adın yönlendirmesi; Bırak ile kaldır", false), (Row(vm, "Old.uasset").Reason, Row(vm, "Old.uasset").CanSend));
+        File.Delete(redirector); // a new file that never goes would hold every edit back behind it
     }
 
     [AvaloniaFact]

@@ -229,6 +229,7 @@ public static class MediaProject
                      }))
             {
                 var fi = new FileInfo(path);
+                if (!fi.Exists) continue; // removed since it was listed
                 // Totals count every file enumerated, including ones whose stem lost the
                 // collision, so TotalBytes can exceed the sum of ByStem lengths.
                 total += fi.Length;

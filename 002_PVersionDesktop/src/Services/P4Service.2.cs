@@ -172,9 +172,11 @@ public sealed partial class P4Service
                 File.SetAttributes(dest, FileAttributes.Normal);
                 File.SetLastWriteTimeUtc(dest, DateTime.UtcNow);
             }
+            // A tracked stray was opened for delete above, which already took it off the disk.
             foreach (var r in strays)
             {
                 string f = Path.Combine(target, r);
+                if (!File.Exists(f)) continue;
                 File.SetAttributes(f, FileAttributes.Normal);
                 File.Delete(f);
             }

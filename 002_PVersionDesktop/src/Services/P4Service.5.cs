@@ -330,7 +330,7 @@ public sealed partial class P4Service
                     if (seen < ProgressNumbers.SentBefore(plan, named))
                     {
                         seen = ProgressNumbers.SentBefore(plan, named);
-                        samples.Clear();
+                        lock (samples) samples.Clear();
                     }
                     // Only file numbers the send plan covers are mapped to a path; beyond the plan
                     // the previous path is kept.

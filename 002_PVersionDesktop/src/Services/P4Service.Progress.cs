@@ -152,16 +152,23 @@ internal static class FileSync
     public static void Slide(Queue<(DateTime At, long Bytes)> samples, long bytesNow)
     {
         var now = DateTime.UtcNow;
-        samples.Enqueue((now, bytesNow));
-        while (samples.Count > 2 && now - samples.Peek().At > Window) samples.Dequeue();
+        lock (samples)
+        {
+            samples.Enqueue((now, bytesNow));
+            while (samples.Count > 2 && now - samples.Peek().At > Window) samples.Dequeue();
+        }
     }
 
     /// <summary>Bytes per second between the oldest and the newest sample; 0 until there are two.</summary>
     public static long RateOf(Queue<(DateTime At, long Bytes)> samples)
     {
-        if (samples.Count < 2) return 0;
-        var first = samples.Peek();
-        var last = samples.Last();
+        (DateTime At, long Bytes) first, last;
+        lock (samples)
+        {
+            if (samples.Count < 2) return 0;
+            first = samples.Peek();
+            last = samples.Last();
+        }
         var seconds = (last.At - first.At).TotalSeconds;
         return seconds <= 0 ? 0 : Math.Max(0, (long)((last.Bytes - first.Bytes) / seconds));
     }

@@ -373,10 +373,10 @@ public static class UnrealTools
         await RunEditor(cmd, uproject,
             ["-run=ResavePackages", "-fixupredirects", "-autocheckout", "-projectonly", "-unattended"], null, ct);
 
-        // Each output line that contains " -> " is cut from its "OK " or "HATA " marker onward.
-        // Otherwise the engine's log prefix would stay in the text. A line with neither marker
-        // gives IndexOf -1 and so a start index of -1, which throws.
-        var renamedCnt = lines.Where(l => l.Contains(" -> ")).Select(l => l[(l.IndexOf("OK ") >= 0 ? l.IndexOf("OK ") : l.IndexOf("HATA "))..]).ToList();
+        // Each output line that contains " -> " and one of the "OK " or "HATA " markers is cut from
+        // that marker onward. Otherwise the engine's log prefix would stay in the text. Other
+        // engine lines with an arrow are left out.
+        var renamedCnt = lines.Where(l => l.Contains(" -> ") && (l.Contains("OK ") || l.Contains("HATA "))).Select(l => l[(l.IndexOf("OK ") >= 0 ? l.IndexOf("OK ") : l.IndexOf("HATA "))..]).ToList();
         return (bad == 0, string.Join("\n", renamedCnt));
     }
 
@@ -446,6 +446,8 @@ public static class UnrealTools
             if (!psi.ArgumentList.Contains(a)) psi.ArgumentList.Add(a);
 
         using var p = Process.Start(psi)!;
+        // A cancel ends the editor tree too; the awaits below throw and leave it running otherwise.
+        using var killOnCancel = ct.Register(() => { try { p.Kill(entireProcessTree: true); } catch { } });
         var lines = new List<string>();
         // Stderr is drained in the background. Without this, a full stderr pipe could block the
         // editor while it is writing to stdout.

@@ -19,7 +19,7 @@ public sealed class Updater(ConsoleClient console, AppSettings settings)
     {
         public bool Any => AppFile is not null || P4VFile is not null;
 
-        public string Title => AppVersion is null
+        public string Title => AppFile is null
             ? L.T("PVersion araç güncellemesi hazır")
             : L.T("PVersion {0} hazır", AppVersion);
     }
@@ -41,9 +41,8 @@ public sealed class Updater(ConsoleClient console, AppSettings settings)
         }
 
         var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(settings.P4VExe);
-        // Only major.minor is kept, so Newer can never report a P4V update that changes only the
-        // build number.
-        return new Version(info.FileMajorPart, info.FileMinorPart);
+        // The build number is kept, so Newer can compare a three-part offer with it.
+        return new Version(info.FileMajorPart, info.FileMinorPart, info.FileBuildPart);
     }
 
     /// <summary>Compares major.minor, and the build number too when the offered version has one.</summary>
@@ -106,8 +105,8 @@ public sealed class Updater(ConsoleClient console, AppSettings settings)
             }
         }
 
-        // Versions are taken from the manifest even for the half that was not fetched, so Title
-        // can name an app version when only P4V is ready.
+        // Versions are taken from the manifest even for the half that was not fetched; Title
+        // names the app version only when the app file is ready.
         Ready = appFile is null && p4vFile is null
             ? null
             : new Plan(appFile, m.App?.Version, p4vFile, m.P4V?.Version);

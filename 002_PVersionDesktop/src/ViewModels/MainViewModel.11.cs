@@ -51,7 +51,9 @@ public partial class MainViewModel : ObservableObject
             // video project reuses the cached scan instead of walking the originals folder again.
             if (IsVideoProject && (_originals == null || DateTime.UtcNow - _originalsAt > TimeSpan.FromMinutes(1)))
             {
-                _originals = await Task.Run(() => MediaProject.Index(root));
+                var index = await Task.Run(() => MediaProject.Index(root));
+                if (gen != _filesGen) return;
+                _originals = index;
                 _originalsAt = DateTime.UtcNow;
             }
 

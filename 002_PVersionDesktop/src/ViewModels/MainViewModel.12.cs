@@ -348,9 +348,10 @@ public partial class MainViewModel : ObservableObject
         var before = PluginUpdateNote;
         if (await UpdatePluginIfNewerAsync(busyAlready: false) == null)
         {
-            // "Up to date" is written only if no other note was set during the attempt, a plugin
-            // is installed, and it is not a test build.
-            if (PluginUpdateNote == before
+            // "Up to date" is written only if no other note was set during the attempt, no other
+            // operation holds Busy (a newer plugin then waits for the next try), a plugin is
+            // installed, and it is not a test build.
+            if (PluginUpdateNote == before && !Busy
                 && PluginUpdate.ReadVersion(PluginUpdate.PluginDir(p.LocalRoot)) != null
                 && !UnrealPlugin.IsTestInstall(p.LocalRoot))
                 PluginUpdateNote = Stamp(L.T("Eklenti güncel."));

@@ -41,7 +41,7 @@ public partial class MainViewModel : ObservableObject
         /// <summary>Zaten bu PC'deki sette açık; açmaya gerek kalmadı.</summary>
         public bool Opened => !Row.Offline && !Row.Change.StartsWith("locked:");
         /// <summary>Gönderilebilir mi; uyarılı bir şey varsa hayır, tik kaldırılır.</summary>
-        public bool CanSend => Opened && !Conflict && !BadName && !NeedsNewFirst && !OnServerToo && LockedBy.Length == 0;
+        public bool CanSend => Opened && !Conflict && !BadName && !Redirector && !NeedsNewFirst && !OnServerToo && LockedBy.Length == 0;
         /// <summary>Tik kaldırılmışsa neden; tıklamanın yaptığı şey başlığında duruyordu, kişi denemeden öğrenemiyordu.</summary>
         public string Reason => OnServerToo ? L.T("sunucuda da var; 'Sunucuda da var' listesinden birini seç") :
             Redirector ? L.T("eski adın yönlendirmesi; Bırak ile kaldır") :

@@ -167,7 +167,7 @@ public partial class MainViewModel : ObservableObject
             else if (!quiet) SetStatus(L.T("Rafa kaldırılamadı: {0}", LastLine(r.Text)), "bad");
             else Say(L.T("Otomatik raf yapılamadı: {0}", LastLine(r.Text)));
         }
-        catch (Exception e) { if (!quiet) SetStatus(L.T("Rafa kaldırılamadı: {0}", e.Message), "bad"); }
+        catch (Exception e) { if (!quiet) SetStatus(L.T("Rafa kaldırılamadı: {0}", e.Message), "bad"); else Say(L.T("Otomatik raf yapılamadı: {0}", e.Message)); }
         finally { if (!quiet) Busy = false; }
     }
 

@@ -313,7 +313,7 @@ public partial class MainViewModel : ObservableObject
             // about files held back by their names.
             if (BlockedCount > 0) SentStatus([]);
         }
-        catch (Exception ex) { SetStatus(L.T("Gönderim takıldı: {0}", ex.Message), "bad"); }
+        catch (Exception ex) { EndBar(); SetStatus(L.T("Gönderim takıldı: {0}", ex.Message), "bad"); }
         finally { Busy = false; }
     }
 
@@ -341,7 +341,7 @@ public partial class MainViewModel : ObservableObject
             if (!r.Ok) { SetStatus(L.T("Gönderilemedi: {0}", LastLine(r.Text)), "bad"); return; }
             if (BlockedCount > 0) SentStatus([]);
         }
-        catch (Exception e) { SetStatus(L.T("Gönderim takıldı: {0}", e.Message), "bad"); }
+        catch (Exception e) { EndBar(); SetStatus(L.T("Gönderim takıldı: {0}", e.Message), "bad"); }
         finally { Busy = false; }
     }
 

@@ -115,6 +115,7 @@ public partial class MainViewModel
         }
         catch (Exception e)
         {
+            EndBar();
             SetStatus(L.T("Gönderim takıldı: {0}", e.Message), "bad");
             return new SendOutcome(false, 0, held, false, Status);
         }

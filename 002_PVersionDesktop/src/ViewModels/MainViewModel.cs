@@ -31,8 +31,9 @@ public sealed partial class MainViewModel : ObservableObject
     internal async Task<int> SyncPreviewsAsync(ProjectSetting p, int max = 400)
     {
         // WaitAsync(0) makes this a try-once gate: if another preview pass is already running,
-        // this call returns 0 at once instead of queueing, so passes never overlap or pile up.
-        if (!await _previewGate.WaitAsync(0)) return 0;
+        // this call returns 0 at once instead of queueing, so passes never overlap or pile up; its
+        // number is forgotten so a later call tries it again.
+        if (!await _previewGate.WaitAsync(0)) { _previewsAt.Remove(p.ProjectId); return 0; }
         var sent = 0;
         try
         {

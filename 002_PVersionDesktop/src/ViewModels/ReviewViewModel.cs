@@ -305,7 +305,8 @@ public sealed partial class ReviewViewModel : ObservableObject
     internal static string FormatMoment(long ms)
     {
         if (ms < 0) return "";
-        var seconds = ms / 1000.0;
+        // Rounded to tenths first, so 59.95 s carries to the next minute.
+        var seconds = Math.Round(ms / 100.0) / 10;
         var total = (long)(seconds / 60);
         var rest = seconds - total * 60;
         // Yaz kutusuna (en fazla 7 krkt) sığsın, TimeSpan'ın uzun

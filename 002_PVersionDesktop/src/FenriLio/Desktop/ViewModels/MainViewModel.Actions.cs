@@ -107,8 +107,9 @@ public partial class MainViewModel : ObservableObject
                         FileVersions.Add(row);
                 });
             }
-            catch
+            catch (Exception ex)
             {
+                AppLog.Write("dosya geçmişi okunamadı: " + ex.Message);
             }
         });
     }
