@@ -163,6 +163,14 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
 
     static MainViewModel.ChangeItem Row(MainViewModel vm, string name) => vm.MyFiles.Single(f => f.Name == name);
 
+    /// <summary>Opens the folder on the Files page and waits for the file's tile.</summary>
+    static async Task<MainViewModel.FileTile> Tile(MainViewModel vm, string folder, string name)
+    {
+        vm.OpenFolderCommand.Execute(folder);
+        await Until(() => vm.FilesEntries.Any(e => e.Name == name), folder + " is listed");
+        return (MainViewModel.FileTile)vm.FilesEntries.Single(e => e.Name == name);
+    }
+
     /// <summary>A mouse click on the window's shown button with that text; waits for the command it runs.</summary>
     static async Task Click(MainWindow window, string text)
     {
@@ -386,9 +394,7 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
     public async Task AProjectSearchThatLeavesOutThePickedFileEmptiesThePanel()
     {
         var vm = await stand.Vm();
-        vm.OpenFolderCommand.Execute("Art");
-        await Until(() => vm.FilesEntries.Any(e => e.Name == "hero.png"), "Art is listed");
-        vm.SelectedTile = (MainViewModel.FileTile)vm.FilesEntries.Single(e => e.Name == "hero.png");
+        vm.SelectedTile = await Tile(vm, "Art", "hero.png");
         vm.AiSearchFake = _ => new() { Results = [new() { DepotFile = "//Game/Art/notes.txt", Rev = 1 }] };
         await vm.SearchProjectCommand.ExecuteAsync("notes");
         vm.AiSearchFake = null;
@@ -401,9 +407,7 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
     public async Task DeleteTakesASubmittedFileOffTheDiskAndTheDepot()
     {
         var vm = await stand.Vm();
-        vm.OpenFolderCommand.Execute("del");
-        await Until(() => vm.FilesEntries.Any(e => e.Name == "d.txt"), "del is listed");
-        vm.AskDeleteCommand.Execute(vm.FilesEntries.Single(e => e.Name == "d.txt"));
+        vm.AskDeleteCommand.Execute(await Tile(vm, "del", "d.txt"));
         Assert.Equal("d.txt bilgisayarından ve sunucudan silinsin mi?", vm.DeleteQuestion);
         await vm.ConfirmDeleteCommand.ExecuteAsync(null);
 
@@ -439,9 +443,7 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
     public async Task AMarkSavedReachesTheConsoleAndComesBackAfterAReload()
     {
         var vm = await stand.Vm();
-        vm.OpenFolderCommand.Execute("mark");
-        await Until(() => vm.FilesEntries.Any(e => e.Name == "m.txt"), "mark is listed");
-        vm.SelectedTile = (MainViewModel.FileTile)vm.FilesEntries.Single(e => e.Name == "m.txt");
+        vm.SelectedTile = await Tile(vm, "mark", "m.txt");
         vm.SetMarkStatusCommand.Execute("review");
         (vm.MarkTags, vm.MarkNote) = ("gece, final", "renk");
         await vm.SaveMarkCommand.ExecuteAsync(null);

@@ -345,6 +345,24 @@ public class P4SendTests : P4Test
         Assert.Equal("alice", File.ReadAllText(theirs.Backup));
         Assert.Empty(await P4.MyOpened(alice));
     }
+
+    [Fact]
+    public async Task PluginUpdateSendsTheNewPackageAndDeletesWhatItNoLongerHolds()
+    {
+        var alice = await Join("alice");
+        await Send(alice, "plugin 1", ("Plugins/PVersion/PVersion.uplugin", "{ \"Version\": 1 }"), ("Plugins/PVersion/Old.dll", "o"), ("Plugins/PVersion/Keep.txt", "k"));
+        var pkg = TestSetup.Folder();
+        File.WriteAllText(Path.Combine(pkg, "PVersion.uplugin"), "{ \"Version\": 2, \"VersionName\": \"1.2\" }");
+        File.WriteAllText(Path.Combine(pkg, "Keep.txt"), "k2");
+
+        var o = await P4.UpdatePlugin(alice, new PluginUpdate.Package(2, "1.2", "console", pkg), default, TestSetup.Folder());
+        Assert.Equal(PluginUpdate.Result.Updated, o.Result);
+        Assert.Equal("delete", (await P4.FactsOf(alice, "//Game/Plugins/PVersion/Old.dll"))!.HeadAction);
+        var bob = await Join("bob");
+        await Pull(bob);
+        Assert.Equal("k2", Read(bob, "Plugins/PVersion/Keep.txt"));
+        Assert.False(File.Exists(Local(bob, "Plugins/PVersion/Old.dll")));
+    }
 }
 
 public class P4ShelfAndHistoryTests : P4Test
@@ -423,23 +441,5 @@ public class P4ShelfAndHistoryTests : P4Test
         Assert.False(ReadOnly(alice, "a.txt"));
         await P4.UseCheckouts(alice);
         Assert.False(await P4.AllWrite(alice));
-    }
-
-    [Fact]
-    public async Task PluginUpdateSendsTheNewPackageAndDeletesWhatItNoLongerHolds()
-    {
-        var alice = await Join("alice");
-        await Send(alice, "plugin 1", ("Plugins/PVersion/PVersion.uplugin", "{ \"Version\": 1 }"), ("Plugins/PVersion/Old.dll", "o"), ("Plugins/PVersion/Keep.txt", "k"));
-        var pkg = TestSetup.Folder();
-        File.WriteAllText(Path.Combine(pkg, "PVersion.uplugin"), "{ \"Version\": 2, \"VersionName\": \"1.2\" }");
-        File.WriteAllText(Path.Combine(pkg, "Keep.txt"), "k2");
-
-        var o = await P4.UpdatePlugin(alice, new PluginUpdate.Package(2, "1.2", "console", pkg), default, TestSetup.Folder());
-        Assert.Equal(PluginUpdate.Result.Updated, o.Result);
-        Assert.Equal("delete", (await P4.FactsOf(alice, "//Game/Plugins/PVersion/Old.dll"))!.HeadAction);
-        var bob = await Join("bob");
-        await Pull(bob);
-        Assert.Equal("k2", Read(bob, "Plugins/PVersion/Keep.txt"));
-        Assert.False(File.Exists(Local(bob, "Plugins/PVersion/Old.dll")));
     }
 }
