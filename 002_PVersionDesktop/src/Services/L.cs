@@ -570,7 +570,7 @@ public static class L
         ["Durdur"] = "Stop",
         ["Bunu sor"] = "Ask about this",
 
-        // --- Settings page view (SettingsPage.axaml) ------------------------
+        // --- Settings window (SettingsWindow.axaml) ------------------------
         ["PVersion · Ayarlar"] = "PVersion · Settings",
         ["Gönderilmemiş işi saatte bir rafa kaldır"] = "Shelve work that is not submitted every hour",
         ["Raf, işi göndermeden sunucuda saklar: bilgisayar bozulsa da kaybolmaz, başka bilgisayarından alabilirsin. Ekip görmez."] = "The shelf keeps your work on the server without submitting it: nothing is lost if your computer fails, and you can pick it up on another computer. The team does not see it.",
@@ -581,7 +581,7 @@ public static class L
         ["Çıkış yapınca bu bilgisayarın oturumu konsolda da kapanır; tekrar kullanmak için tarayıcıdan onay gerekir. Diğer bilgisayarlardaki oturumları konsolda Hesabım → Oturumlarım'dan kapatabilirsin."] = "Signing out also closes this computer's session in the console; to use it again you approve in the browser. You can close sessions on other computers in the console under My account → My sessions.",
         ["Güncellemeyi denetle"] = "Check for updates",
 
-        // --- Windows (PVersion.Desktop/ActionPipe.cs) ----------------------
+        // --- Programs holding files open during an update ----------------
         [" ve {0} dosya daha"] = " and {0} more",
         ["Son güncel almada {0} dosya bilgisayarına yazılamadı ({1}): dosya açıktı ya da yerinde başka bir kopya vardı. {2} uygulamasını kapatıp yeniden Güncelle ve aç."] = "The last update could not write {0} files to this computer ({1}): the file was open, or another copy was in its place. Close {2}, then click Update and open again.",
         ["Son güncel almada {0} dosya bilgisayarına yazılamadı ({1}): dosya başka bir programda açıktı ya da yerinde başka bir kopya vardı. Dosyayı açık tutan programı kapatıp yeniden Güncelle ve aç."] = "The last update could not write {0} files to this computer ({1}): the file was open in another program, or another copy was in its place. Close the program that has it open, then click Update and open again.",
@@ -591,7 +591,7 @@ public static class L
         ["{0} açık ve sunucudan bu programın dosyası gelecek. Dosya {0} içinde açıksa önce kaydet ve programı kapat: açık kalırsa bir sonraki kaydetme ekibin yeni sürümünün üstüne yazar. Yine de almak için Güncelle ve aç'a bir kez daha bas."] = "{0} is open, and the update brings one of its files. If that file is open in {0}, save it and close the program first: left open, its next save writes over the team's newer version. To update anyway, click Update and open once more.",
         ["Son güncel almada {0} dosya bilgisayarına yazılamadı. {1} uygulamasını kapatıp yeniden Güncelle ve aç."] = "The last update could not write {0} files to this computer. Close {1}, then click Update and open again.",
 
-        // --- Project check (ViewModels.cs) ----------------------------------
+        // --- Project check --------------------------------------------------
         ["Projeyi denetle"] = "Check project",
         ["Bütün projeyi sunucuyla karşılaştırır: önce güncel alır, diskte eksik dosyaları yeniden indirir, habersiz değişiklikleri ve yeni dosyaları Değişikliklerim'e alır, adı düzeltilmesi gerekenleri gösterir. Hiçbir şey kendiliğinden gönderilmez; Unreal kapalı olmalı."] = "Compares the whole project with the server: updates first, downloads files missing on disk again, puts unnoticed changes and new files in My changes, and shows names that must be fixed. Nothing is submitted by itself; Unreal must be closed.",
         ["Bütün projeyi sunucuyla karşılaştırır ve güvenle düzeltilebileni düzeltir; hiçbir şey kendiliğinden gönderilmez"] = "Compares the whole project with the server and fixes what can be fixed safely; nothing is submitted by itself",
@@ -848,7 +848,7 @@ public static class L
         ["PVersion eklentisi {0} sürümüne güncellenemedi: {1}. Değişiklikler geri alındı; daha sonra yeniden denenecek."] = "The PVersion plugin could not be updated to {0}: {1}. The changes were undone; it will be tried again later.",
         ["Eklenti güncellemesi denetlenemedi: {0}"] = "The plugin update could not be checked: {0}",
 
-        // --- View explorer (ExplorerView.axaml.cs) ----------------------
+        // --- View explorer ----------------------------------------------
         ["Dosyalar"] = "Files",
         ["Geçmiş"] = "History",
         ["Projendeki dosyalar, küçük resimleriyle. Birine tıkla: kimde, hangi sürüm, son değişiklikler."] = "Your project's files with their pictures. Click one: who has it, which version, the latest changes.",
@@ -880,7 +880,7 @@ public static class L
         ["Bilgisayarın ayarı"] = "As the computer is set",
         ["Menüyü daralt ya da aç (Ctrl+B)"] = "Fold or open the menu (Ctrl+B)",
 
-        // --- Examine / Review drawer (ExplorerView.axaml.cs) ---------------
+        // --- Examine / Review drawer ---------------------------------------
         ["İncele: resmin üzerine çizerek not düş"] = "Review: draw on the picture to leave a note",
         ["Onayla: bu sürümü onaylandı olarak işaretle"] = "Approve: mark this version as approved",
         ["Liste"] = "List",
@@ -915,7 +915,7 @@ public static class L
         ["sunucuda sürüm {0}"] = "version {0} on the server",
         ["sende {0}, sunucuda {1}"] = "you have {0}, the server {1}",
 
-        // --- View review panel (ExplorerView.axaml.cs) ----------------------
+        // --- View review panel ----------------------------------------------
         ["Değişti"] = "Changed",
         ["Silindi"] = "Deleted",
         ["Sende yok"] = "Not here",
@@ -936,7 +936,7 @@ public static class L
         ["Orijinali bu bilgisayarda bulunamadı (aynı adla Orijinaller klasöründe olmalı)."] = "Its original was not found on this computer (it should be in the Originals folder under the same name).",
         ["proje klasörü"] = "project folder",
 
-        // --- Folder filters (ExplorerViewModel) ----------------------------
+        // --- Folder filters ------------------------------------------------
         ["Tümü"] = "All",
         ["Görsel"] = "Image",
         ["Video"] = "Video",
@@ -944,7 +944,7 @@ public static class L
         ["Belge"] = "Document",
         ["Diğer"] = "Other",
 
-        // --- View explorer status messages (ExplorerView.axaml.cs) -----------
+        // --- View explorer status messages -----------------------------------
         ["Dosya açılamadı: {0}"] = "Could not open the file: {0}",
         ["Video düzeni hazır ({0} klasör). Kamera orijinallerini {1} klasörüne koy: bu bilgisayarda kalır, sunucuya gitmez. Ekip Proxy klasöründekilerle çalışır."] = "The video layout is ready ({0} folders). Put the camera originals in the {1} folder: they stay on this computer and never go to the server. The team works with what is in the Proxy folder.",
         ["Video düzeni kurulamadı: {0}"] = "Could not set up the video layout: {0}",
@@ -957,7 +957,7 @@ public static class L
         ["Klasör okunamadı: {0}"] = "Could not read the folder: {0}",
         ["{0} yeni gönderim sende henüz yok."] = "{0} new submits are not on your computer yet.",
 
-        // --- Activity counters, explorer headings (ExplorerViewModel) ---
+        // --- Activity counters, explorer headings ---
         ["{0} değişti"] = "{0} changed",
         ["{0} eklendi"] = "{0} added",
         ["{0} silindi"] = "{0} deleted",
@@ -970,11 +970,11 @@ public static class L
         ["Sunucudaki alınamadı: {0}"] = "Could not get the server's version: {0}",
         ["Klasörde göster: Finder'da seçili açılır, adını orada değiştirebilirsin."] = "Show in folder: opens in Finder with it selected; you can rename it there.",
 
-        // --- Tray (PVersion.Mac) ------------------------------------
+        // --- Tray (macOS) ------------------------------------------
         ["Sunucuya gitmeyen iş yalnızca bu bilgisayarda. Menü çubuğundaki simgeden Sunucuya gönder'e basabilirsin."] = "Work that has not gone to the server is only on this computer. You can press Submit to server from the menu bar icon.",
         ["güncelleme başlatılamadı"] = "the update could not be started",
 
-        // --- View model (PersonalityViewModel.cs) --------------
+        // --- View model (macOS wording) ------------------------
         ["Bilgisayar açılınca başlat"] = "Start when the computer starts",
         ["PVersion menü çubuğunda bekler; durum ve bildirimler hep güncel kalır."] = "PVersion waits in the menu bar; the status and notifications stay current.",
         ["Otomatik (sistem dili)"] = "Automatic (system language)",
@@ -1015,7 +1015,7 @@ public static class L
         ["\"{0}\" işareti kaldırıldı."] = "Mark \"{0}\" removed.",
         ["İşaret kaldırılamadı: {0}"] = "The mark could not be removed: {0}",
 
-        // --- Examine workspace (ExamineView.axaml) --------------
+        // --- Review window (ReviewWindow.axaml) -----------------
         ["PVersion · İncele"] = "PVersion · Review",
         ["İncele"] = "Review",
         ["Resmin üzerine çizerek not düş; ekibin notlarını gör"] = "Draw on the picture and leave a note; see the team's notes",
