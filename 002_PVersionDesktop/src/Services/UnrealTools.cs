@@ -69,9 +69,9 @@ public static class UnrealTools
 
         try
         {
-            var baz = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Epic Games");
-            if (Directory.Exists(baz))
-                foreach (var d in Directory.GetDirectories(baz, "UE_*"))
+            var epicGames = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Epic Games");
+            if (Directory.Exists(epicGames))
+                foreach (var d in Directory.GetDirectories(epicGames, "UE_*"))
                     found.Add(new Install(Path.GetFileName(d)[3..], d));
         }
         catch { }
@@ -376,8 +376,8 @@ public static class UnrealTools
         // Each output line that contains " -> " and one of the "OK " or "HATA " markers is cut from
         // that marker onward. Otherwise the engine's log prefix would stay in the text. Other
         // engine lines with an arrow are left out.
-        var renamedCnt = lines.Where(l => l.Contains(" -> ") && (l.Contains("OK ") || l.Contains("HATA "))).Select(l => l[(l.IndexOf("OK ") >= 0 ? l.IndexOf("OK ") : l.IndexOf("HATA "))..]).ToList();
-        return (bad == 0, string.Join("\n", renamedCnt));
+        var renamedLines = lines.Where(l => l.Contains(" -> ") && (l.Contains("OK ") || l.Contains("HATA "))).Select(l => l[(l.IndexOf("OK ") >= 0 ? l.IndexOf("OK ") : l.IndexOf("HATA "))..]).ToList();
+        return (bad == 0, string.Join("\n", renamedLines));
     }
 
     public static string LogFile => Path.Combine(AppSettings.Dir, "unreal-rename.log");
@@ -397,10 +397,10 @@ public static class UnrealTools
             // Only the first 64 KiB are read. A shorter file just yields fewer bytes, with no
             // exception.
             int n = s.ReadAtLeast(buf, buf.Length, throwOnEndOfStream: false);
-            var @as = buf.AsSpan(0, n);
+            var header = buf.AsSpan(0, n);
             // The package is counted as a redirector when the class name appears as bytes in that
             // header region.
-            return @as.IndexOf("ObjectRedirector"u8) >= 0;
+            return header.IndexOf("ObjectRedirector"u8) >= 0;
         }
         catch { return false; }
     }
