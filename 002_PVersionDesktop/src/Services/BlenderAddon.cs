@@ -342,9 +342,9 @@ public static class BlenderAddon
     {
         try
         {
-            var args = new ProcessStartInfo(b.Program!) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
-            foreach (var a in new[] { "--background", "--python-expr", EnableScript }) args.ArgumentList.Add(a);
-            using var p = Process.Start(args)!;
+            var psi = new ProcessStartInfo(b.Program!) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
+            foreach (var a in new[] { "--background", "--python-expr", EnableScript }) psi.ArgumentList.Add(a);
+            using var p = Process.Start(psi)!;
             // Both streams are read while the process runs, so a full pipe buffer cannot block
             // Blender before it exits.
             var output = p.StandardOutput.ReadToEndAsync();
