@@ -165,8 +165,7 @@ public sealed class Updater(ConsoleClient console, AppSettings settings)
             // of the full URL when the URL parses.
             if (url != sources[^1])
             {
-                Uri? u;
-                AppLog.Write($"Güncelleme {(Uri.TryCreate(url, UriKind.Absolute, out u) ? u!.Host : url)} adresinden alınamadı ({last.Message}); konsoldan deneniyor.");
+                AppLog.Write($"Güncelleme {(Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : url)} adresinden alınamadı ({last.Message}); konsoldan deneniyor.");
             }
         }
 
@@ -212,7 +211,7 @@ public sealed class Updater(ConsoleClient console, AppSettings settings)
         if (p.AppFile is not null && !OperatingSystem.IsWindows())
         {
             log?.Report(L.T("Uygulama güncelleniyor; birkaç saniye sonra yeniden açılır."));
-            if (!Updater.StartMacSwap(p.AppFile))
+            if (!StartMacSwap(p.AppFile))
             {
                 throw new Exception(L.T("güncelleme başlatılamadı"));
             }
@@ -226,7 +225,7 @@ public sealed class Updater(ConsoleClient console, AppSettings settings)
             // UseShellExecute lets Windows show the elevation prompt the setup may need; Ready
             // stays set because the app is expected to close.
             System.Diagnostics.Process.Start(
-                new System.Diagnostics.ProcessStartInfo(p.AppFile, Updater.SetupArguments(L.Lang))
+                new System.Diagnostics.ProcessStartInfo(p.AppFile, SetupArguments(L.Lang))
                 { UseShellExecute = true });
             return true;
         }
