@@ -30,9 +30,7 @@ public static class PluginUpdate {
     /// <summary>Beside the plugin: the sha256 of the zip this copy was derived from.</summary>
     public const string StampName = "package.sha256";
 
-    /// <summary>
-    /// The text is a translation key passed through L.T, so it stays as written.
-    /// </summary>
+    /// <summary>The description of the change that puts this package into a project.</summary>
     public static string Description(Package pkg) => L.T("PVersion eklentisi {0}", pkg.Text);
 
     /// <summary>Where an installed engine's plugin lives, below the engine root.</summary>
@@ -130,13 +128,10 @@ public static class PluginUpdate {
         return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(f)).ToLowerInvariant();
     }
 
-    /// <summary>
-    /// Change holds how far the version moved; HeldBy lists what keeps the plugin from being
-    /// replaced.
-    /// </summary>
     public enum Result { Updated, UpToDate, NotInstalled, TestInstall, HeldByOthers, OpenHere, Failed }
 
-    /// <summary>What an update attempt came to.</summary>
+    /// <summary>What an update attempt came to. Change holds how far the version moved; HeldBy lists what keeps
+    /// the plugin from being replaced.</summary>
     public sealed record Outcome(Result Result, int Change = 0, IReadOnlyList<string>? HeldBy = null,
                                   string Detail = "", PluginVersion? Installed = null);
 }
