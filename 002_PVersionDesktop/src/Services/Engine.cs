@@ -256,15 +256,15 @@ public static class Engine
             case EngineKind.Unreal:
                 // Detect has just found at least one .uproject, so First does not throw unless the
                 // folder changes in between.
-                var un = Directory.GetFiles(p.LocalRoot, "*.uproject").First();
-                var exe = UnrealTools.EditorFor(un, null);
+                var uproject = Directory.GetFiles(p.LocalRoot, "*.uproject").First();
+                var exe = UnrealTools.EditorFor(uproject, null);
                 if (exe != null)
                 {
                     Process.Start(new ProcessStartInfo(exe) {
-                        UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe)!, ArgumentList = { un } });
+                        UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe)!, ArgumentList = { uproject } });
                 }
-                else Process.Start(new ProcessStartInfo(un) { UseShellExecute = true });
-                return L.T("Unreal açılıyor: {0}", Path.GetFileName(un));
+                else Process.Start(new ProcessStartInfo(uproject) { UseShellExecute = true });
+                return L.T("Unreal açılıyor: {0}", Path.GetFileName(uproject));
             case EngineKind.Unity:
                 // Sürümün kendi exe'siyle doğrudan açılıyor; sürüm kurulu
                 // değilse klasör açılıp kullanıcı Hub'a yönlendiriliyor
