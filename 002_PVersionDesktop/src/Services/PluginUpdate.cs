@@ -113,10 +113,10 @@ public static class PluginUpdate {
             // so a half-unpacked copy is never reused.
             if (!await Task.Run(() => PluginBuild.Unpack(zip, engine, downloadRoot), ct)) return null;
             File.WriteAllText(stamp, sum);
-            var v2 = ReadVersion(pkgDir);
+            var unpacked = ReadVersion(pkgDir);
             // The returned version comes from the unpacked .uplugin, not from the offer, and the
             // hash recorded is the one actually computed.
-            return v2 == null ? null : new Package(v2.Version, v2.Name, "console", pkgDir, sum);
+            return unpacked == null ? null : new Package(unpacked.Version, unpacked.Name, "console", pkgDir, sum);
         } finally { try { File.Delete(zip); } catch { } }
     }
 
