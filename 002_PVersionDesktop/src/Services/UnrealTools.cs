@@ -217,21 +217,21 @@ public static class UnrealTools
     /// olup olmadığına bakar, sonra .uproject içindeki Plugins listesine.</summary>
     public static PluginState Plugin(string uproject, string? engineDir, string name)
     {
-        string? p = null;
+        string? uplugin = null;
         if (engineDir != null)
         {
             var pl = Path.Combine(engineDir, @"Engine\Plugins");
             // Known locations are tried before a full recursive search. The first hit is used.
             foreach (var d in new[] { Path.Combine(pl, "Experimental", name), Path.Combine(pl, "Editor", name), Path.Combine(pl, name) })
-                if (File.Exists(Path.Combine(d, name + ".uplugin"))) { p = Path.Combine(d, name + ".uplugin"); break; }
+                if (File.Exists(Path.Combine(d, name + ".uplugin"))) { uplugin = Path.Combine(d, name + ".uplugin"); break; }
             // Marketplace'ten kurulu olanlar başka klasörlere inebilir; tüm alt klasörlerde aranır
-            if (p == null)
-                try { p = Directory.Exists(pl) ? Directory.EnumerateFiles(pl, name + ".uplugin", SearchOption.AllDirectories).FirstOrDefault() : null; }
+            if (uplugin == null)
+                try { uplugin = Directory.Exists(pl) ? Directory.EnumerateFiles(pl, name + ".uplugin", SearchOption.AllDirectories).FirstOrDefault() : null; }
                 catch { }
             // Once an engine root is given, a plugin absent from it is reported Missing whatever
             // the .uproject says. Without an engine root, only the project and the default are
             // checked.
-            if (p == null) return PluginState.Missing;
+            if (uplugin == null) return PluginState.Missing;
         }
 
         // Projede açık mı?
@@ -247,9 +247,9 @@ public static class UnrealTools
         // Listede yoksa eklentinin kendi varsayılanı belirler
         try
         {
-            if (p != null)
+            if (uplugin != null)
             {
-                using var doc = JsonDocument.Parse(File.ReadAllText(p), new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
+                using var doc = JsonDocument.Parse(File.ReadAllText(uplugin), new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
                 if (doc.RootElement.TryGetProperty("EnabledByDefault", out var e) && e.ValueKind == JsonValueKind.True) return PluginState.On;
             }
         }
