@@ -47,7 +47,7 @@ public static class MediaProject
         return null;
     }
 
-    /// <summary>A video project: footage exists and it is NOT a script project (_aep etc.).
+    /// <summary>A video project: footage exists and it is NOT an Unreal or Unity project.
     /// Detection looks at NAMES, never by opening files.</summary>
     public static bool IsVideo(string root) =>
         OriginalsDir(root) != null && Engine.Detect(root) == EngineKind.None;
