@@ -75,9 +75,9 @@ public sealed partial class ConsoleClient
         [JsonPropertyName("user")]       public string User      { get; set; } = "";
     }
 
-    /// The body of this machine's presence report. Legacy consoles get no engine fields.
+    /// The body of this machine's presence report. An incomplete report gets no engine fields.
     public static Dictionary<string, object?> PresenceBody(string projectId, string version, int? pending, int? nameBlocked, int? syncFailed,
-        DateTimeOffset? lastAudit = null, AuditCounts? audit = null, string? engineVersion = null, string? engineAssociation = null, bool legacy = false)
+        DateTimeOffset? lastAudit = null, AuditCounts? audit = null, string? engineVersion = null, string? engineAssociation = null, bool incomplete = false)
     {
         // The audit key is always present in the body, and it holds JSON null when no audit counts
         // are given.
@@ -104,9 +104,9 @@ public sealed partial class ConsoleClient
             ["last_audit"] = lastAudit?.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
             ["audit"] = auditBody,
         };
-        // Legacy consoles return here, before any engine key is added, so those consoles never see
-        // the engine fields.
-        if (legacy)
+        // An incomplete report returns here, before any engine key is added, so the console never
+        // sees engine fields that were not checked.
+        if (incomplete)
             return body;
         // Empty or null engine values are left out entirely rather than sent as empty strings.
         if (!string.IsNullOrEmpty(engineVersion))
