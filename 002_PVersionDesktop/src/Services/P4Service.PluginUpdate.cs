@@ -70,8 +70,7 @@ public sealed partial class P4Service
                 want[rel] = file;
         }
 
-        var ftask = Run(p, null, ct, "-ztag", "fstat", "-T", "depotFile,headAction,headRev", dir + "...");
-        var fstat = await ftask;
+        var fstat = await Run(p, null, ct, "-ztag", "fstat", "-T", "depotFile,headAction,headRev", dir + "...");
         var fstatTagged = Tagged(fstat.Out);
         var tracked = new HashSet<string>(cmp);
         foreach (var t in fstatTagged)

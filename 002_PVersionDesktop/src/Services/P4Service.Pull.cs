@@ -69,7 +69,6 @@ public sealed partial class P4Service
         string? current = null;
         var earlier = 0L;
         var samples = new Queue<(DateTime At, long Bytes)>();
-        var seen = 0L;
 
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var watch = Task.Run(async () =>

@@ -17,12 +17,11 @@ public sealed partial class P4Service
     {
         var g = await Run(p, null, ct, "-ztag", "fstat", "-Ro", "-e", no.ToString(),
             "-T", "depotFile,clientFile,action", "//" + p.Depot + "/...");
-        var pending = Tagged(g.Out)
+        return Tagged(g.Out)
             .Where(t => t.ContainsKey("depotFile"))
             .OrderBy(t => t["depotFile"], StringComparer.Ordinal)
             .Select(t =>
             {
-                var depot = t["depotFile"];
                 var action = t.GetValueOrDefault("action", "");
                 var local = t.GetValueOrDefault("clientFile", "");
                 long size = 0;
@@ -37,7 +36,6 @@ public sealed partial class P4Service
                     catch { }
                 return (Path: local, Bytes: size);
             }).ToList();
-        return pending;
     }
 
     /// <summary>genel ilerleme yüzdesi × toplam = gidilen bayt; bayttan dosyaya</summary>
