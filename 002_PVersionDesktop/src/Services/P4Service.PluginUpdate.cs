@@ -87,7 +87,7 @@ public sealed partial class P4Service
         // Files already open here must match what this update would do to them: edit needs a
         // tracked file that stays, add an untracked file that is new, delete a tracked file that
         // goes. Any other action stops the update with OpenHere rather than silently changing it.
-        foreach (var (rDepot, (act, _scope)) in mine)
+        foreach (var (rDepot, (act, _)) in mine)
         {
             string r = Rel(rDepot);
             bool ok = act switch
@@ -202,11 +202,11 @@ public sealed partial class P4Service
             var submitted = await Run(p, null, ct, "submit", "-c", cl);
             Ok(submitted);
             WipeQuietly(backup);
-            int cx = SubmittedChange(submitted);
-            AppLog.Write($"Unreal eklentisi {installed.Text} → {pkg.Text} ({pkg.Source}): {edits.Count} değişti, {adds.Count} yeni, {deletes.Count} silindi, {mine.Count} zaten açıktı; CL {(cx > 0 ? cx : no)}");
+            int submittedNo = SubmittedChange(submitted);
+            AppLog.Write($"Unreal eklentisi {installed.Text} → {pkg.Text} ({pkg.Source}): {edits.Count} değişti, {adds.Count} yeni, {deletes.Count} silindi, {mine.Count} zaten açıktı; CL {(submittedNo > 0 ? submittedNo : no)}");
             // The change number reported by submit is preferred, since the server may renumber the
             // change on submit; the created number is the fallback.
-            return new PluginUpdate.Outcome(PluginUpdate.Result.Updated, cx > 0 ? cx : no, null, "", PluginUpdate.ReadVersion(target));
+            return new PluginUpdate.Outcome(PluginUpdate.Result.Updated, submittedNo > 0 ? submittedNo : no, null, "", PluginUpdate.ReadVersion(target));
         }
         catch (Exception ex)
         {

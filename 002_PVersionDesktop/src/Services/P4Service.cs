@@ -105,11 +105,11 @@ public sealed partial class P4Service(AppSettings settings)
         }
         File.Move(file + ".tmp", file, true);
         progress?.Report(L.T("P4V kuruluyor; Windows yönetici onayı isterse Evet de."));
-        var done2 = await RunElevated(file, "/passive /norestart", ct);
-        switch (done2)
+        var exitCode = await RunElevated(file, "/passive /norestart", ct);
+        switch (exitCode)
         {
             case 0: case 3010: break;
-            default: throw new Exception(L.T("P4V kurulumu {0} koduyla bitti", done2));
+            default: throw new Exception(L.T("P4V kurulumu {0} koduyla bitti", exitCode));
         }
         if (!P4VInstalled) throw new Exception(L.T("kurulum bitti ama P4V bulunamadı"));
         try { File.Delete(file); } catch { }
