@@ -41,9 +41,9 @@ public sealed partial class P4Service
     public async Task<int> TidyEmptyChanges(ProjectSetting p, CancellationToken ct = default)
     {
         // Only this user's pending changes in this workspace are considered.
-        var g = await Run(p, null, ct, "-ztag", "changes", "-l", "-s", "pending", "-u", p.User, "-c", p.Workspace);
+        var pending = await Run(p, null, ct, "-ztag", "changes", "-l", "-s", "pending", "-u", p.User, "-c", p.Workspace);
         var gone = 0;
-        foreach (var t in Tagged(g.Out))
+        foreach (var t in Tagged(pending.Out))
         {
             if (!t.TryGetValue("change", out var no)) continue;
             var desc = t.GetValueOrDefault("desc", "");

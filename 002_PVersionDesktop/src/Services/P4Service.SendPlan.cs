@@ -15,9 +15,9 @@ public sealed partial class P4Service
     private async Task<List<(string Path, long Bytes)>> SendPlan(
         ProjectSetting p, int no, CancellationToken ct)
     {
-        var g = await Run(p, null, ct, "-ztag", "fstat", "-Ro", "-e", no.ToString(),
+        var opened = await Run(p, null, ct, "-ztag", "fstat", "-Ro", "-e", no.ToString(),
             "-T", "depotFile,clientFile,action", "//" + p.Depot + "/...");
-        return Tagged(g.Out)
+        return Tagged(opened.Out)
             .Where(t => t.ContainsKey("depotFile"))
             .OrderBy(t => t["depotFile"], StringComparer.Ordinal)
             .Select(t =>

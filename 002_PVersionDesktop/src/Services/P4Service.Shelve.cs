@@ -16,8 +16,8 @@ public sealed partial class P4Service
 
     public async Task<int> ShelfChange(ProjectSetting p, bool create, CancellationToken ct = default)
     {
-        var g = await Run(p, null, ct, "-ztag", "changes", "-l", "-s", "pending", "-u", p.User, "-c", p.Workspace);
-        foreach (var t in Tagged(g.Out))
+        var pending = await Run(p, null, ct, "-ztag", "changes", "-l", "-s", "pending", "-u", p.User, "-c", p.Workspace);
+        foreach (var t in Tagged(pending.Out))
             if (IsShelf(t.GetValueOrDefault("desc", "")) && int.TryParse(t.GetValueOrDefault("change"), out var no))
                 return no;
         // The first pending change found with the shelf prefix is reused, so there is at most one
