@@ -63,10 +63,10 @@ public sealed partial class P4Service
         rep.NameBlocked.AddRange(fresh.Where(f => !GoodName(f.depot)).Select(f => f.local));
 
         // Ad kuralına takılan diğer dosyalar da eklenir (klasörler sayılmaz).
-        var emptied = await Task.Run(() =>
+        var misnamed = await Task.Run(() =>
             NameCheck.Scan(p.LocalRoot).Where(i => !i.IsDir).Select(i => i.FullPath).ToList(), ct);
         // Paths already blocked from the add step are not listed twice; the check ignores case.
-        rep.NameBlocked.AddRange(emptied.Where(s => !rep.NameBlocked.Contains(s, StringComparer.OrdinalIgnoreCase)));
+        rep.NameBlocked.AddRange(misnamed.Where(s => !rep.NameBlocked.Contains(s, StringComparer.OrdinalIgnoreCase)));
 
         var good = fresh.Where(f => GoodName(f.depot)).ToList();
         if (good.Count > 0)
