@@ -114,8 +114,8 @@ public sealed partial class P4Service
     {
         var (files, bytes) = measure(p, began);
         var done = Math.Min(totalBytes, earlier + bytes);
-        FileSync.Slide(samples, done);
-        return new SyncState(Math.Min(files, total), total, done, totalBytes, FileSync.RateOf(samples), current ?? "");
+        TransferRate.Slide(samples, done);
+        return new SyncState(Math.Min(files, total), total, done, totalBytes, TransferRate.RateOf(samples), current ?? "");
     }
 
     /// <summary>Where the file is on this computer, and whether it differs from the revision this workspace has.</summary>
@@ -145,7 +145,7 @@ internal static class DepotFile
 }
 
 /// <summary>Transfer speed from byte counts sampled over the last few seconds.</summary>
-internal static class FileSync
+internal static class TransferRate
 {
     private static readonly TimeSpan Window = TimeSpan.FromSeconds(5);
 
@@ -216,8 +216,8 @@ internal static class ConsoleHost
                     if (moved >= 0)
                     {
                         if (!counted) { counted = true; Interlocked.Increment(ref _counting); }
-                        FileSync.Slide(rate, moved);
-                        onTransferLine(L.T("{0} {1} · {2}", P4Service.SizeText(moved), L.T(verb), P4Service.SpeedText(FileSync.RateOf(rate))));
+                        TransferRate.Slide(rate, moved);
+                        onTransferLine(L.T("{0} {1} · {2}", P4Service.SizeText(moved), L.T(verb), P4Service.SpeedText(TransferRate.RateOf(rate))));
                     }
                     await Task.Delay(750);
                 }

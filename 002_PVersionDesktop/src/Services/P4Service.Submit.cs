@@ -311,8 +311,8 @@ public sealed partial class P4Service
                 if (current is not { Length: > 0 } file || IsQuiet || !File.Exists(file)) continue;
                 long now;
                 try { now = new FileInfo(file).Length; } catch (IOException) { continue; }
-                FileSync.Slide(samples, seen + now);
-                progress.Report(new SyncState(named, total, seen + now, totalBytes, FileSync.RateOf(samples), file));
+                TransferRate.Slide(samples, seen + now);
+                progress.Report(new SyncState(named, total, seen + now, totalBytes, TransferRate.RateOf(samples), file));
             }
         });
         Result r;
@@ -335,9 +335,9 @@ public sealed partial class P4Service
                     // Only file numbers the send plan covers are mapped to a path; beyond the plan
                     // the previous path is kept.
                     if (named <= plan.Count) current = plan[named - 1].Path;
-                    progress.Report(new SyncState(named, total, seen, totalBytes, FileSync.RateOf(samples), current ?? ""));
+                    progress.Report(new SyncState(named, total, seen, totalBytes, TransferRate.RateOf(samples), current ?? ""));
                 }
-            }, process => ConsoleHost.Attach(process, p, samples, "göndererek", l => progress.Report(new SyncState(named, total, seen, totalBytes, FileSync.RateOf(samples), current ?? "", Transfer: l))), "submit", "-c", no.ToString());
+            }, process => ConsoleHost.Attach(process, p, samples, "göndererek", l => progress.Report(new SyncState(named, total, seen, totalBytes, TransferRate.RateOf(samples), current ?? "", Transfer: l))), "submit", "-c", no.ToString());
         }
         finally { stop.Cancel(); await watch; }
         // A final full report is sent, since the last file line may come before its bytes are
