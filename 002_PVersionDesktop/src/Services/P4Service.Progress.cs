@@ -24,7 +24,7 @@ public sealed partial class P4Service
     }
 
     /// <summary>True while the running p4's own byte counts are being reported, so no estimate is needed.</summary>
-    private static bool IsQuiet => ConsoleHost.Counting;
+    private static bool IsQuiet => TransferWatch.Counting;
 
     /// <summary>
     /// Runs p4 with progress indicators and hands each line of its output on as it comes. Cancelling stops p4.
@@ -196,7 +196,7 @@ internal static class ProgressNumbers
 /// Watches a running p4 from outside: the bytes it has moved so far, read from the system (Windows' IO counters,
 /// /proc on Linux), turned into a transfer line while it runs.
 /// </summary>
-internal static class ConsoleHost
+internal static class TransferWatch
 {
     private static int _counting;
 

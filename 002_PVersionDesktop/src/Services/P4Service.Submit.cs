@@ -337,7 +337,7 @@ public sealed partial class P4Service
                     if (named <= plan.Count) current = plan[named - 1].Path;
                     progress.Report(new SyncState(named, total, seen, totalBytes, TransferRate.RateOf(samples), current ?? ""));
                 }
-            }, process => ConsoleHost.Attach(process, p, samples, "göndererek", l => progress.Report(new SyncState(named, total, seen, totalBytes, TransferRate.RateOf(samples), current ?? "", Transfer: l))), "submit", "-c", no.ToString());
+            }, process => TransferWatch.Attach(process, p, samples, "göndererek", l => progress.Report(new SyncState(named, total, seen, totalBytes, TransferRate.RateOf(samples), current ?? "", Transfer: l))), "submit", "-c", no.ToString());
         }
         finally { stop.Cancel(); await watch; }
         // A final full report is sent, since the last file line may come before its bytes are
