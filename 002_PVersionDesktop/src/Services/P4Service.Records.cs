@@ -54,7 +54,7 @@ public sealed partial class P4Service
     public sealed record ShelfRow(int Change, string Workspace, string Machine, DateTimeOffset Time, int Files)
     {
         /// <summary>
-        /// Day and month only, in the machine's local time zone.
+        /// Day, month and time without the year, in the machine's local time zone.
         /// </summary>
         public string When => Time.ToLocalTime().ToString("dd.MM HH:mm");
     }

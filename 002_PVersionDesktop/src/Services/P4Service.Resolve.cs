@@ -34,9 +34,9 @@ public sealed partial class P4Service
         return r with { Backup = backup };
     }
 
-    /// <summary>OkData'da gömülü dize tırnağı/kontrol içermez</summary>
+    /// <summary>True when the depot path holds only ASCII letters, digits, spaces and / . _ - ( ).</summary>
     public static bool GoodName(string depotPath) =>
-        System.Text.RegularExpressions.Regex.IsMatch(depotPath, @"^[A-Za-z0-9/._\- ()]+$");
+        Regex.IsMatch(depotPath, @"^[A-Za-z0-9/._\- ()]+$");
 
     public async Task<int> TidyEmptyChanges(ProjectSetting p, CancellationToken ct = default)
     {
