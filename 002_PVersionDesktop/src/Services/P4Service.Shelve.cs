@@ -22,7 +22,7 @@ public sealed partial class P4Service
                 return no;
         // The first pending change found with the shelf prefix is reused, so there is at most one
         // new shelf per call; 0 means none exists and none was created.
-        return create ? await NewChange(p, "PVersion rafi - " + Environment.MachineName, ct) : 0;
+        return create ? await NewChange(p, ShelfLabel + " - " + Environment.MachineName, ct) : 0;
     }
 
     /// <summary>Yaprakları rafa alır, çalışma kopyasından ayırır; feature raline dokunmaz</summary>
