@@ -4,8 +4,6 @@ namespace PVersion.Desktop.Services;
 
 public sealed partial class P4Service
 {
-    public sealed partial record Discarded;
-
     public sealed record Deleted(bool Ok, int Change, string Why, IReadOnlyList<string> Left);
 
     public sealed record DiskState(string DepotPath, string Local, string Status)

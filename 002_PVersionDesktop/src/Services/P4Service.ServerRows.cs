@@ -92,5 +92,5 @@ public sealed partial class P4Service
         public bool   OnServer   => HeadRev > 0 && HeadAction is not ("delete" or "move/delete" or "purge" or "archive");
     }
 
-    public sealed partial record Discarded(bool Ok, string Local, string Why);
+    public sealed record Discarded(bool Ok, string Local, string Why);
 }
