@@ -24,7 +24,7 @@ public sealed partial class P4Service
     }
 
     /// <summary>True while the running p4's own byte counts are being reported, so no estimate is needed.</summary>
-    private static bool IsQuiet => ConsoleHost.Counting;
+    private static bool IsQuiet => TransferWatch.Counting;
 
     /// <summary>
     /// Runs p4 with progress indicators and hands each line of its output on as it comes. Cancelling stops p4.
@@ -114,8 +114,8 @@ public sealed partial class P4Service
     {
         var (files, bytes) = measure(p, began);
         var done = Math.Min(totalBytes, earlier + bytes);
-        FileSync.Slide(samples, done);
-        return new SyncState(Math.Min(files, total), total, done, totalBytes, FileSync.RateOf(samples), current ?? "");
+        TransferRate.Slide(samples, done);
+        return new SyncState(Math.Min(files, total), total, done, totalBytes, TransferRate.RateOf(samples), current ?? "");
     }
 
     /// <summary>Where the file is on this computer, and whether it differs from the revision this workspace has.</summary>
@@ -145,7 +145,7 @@ internal static class DepotFile
 }
 
 /// <summary>Transfer speed from byte counts sampled over the last few seconds.</summary>
-internal static class FileSync
+internal static class TransferRate
 {
     private static readonly TimeSpan Window = TimeSpan.FromSeconds(5);
 
@@ -196,7 +196,7 @@ internal static class ProgressNumbers
 /// Watches a running p4 from outside: the bytes it has moved so far, read from the system (Windows' IO counters,
 /// /proc on Linux), turned into a transfer line while it runs.
 /// </summary>
-internal static class ConsoleHost
+internal static class TransferWatch
 {
     private static int _counting;
 
@@ -216,8 +216,8 @@ internal static class ConsoleHost
                     if (moved >= 0)
                     {
                         if (!counted) { counted = true; Interlocked.Increment(ref _counting); }
-                        FileSync.Slide(rate, moved);
-                        onTransferLine(L.T("{0} {1} · {2}", P4Service.SizeText(moved), L.T(verb), P4Service.SpeedText(FileSync.RateOf(rate))));
+                        TransferRate.Slide(rate, moved);
+                        onTransferLine(L.T("{0} {1} · {2}", P4Service.SizeText(moved), L.T(verb), P4Service.SpeedText(TransferRate.RateOf(rate))));
                     }
                     await Task.Delay(750);
                 }

@@ -34,16 +34,16 @@ public sealed partial class P4Service
         return r with { Backup = backup };
     }
 
-    /// <summary>OkData'da gömülü dize tırnağı/kontrol içermez</summary>
+    /// <summary>True when the depot path holds only ASCII letters, digits, spaces and / . _ - ( ).</summary>
     public static bool GoodName(string depotPath) =>
-        System.Text.RegularExpressions.Regex.IsMatch(depotPath, @"^[A-Za-z0-9/._\- ()]+$");
+        Regex.IsMatch(depotPath, @"^[A-Za-z0-9/._\- ()]+$");
 
     public async Task<int> TidyEmptyChanges(ProjectSetting p, CancellationToken ct = default)
     {
         // Only this user's pending changes in this workspace are considered.
-        var g = await Run(p, null, ct, "-ztag", "changes", "-l", "-s", "pending", "-u", p.User, "-c", p.Workspace);
+        var pending = await Run(p, null, ct, "-ztag", "changes", "-l", "-s", "pending", "-u", p.User, "-c", p.Workspace);
         var gone = 0;
-        foreach (var t in Tagged(g.Out))
+        foreach (var t in Tagged(pending.Out))
         {
             if (!t.TryGetValue("change", out var no)) continue;
             var desc = t.GetValueOrDefault("desc", "");

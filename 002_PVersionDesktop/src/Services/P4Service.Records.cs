@@ -4,8 +4,6 @@ namespace PVersion.Desktop.Services;
 
 public sealed partial class P4Service
 {
-    public sealed partial record Discarded;
-
     public sealed record Deleted(bool Ok, int Change, string Why, IReadOnlyList<string> Left);
 
     public sealed record DiskState(string DepotPath, string Local, string Status)
@@ -54,7 +52,7 @@ public sealed partial class P4Service
     public sealed record ShelfRow(int Change, string Workspace, string Machine, DateTimeOffset Time, int Files)
     {
         /// <summary>
-        /// Day and month only, in the machine's local time zone.
+        /// Day, month and time without the year, in the machine's local time zone.
         /// </summary>
         public string When => Time.ToLocalTime().ToString("dd.MM HH:mm");
     }
