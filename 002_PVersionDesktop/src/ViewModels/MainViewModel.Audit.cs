@@ -92,13 +92,13 @@ public partial class MainViewModel
     private void DismissAudit() { AuditOpen = false; CancelForceRedownload(); }
 
     // İlgili sekmeye geçer; denetim penceresindeki düğmeler pencereyi de kapatır.
-    [RelayCommand] private void ShowMyChanges() => NavIndex = 0;
-    [RelayCommand] private void ShowNames() => NavIndex = 4;
+    [RelayCommand] private void ShowMyChanges() => NavIndex = NavChanges;
+    [RelayCommand] private void ShowNames() => NavIndex = NavNames;
     /// <summary>
     /// Closing through DismissAudit also cancels a pending force-redownload confirmation.
     /// </summary>
-    [RelayCommand] private void AuditShowChanges() { NavIndex = 0; DismissAudit(); }
-    [RelayCommand] private void AuditShowNames() { NavIndex = 4; DismissAudit(); }
+    [RelayCommand] private void AuditShowChanges() { NavIndex = NavChanges; DismissAudit(); }
+    [RelayCommand] private void AuditShowNames() { NavIndex = NavNames; DismissAudit(); }
 
     // Arka plandaki durum sorgusu çalışıyorsa bitmesini (en çok bir dakika) bekler.
     private async Task WaitForCheckAsync()

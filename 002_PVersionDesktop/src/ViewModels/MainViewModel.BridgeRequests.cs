@@ -328,7 +328,7 @@ public partial class MainViewModel : ObservableObject
         }
         // Unknown tab names keep the current tab, and the tab only changes while a project view is
         // showing.
-        if (ShowProject) NavIndex = tab switch { "changes" => 0, "server" => 2, "team" => 3, "names" => 4, _ => NavIndex };
+        if (ShowProject) NavIndex = tab switch { "changes" => NavChanges, "server" => NavHistory, "team" => NavTeam, "names" => NavNames, _ => NavIndex };
         FocusRequested?.Invoke();
         // thisProject tells the plugin whether its project is now the selected one; it stays false
         // for an unknown project, or when Busy kept the selection from changing.

@@ -267,7 +267,7 @@ public partial class MainViewModel : ObservableObject
     {
         SendArmed = false;
         _sendPending = null;
-        NavIndex = 4;
+        NavIndex = NavNames;
         SetStatus(L.T("Gönderilmedi. Adları düzelt, sonra yeniden gönder."), "warn");
     }
 

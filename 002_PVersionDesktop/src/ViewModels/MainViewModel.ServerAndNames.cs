@@ -237,8 +237,8 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     void FixNames()
     {
-        // Index 4 is the file names tab that the status message points to.
-        NavIndex = 4;
+        // NavNames is the file names tab that the status message points to.
+        NavIndex = NavNames;
         if (NameIssues.Count > 0)
             SetStatus(L.T("Önerilen adlarla düzelt'e bas ({0} kapalı olmalı); sonra yeniden gönder.", EngineName), "warn");
     }
