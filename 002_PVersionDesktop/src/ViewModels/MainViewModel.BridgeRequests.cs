@@ -110,7 +110,7 @@ public partial class MainViewModel : ObservableObject
             var version = UnrealTools.ProjectFile(root) is { } puInstalled ? UnrealPlugin.VersionFor(puInstalled) : null;
 
             var page = await PluginOfferAsync(p);
-            var offer = page.Item1;
+            var offer = page.best;
             if (offer is not null && version is not null)
             {
                 try

@@ -13,11 +13,11 @@ public partial class MainViewModel : ObservableObject
         (engines ?? Enumerable.Empty<ConsoleClient.MemberEngine>())
         .OfType<ConsoleClient.MemberEngine>()
         .Where(e => !string.Equals(e.User ?? "", me ?? "", StringComparison.OrdinalIgnoreCase))
-        .Select(e => (string.IsNullOrEmpty(e.Name) ? string.IsNullOrEmpty(e.Email) ? e.User ?? "" : e.Email : e.Name,
-                      Services.UnrealVersion.Parse(e.EngineVersion)))
-        .Where(x => x.Item2 != null && x.Item1.Length > 0)
-        .GroupBy(x => x.Item1)
-        .Select(g => (Name: g.Key, Ver: g.Max(x => x.Item2)!))
+        .Select(e => (Who: string.IsNullOrEmpty(e.Name) ? string.IsNullOrEmpty(e.Email) ? e.User ?? "" : e.Email : e.Name,
+                      Ver: Services.UnrealVersion.Parse(e.EngineVersion)))
+        .Where(x => x.Ver != null && x.Who.Length > 0)
+        .GroupBy(x => x.Who)
+        .Select(g => (Who: g.Key, Ver: g.Max(x => x.Ver)!))
         .ToList();
 
     /// <summary>The first few names, then "+n kişi" for the rest: enough to know whom, short enough to read aloud.</summary>
@@ -47,7 +47,7 @@ public partial class MainViewModel : ObservableObject
             // The cached pair is (time asked, list). A default entry has a null list, so a project
             // never asked is always fetched; otherwise only force or an entry older than
             // TeamEnginesEvery asks again.
-            if (force || cached.Item2 is null || DateTime.UtcNow - cached.Item1 > TeamEnginesEvery)
+            if (force || cached.Engine is null || DateTime.UtcNow - cached.At > TeamEnginesEvery)
             {
                 try
                 {
@@ -65,13 +65,13 @@ public partial class MainViewModel : ObservableObject
                     AppLog.Write("ekibin Unreal sürümleri alınamadı: " + e.Message);
                     // An earlier list is kept when there was one, so a passing failure does not
                     // wipe a warning that was already known.
-                    cached = (DateTime.UtcNow, cached.Item2 ?? new ConsoleClient.EngineList());  // a failure is remembered too, so the console is not asked again at once
+                    cached = (DateTime.UtcNow, cached.Engine ?? new ConsoleClient.EngineList());  // a failure is remembered too, so the console is not asked again at once
                 }
                 _teamEngines[setting.ProjectId] = cached;
             }
             if (!ReferenceEquals(Selected?.Setting, setting)) return;         // the developer changed project while we were asking
 
-            EvaluateTeamEngines(cached.Item2, setting.User, setting.ProjectId);
+            EvaluateTeamEngines(cached.Engine, setting.User, setting.ProjectId);
         }
         catch (Exception e) { AppLog.Write("Unreal sürüm karşılaştırması yapılamadı: " + e); }
         finally { if (setting != null && _engineCheckingFor == setting.ProjectId) _engineCheckingFor = null; }
