@@ -19,9 +19,9 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task ConfirmUndoAsync()
     {
-        // A null _undoPending or one that doesn't deconstruct into a change and description just
+        // A null _undoPending or one that doesn't deconstruct into a change and depot path just
         // disarms the prompt. Nothing is sent to the server in that case.
-        if (Selected == null || _undoPending is not (var cl, var desc))
+        if (Selected == null || _undoPending is not (var change, var depotPath))
         {
             UndoArmed = false;
             return;
@@ -33,7 +33,7 @@ public partial class MainViewModel : ObservableObject
         {
             Busy = true;
             SetStatus(L.T("Sunucuda geri alınıyor…"), "muted");
-            var undone = await _console.Undo(p.ProjectId, cl, desc);
+            var undone = await _console.Undo(p.ProjectId, change, depotPath);
             // If nothing was undone and some files were blocked, stop here without pulling or
             // refreshing, since the local copy has nothing new to receive.
             if (undone.Files.Count == 0 && undone.Blocked.Count > 0)

@@ -198,7 +198,7 @@ public partial class MainViewModel : ObservableObject
 
     [ObservableProperty]
     private bool undoArmed;
-    private (int Id, string Description)? _undoPending;
+    private (int Change, string DepotPath)? _undoPending;
     /// <summary>
     /// What's showing in the right-hand panel, or null when nothing's open.
     ///
