@@ -283,15 +283,15 @@ public partial class MainViewModel
         {
             Busy = true;
             SetStatus(L.T("Gönderilmemiş değişiklikler aranıyor…"), "muted");
-            var some = await _p4.FindLocalWork(p);
+            var work = await _p4.FindLocalWork(p);
             // Kept until confirm or cancel. Confirm uses exactly this snapshot of local work to
             // decide what to keep.
-            _forceWork = some;
-            var damaged = some.Damaged.Count > 0
-                ? " " + L.T("{0} dosya bozuk görünüyor (salt okunur ama sunucudakinden farklı); onlar da yeniden indirilir.", some.Damaged.Count) : "";
-            ForceQuestion = (some.Count > 0
+            _forceWork = work;
+            var damaged = work.Damaged.Count > 0
+                ? " " + L.T("{0} dosya bozuk görünüyor (salt okunur ama sunucudakinden farklı); onlar da yeniden indirilir.", work.Damaged.Count) : "";
+            ForceQuestion = (work.Count > 0
                 ? L.T("Gönderilmemiş {0} dosya var: {1}. Bu dosyalardaki gönderilmemiş değişiklikler korunur; geri kalan her şey sunucudan yeniden indirilir.",
-                    some.Count, Names(some.Names.ToList()))
+                    work.Count, Names(work.Names.ToList()))
                 : L.T("Gönderilmemiş değişiklik yok. Projedeki bütün dosyalar sunucudan yeniden indirilecek; büyük projede uzun sürer.")) + damaged;
             ForceArmed = true;
             SetStatus(L.T("Tümünü yeniden indirmek için onay bekleniyor."), "muted");
@@ -315,10 +315,10 @@ public partial class MainViewModel
     {
         // The pending work and the armed flag are cleared before any check. A second confirm then
         // finds null and does nothing, and a failed attempt needs a fresh AskForceRedownload.
-        var some = _forceWork;
+        var work = _forceWork;
         ForceArmed = false;
         _forceWork = null;
-        if (some == null || Selected == null || Busy) return;
+        if (work == null || Selected == null || Busy) return;
         var p = Selected.Setting;
         if (P4Service.UnrealOpenOn(p))
         {
@@ -341,7 +341,7 @@ public partial class MainViewModel
                 Progress = x.Total > 0 ? x.Done * 100.0 / x.Total : 0;
                 ProgressText = L.T("Yeniden indiriliyor: {0}/{1}", x.Done.ToString("N0", L.Culture), x.Total.ToString("N0", L.Culture));
             });
-            var (done, total, failed, stopped) = await _p4.ForceRedownload(p, some, progress, cts.Token);
+            var (done, total, failed, stopped) = await _p4.ForceRedownload(p, work, progress, cts.Token);
             EndBar();
             p.LastAudit = DateTimeOffset.Now;
             (p.Audit ??= new AuditCounts()).Redownloaded += done;
@@ -356,8 +356,8 @@ public partial class MainViewModel
             AuditNote = text;
             // The open and new files found before the run were left alone, so they are listed
             // here.
-            AuditDetail = some.Opened.Count + some.New.Count > 0
-                ? L.T("Açık {0} dosyaya ve {1} yeni dosyaya dokunulmadı.", some.Opened.Count, some.New.Count) : "";
+            AuditDetail = work.Opened.Count + work.New.Count > 0
+                ? L.T("Açık {0} dosyaya ve {1} yeni dosyaya dokunulmadı.", work.Opened.Count, work.New.Count) : "";
             AuditNamesVisible = HasNameIssues;
             AuditOpen = true;
             Say(text);
@@ -434,7 +434,7 @@ public partial class MainViewModel
             + (localNote.Length > 0 ? " " + localNote : "");
         Say(SyncProblemNote);
         // At most 20 failure lines are written, so a large failed pull does not flood the log.
-        foreach (var all in failed.Take(20)) AppLog.Write("yazılamadı: " + all);
+        foreach (var line in failed.Take(20)) AppLog.Write("yazılamadı: " + line);
         _ = ReportProblemsAsync(p);
     }
 

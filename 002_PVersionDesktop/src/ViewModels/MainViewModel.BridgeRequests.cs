@@ -107,7 +107,7 @@ public partial class MainViewModel : ObservableObject
 
             // No project file or no version found for it leaves version null, and then no package
             // is downloaded and the trial check is skipped.
-            var version = UnrealTools.ProjectFile(root) is { } puInstalled ? UnrealPlugin.VersionFor(puInstalled) : null;
+            var version = UnrealTools.ProjectFile(root) is { } uproject ? UnrealPlugin.VersionFor(uproject) : null;
 
             var page = await PluginOfferAsync(p);
             var offer = page.best;
@@ -145,10 +145,10 @@ public partial class MainViewModel : ObservableObject
                 var mine = PluginUpdate.ReadVersion(PluginUpdate.PluginDir(root));
                 if (mine is not null)
                 {
-                    var sealedInfo = UnrealPlugin.PackageFor(packages ?? UnrealPlugin.PackagesDir, version);
-                    if (sealedInfo is not null)
+                    var packageDir = UnrealPlugin.PackageFor(packages ?? UnrealPlugin.PackagesDir, version);
+                    if (packageDir is not null)
                     {
-                        var theirs = PluginUpdate.ReadVersion(sealedInfo);
+                        var theirs = PluginUpdate.ReadVersion(packageDir);
                         // The two-minute window comes from _replaceTrialAskedAt: the first press
                         // sets it and returns, and a second press within two minutes falls through
                         // to install over the trial build.

@@ -54,12 +54,12 @@ public partial class MainViewModel : ObservableObject
             // it and use "Güncelle ve aç" to bring the old versions down.
             if (!P4Service.UnrealOpenOn(p))
             {
-                var (rs, ng) = await PullAsync(p);
-                NoteSyncResult(p, rs);
+                var (pulled, updated) = await PullAsync(p);
+                NoteSyncResult(p, pulled);
                 // A null result means PullAsync caught a cancellation. It does not mean the sync
                 // failed.
-                if (rs == null) Say(L.T("Güncel alma durduruldu; Güncelle ve aç kaldığı yerden devam eder."));
-                else if (rs.Ok) Say(ng == 0 ? L.T("Kopyan güncel.") : L.T("{0:N0} dosya güncellendi.", ng));
+                if (pulled == null) Say(L.T("Güncel alma durduruldu; Güncelle ve aç kaldığı yerden devam eder."));
+                else if (pulled.Ok) Say(updated == 0 ? L.T("Kopyan güncel.") : L.T("{0:N0} dosya güncellendi.", updated));
             }
             else
                 Say(L.T("{0} açık; kapatıp Güncelle ve aç deyince önceki sürümler bilgisayarına gelir.", EngineName));

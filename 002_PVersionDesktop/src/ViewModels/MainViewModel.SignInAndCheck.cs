@@ -143,12 +143,12 @@ public partial class MainViewModel : ObservableObject
     private async Task MoveOffPortAsync()
     {
         // A null result leaves the console address and saved settings unchanged.
-        var key = await ConsoleClient.PortlessAddress(_settings.ConsoleUrl, null, CancellationToken.None);
-        if (key is null) return;
-        AppLog.Write($"Konsol adresi güncellendi: {_settings.ConsoleUrl} → {key}");
-        _settings.ConsoleUrl = key;
+        var address = await ConsoleClient.PortlessAddress(_settings.ConsoleUrl, null, CancellationToken.None);
+        if (address is null) return;
+        AppLog.Write($"Konsol adresi güncellendi: {_settings.ConsoleUrl} → {address}");
+        _settings.ConsoleUrl = address;
         _settings.Save();
-        ConsoleUrl = key;
+        ConsoleUrl = address;
     }
 
     [RelayCommand]

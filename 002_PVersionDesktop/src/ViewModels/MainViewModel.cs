@@ -37,10 +37,10 @@ public sealed partial class MainViewModel : ObservableObject
         var sent = 0;
         try
         {
-            var eve = PreviewsFake != null ? PreviewsFake("//" + p.Depot + "/") : await _console.Previews(p.ProjectId, "//" + p.Depot + "/");
-            if (!eve.Enabled) { lock (_aiOff) _aiOff.Add(p.ProjectId); return 0; }
+            var list = PreviewsFake != null ? PreviewsFake("//" + p.Depot + "/") : await _console.Previews(p.ProjectId, "//" + p.Depot + "/");
+            if (!list.Enabled) { lock (_aiOff) _aiOff.Add(p.ProjectId); return 0; }
 
-            var have = new HashSet<string>(eve.Previews.Select(x => x.DepotFile + "#" + x.Rev), StringComparer.OrdinalIgnoreCase);
+            var have = new HashSet<string>(list.Previews.Select(x => x.DepotFile + "#" + x.Rev), StringComparer.OrdinalIgnoreCase);
             var synced = SyncedFake != null ? SyncedFake() : await _p4.SyncedFiles(p);
             // Only files fully synced to head and not deleted qualify. A key is depot path plus
             // "#" plus revision, e.g. "//d/a.png#3", so a new revision of a file that already has
