@@ -74,8 +74,7 @@ public partial class MainViewModel : ObservableObject
             // A mark already on that revision is reused so its other fields go back to the console
             // unchanged; only the status is replaced. Without one, a fresh mark is built for this
             // file and revision.
-            var file = (await MarksOfFile(p, depot)).FirstOrDefault(m => m.Rev == rev) ?? new ConsoleClient.FileMark { DepotFile = depot, Rev = rev };
-            var body = file;
+            var body = (await MarksOfFile(p, depot)).FirstOrDefault(m => m.Rev == rev) ?? new ConsoleClient.FileMark { DepotFile = depot, Rev = rev };
             body.DepotFile = depot;
             // An empty status is sent as is and reads as removing the mark, which is why the
             // message below tells the two apart.

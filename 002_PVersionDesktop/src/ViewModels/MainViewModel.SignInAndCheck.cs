@@ -220,8 +220,7 @@ public partial class MainViewModel : ObservableObject
             var start = await _console.StartDevice();
             // An 8-character code is shown split in half for readability. For example, "ABCD1234"
             // becomes "ABCD-1234". Other lengths are shown as they are.
-            var shown = start.UserCode.Length == 8 ? $"{start.UserCode[..4]}-{start.UserCode[4..]}" : start.UserCode;
-            DeviceCode = shown;
+            DeviceCode = start.UserCode.Length == 8 ? $"{start.UserCode[..4]}-{start.UserCode[4..]}" : start.UserCode;
             SetStatus(L.T("Tarayıcıda açılan sayfada kodu onayla."), "muted");
             Process.Start(new ProcessStartInfo(start.Url) { UseShellExecute = true });
 
