@@ -16,21 +16,21 @@ public partial class MainViewModel : ObservableObject
     private bool _billingDismissed;
     private bool _billingEnded;
     /// <summary>
-    /// A quiet note when the FenriLio server hasn't answered in a while.
+    /// True when the project's server can't be reached or was stopped because the subscription
+    /// ended; the status bar then warns and server actions are off.
     /// </summary>
     [ObservableProperty] private bool serverDown;
     // ---- Finding Blender ---------------------------------------------------
 
     /// <summary>
-    /// True while the folder is being picked or the add-on is being installed,
-    /// so the button can be spelled out instead of just spinning.
+    /// True while the add-on is being installed, so the install button can't be
+    /// pressed again meanwhile.
     /// </summary>
     [ObservableProperty] private bool blenderInstalling;
     private string _behindFor;
     private string _serverRefreshedFor;
-    // Set while holding back the Refresh shown to the team. Guards against it
-    // running again before it's answered — where one would clear the dot and
-    // the other would put it straight back.
+    // Set while the server refresh runs. Guards against it running again
+    // before it's answered.
     private bool _refreshingServer;
     [ObservableProperty]
     private bool isUnrealProject;
@@ -63,17 +63,9 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private bool helpNoMatch;
     /// <summary>
-    /// Whether the assistant replies to the hints it logs — nearby errors,
-    /// stuck syncs — rather than only when the person stops to ask.
-    ///
-    /// Changing it asks the server where it came out, since the server's count
-    /// is the one it holds to. When this app can't reach the server it simply
-    /// goes on asking only when bidden.
-    ///
-    /// Turning it off clears what's been heard, rather than picking up from
-    /// where a turn-off would have left off: another turn-on would then answer
-    /// for all of it at once — where a person who came bad would find the help
-    /// arriving in a burst, which only made the worse of it.
+    /// Whether the console's assistant answers questions. Asked of the console
+    /// each time Help opens while signed in; an error, or a 503 from the chat,
+    /// turns it off.
     /// </summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(AssistantHint), nameof(HasAssistantHint))]
     private bool assistantOn;
@@ -101,57 +93,53 @@ public partial class MainViewModel : ObservableObject
     private CancellationTokenSource _watchDebounce;
     private bool _checking;
     /// <summary>
-    /// Non-empty when the yaml's project_root differs from the folder it
-    /// was found in — i.e. the clone has been moved outside FenriLio.
+    /// The project whose workspace roots don't include this computer's folder,
+    /// so setup sends the folder to the server again. Null otherwise.
     /// </summary>
     private string _rootElsewhere;
     /// <summary>
-    /// Someone in the project has committed a path the name check objects to.
-    /// Those files will sit out of every sync until the offending commit is
-    /// shelved away. Shown as a note, and paired with the Fix names button.
+    /// The name check found files or folders in the project folder whose names
+    /// the server refuses. Enables the button that fixes them.
     /// </summary>
     [ObservableProperty]
     private bool hasNameIssues;
     /// <summary>
-    /// Files sitting out of sync while someone else has some open — shelved
-    /// and able to trail a name that won't sync down to you.
+    /// Files that are not sent to the server because of their names.
     /// </summary>
     [ObservableProperty]
     private int blockedCount;
     /// <summary>
-    /// Quieter than the name-check one. Someone else working on something is
-    /// the normal case, so this is worth seeing once, not on every keystroke.
+    /// Whether the notice about those files shows. Snoozing it hides it until
+    /// the count rises.
     /// </summary>
     [ObservableProperty]
     private bool blockedNoticeOpen;
     private int _blockedSnoozedAt;
-    // ---- The copy on the server hasn't reached us yet ----------------------
+    // ---- Files that are on the server too ----------------------------------
 
     /// <summary>
-    /// Files that are shelved and haven't been synced down — someone saved
-    /// them, and the people who didn't have the list say "pull 1 file" where
-    /// they should say this.
+    /// Files that are on the server too while the copy on this computer
+    /// differs; they are not sent as new files.
     /// </summary>
     [ObservableProperty]
     private int serverCopyCount;
-    // ---- Team's engine, for an Unreal project not through FenriLio ---------
+    // ---- Team's engine, for an Unreal project ------------------------------
 
     /// <summary>What this machine has, read once when the project is picked.</summary>
     private UnrealVersion.Version _localEngine;
     private string _engineAssociation;
     /// <summary>
-    /// The team target most recently asked about. Guards against a slow answer
-    /// for an old selection landing over the new one.
+    /// The project whose team engine comparison is running. Guards against a
+    /// second comparison for the same project at the same time.
     /// </summary>
     private string _engineCheckingFor;
     /// <summary>
-    /// A P4 client holds one workspace, so a shelf can't be pulled onto the
-    /// existing one — this makes that say so instead of failing with whatever
-    /// Perforce thought the original work was.
+    /// Whether other workspaces have shelves with files, which the changes tab
+    /// then lists.
     /// </summary>
     [ObservableProperty]
     private bool hasOtherShelves;
-    // ---- Show completed ----------------------------------------------------
+    // ---- File history ------------------------------------------------------
 
     [ObservableProperty]
     private bool historyOpen;
@@ -166,8 +154,8 @@ public partial class MainViewModel : ObservableObject
     /// fill-in doesn't count as the person clicking it.
     /// </summary>
     private bool _loadingSettings;
-    // Index into the tidied-up language list below. -1 while loading, so the
-    // control's own initial selection doesn't write anything.
+    // Index into the language list of Settings: 0 = automatic, 1 = Türkçe,
+    // 2 = English.
     [ObservableProperty]
     private int languageIndex;
     // ---- The main navigation ----------------------------------------------
@@ -200,12 +188,8 @@ public partial class MainViewModel : ObservableObject
     private bool undoArmed;
     private (int Change, string DepotPath)? _undoPending;
     /// <summary>
-    /// What's showing in the right-hand panel, or null when nothing's open.
-    ///
-    /// It's a row from whichever of Team / History / Files is on screen, since
-    /// each has its own kind — one panel fits all three. The Files browser
-    /// additionally keeps <see cref="SelectedTile"/> separate so its preview
-    /// can show before any thumbnail has loaded.
+    /// The server change picked in the server list, or null when none is;
+    /// the panel beside the list describes it.
     /// </summary>
     [ObservableProperty]
     private P4Service.ChangeRow selectedChange;
@@ -231,8 +215,8 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private double progress;
     /// <summary>
-    /// What the bar is being crossed with. 0 until there's a total — an
-    /// indeterminate stretch and a finished project both live here.
+    /// True between StartBar and EndBar; progress reported after EndBar is
+    /// dropped.
     /// </summary>
     private bool _barActive;
     private int _barDone;
@@ -251,15 +235,14 @@ public partial class MainViewModel : ObservableObject
     // ---- Files -------------------------------------------------------------
 
     /// <summary>
-    /// Which entry of the project the folder sequences are under, when there
-    /// is more than one. Picked in the drawer.
+    /// The entry picked in the Files view: a folder opens, a file becomes the
+    /// selected tile.
     /// </summary>
     [ObservableProperty]
     private FilesEntry filesPicked;
     /// <summary>
-    /// The tile whose file the panel is describing. Kept apart from
-    /// <see cref="SelectedChange"/> so it can show the moment a tile is clicked,
-    /// before its thumbnail has come back.
+    /// The tile whose file the panel is describing; its last versions on the
+    /// server load in the background.
     /// </summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowTileHint), nameof(ShowTilePanel))]
     private FileTile selectedTile;
@@ -271,15 +254,14 @@ public partial class MainViewModel : ObservableObject
     /// <summary>Bumped on each load, so a slow one finishing late can't overwrite a new one.</summary>
     private int _filesGen;
     /// <summary>
-    /// Reads the work files of a video project rather than its render — false
-    /// while a file folder is being looked at, since those are just files.
+    /// Whether the project folder is a video project; its originals are then
+    /// read for the Files view.
     /// </summary>
     [ObservableProperty]
     private bool isVideoProject;
     /// <summary>
-    /// Whether to offer the way to start a new layout. Grown once every plate
-    /// holds footage: a half-filled project is still being laid out, and
-    /// offering it then would invite a second one on top.
+    /// Whether to offer setting up a video layout: only for an existing folder
+    /// with no engine project that is not a video project yet.
     /// </summary>
     [ObservableProperty]
     private bool canMakeVideoLayout;
@@ -296,9 +278,8 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private bool compareOpen;
     /// <summary>
-    /// The revision rendered beside the latest. Moved by the arrows; only mouse
-    /// wheel, touch and the arrow keys reach here — the buttons are the sorted
-    /// versions of the same thing.
+    /// The server revision compared with the file on this computer; 0 until
+    /// the server side is known.
     /// </summary>
     [ObservableProperty]
     private int compareRev;
@@ -307,16 +288,13 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private bool markBusy;
     /// <summary>
-    /// The milestone this render is part of, None when it isn't. It drives the
-    /// toggle to markers the server refused, which is what taught the app there
-    /// are two versions — without this the on-screen toggle had nothing to drive.
+    /// The milestone on the selected server change, null when it has none.
     /// </summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanAddMilestone))]
     private ConsoleClient.Milestone changeMilestone;
     /// <summary>
-    /// Adding or removing a milestone. Set false by more than milestones — the
-    /// person moving on to compare, choosing the next render — so the rest of
-    /// that reads as continuing, not as starting over.
+    /// Whether the form for adding a milestone is open. Picking another change
+    /// closes it.
     /// </summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanAddMilestone))]
     private bool milestoneFormOpen;
@@ -327,25 +305,22 @@ public partial class MainViewModel : ObservableObject
     private bool pluginChecking;
     private bool _pluginUpdating;
     /// <summary>
-    /// Set while <see cref="ShowChecked"/> is re-filling rows from the persisted
-    /// choice, so the write-back to settings can be skipped — everything is
-    /// still going to be checked at the end of the pass.
+    /// Set when another project is selected and cleared when a check starts,
+    /// so a pick of a project not yet checked starts a check.
     /// </summary>
     private bool _pickUnchecked;
     private ProjectItem _newProject;
     [ObservableProperty]
     private int settingsSection;
     /// <summary>
-    /// Whether this person is on the operator allowlist — there's a separate
-    /// server signin for them, and it's off by default. Shown as a quiet note
-    /// under Developer tools.
+    /// Whether the console counts this account as an operator; it shows the
+    /// developer tools in Settings.
     /// </summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowDeveloperTools))]
     private bool isOperator;
     public const string WebsiteUrl = "https://product.example";
     /// <summary>
-    /// Where the website's own pages live — each language under its own code,
-    /// like /ja/, which is what its language switcher links to.
+    /// Where the website's own pages live; the changelog is found under it.
     /// </summary>
     public const string SiteBase = "https://product.example/";
     [ObservableProperty]
