@@ -169,7 +169,7 @@ public partial class MainViewModel : ObservableObject
     public const int NavLog = 5;
     [ObservableProperty]
     private int navIndex;
-    // ---- History audit -----------------------------------------------------
+    // ---- Project audit -----------------------------------------------------
 
     [ObservableProperty]
     private bool auditOpen;
@@ -182,7 +182,7 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private bool forceArmed;
     private P4Service.LocalWork _forceWork;
-    // ---- Undo last ---------------------------------------------------------
+    // ---- Undo a change -----------------------------------------------------
 
     [ObservableProperty]
     private bool undoArmed;
@@ -193,12 +193,12 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     [ObservableProperty]
     private P4Service.ChangeRow selectedChange;
-    // ---- Drop this change --------------------------------------------------
+    // ---- Drop a new file ---------------------------------------------------
 
     [ObservableProperty]
     private bool dropArmed;
     private ChangeItem _dropPending;
-    // ---- Send, when something might collide ---------------------------------
+    // ---- Send, when files are left out by their names ---------------------
 
     [ObservableProperty]
     private bool sendArmed;
@@ -224,7 +224,7 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private bool canStopSync;
     private CancellationTokenSource _syncCts;
-    // ---- Folding — the hover toggle that goes to the title bar ------------
+    // ---- Folding the navigation --------------------------------------------
 
     [ObservableProperty]
     private bool navFolded;
