@@ -165,7 +165,7 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private double thumbSize = 132;
     [ObservableProperty] private string filesNote = "";
     [ObservableProperty] private string originalsNote = "";
-    private int _filesLimit = 300;
+    private int _filesLimit = FilesPage;
     private string _filesFilter = "all";
     private List<FileTile> _allTiles = new();
     private List<FolderTile> _folders = new();
