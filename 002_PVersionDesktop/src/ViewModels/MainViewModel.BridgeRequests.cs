@@ -74,8 +74,7 @@ public partial class MainViewModel : ObservableObject
             // A mark already on that revision is reused so its other fields go back to the console
             // unchanged; only the status is replaced. Without one, a fresh mark is built for this
             // file and revision.
-            var file = (await MarksOfFile(p, depot)).FirstOrDefault(m => m.Rev == rev) ?? new ConsoleClient.FileMark { DepotFile = depot, Rev = rev };
-            var body = file;
+            var body = (await MarksOfFile(p, depot)).FirstOrDefault(m => m.Rev == rev) ?? new ConsoleClient.FileMark { DepotFile = depot, Rev = rev };
             body.DepotFile = depot;
             // An empty status is sent as is and reads as removing the mark, which is why the
             // message below tells the two apart.
@@ -107,10 +106,10 @@ public partial class MainViewModel : ObservableObject
 
             // No project file or no version found for it leaves version null, and then no package
             // is downloaded and the trial check is skipped.
-            var version = UnrealTools.ProjectFile(root) is { } puInstalled ? UnrealPlugin.VersionFor(puInstalled) : null;
+            var version = UnrealTools.ProjectFile(root) is { } uproject ? UnrealPlugin.VersionFor(uproject) : null;
 
             var page = await PluginOfferAsync(p);
-            var offer = page.Item1;
+            var offer = page.best;
             if (offer is not null && version is not null)
             {
                 try
@@ -145,10 +144,10 @@ public partial class MainViewModel : ObservableObject
                 var mine = PluginUpdate.ReadVersion(PluginUpdate.PluginDir(root));
                 if (mine is not null)
                 {
-                    var sealedInfo = UnrealPlugin.PackageFor(packages ?? UnrealPlugin.PackagesDir, version);
-                    if (sealedInfo is not null)
+                    var packageDir = UnrealPlugin.PackageFor(packages ?? UnrealPlugin.PackagesDir, version);
+                    if (packageDir is not null)
                     {
-                        var theirs = PluginUpdate.ReadVersion(sealedInfo);
+                        var theirs = PluginUpdate.ReadVersion(packageDir);
                         // The two-minute window comes from _replaceTrialAskedAt: the first press
                         // sets it and returns, and a second press within two minutes falls through
                         // to install over the trial build.
@@ -328,7 +327,7 @@ public partial class MainViewModel : ObservableObject
         }
         // Unknown tab names keep the current tab, and the tab only changes while a project view is
         // showing.
-        if (ShowProject) NavIndex = tab switch { "changes" => 0, "server" => 2, "team" => 3, "names" => 4, _ => NavIndex };
+        if (ShowProject) NavIndex = tab switch { "changes" => NavChanges, "server" => NavHistory, "team" => NavTeam, "names" => NavNames, _ => NavIndex };
         FocusRequested?.Invoke();
         // thisProject tells the plugin whether its project is now the selected one; it stays false
         // for an unknown project, or when Busy kept the selection from changing.

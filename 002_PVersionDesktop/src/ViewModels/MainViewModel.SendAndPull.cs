@@ -19,9 +19,9 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task ConfirmUndoAsync()
     {
-        // A null _undoPending or one that doesn't deconstruct into a change and description just
+        // A null _undoPending or one that doesn't deconstruct into a change and depot path just
         // disarms the prompt. Nothing is sent to the server in that case.
-        if (Selected == null || _undoPending is not (var cl, var desc))
+        if (Selected == null || _undoPending is not (var change, var depotPath))
         {
             UndoArmed = false;
             return;
@@ -33,7 +33,7 @@ public partial class MainViewModel : ObservableObject
         {
             Busy = true;
             SetStatus(L.T("Sunucuda geri alınıyor…"), "muted");
-            var undone = await _console.Undo(p.ProjectId, cl, desc);
+            var undone = await _console.Undo(p.ProjectId, change, depotPath);
             // If nothing was undone and some files were blocked, stop here without pulling or
             // refreshing, since the local copy has nothing new to receive.
             if (undone.Files.Count == 0 && undone.Blocked.Count > 0)
@@ -54,12 +54,12 @@ public partial class MainViewModel : ObservableObject
             // it and use "Güncelle ve aç" to bring the old versions down.
             if (!P4Service.UnrealOpenOn(p))
             {
-                var (rs, ng) = await PullAsync(p);
-                NoteSyncResult(p, rs);
+                var (pulled, updated) = await PullAsync(p);
+                NoteSyncResult(p, pulled);
                 // A null result means PullAsync caught a cancellation. It does not mean the sync
                 // failed.
-                if (rs == null) Say(L.T("Güncel alma durduruldu; Güncelle ve aç kaldığı yerden devam eder."));
-                else if (rs.Ok) Say(ng == 0 ? L.T("Kopyan güncel.") : L.T("{0:N0} dosya güncellendi.", ng));
+                if (pulled == null) Say(L.T("Güncel alma durduruldu; Güncelle ve aç kaldığı yerden devam eder."));
+                else if (pulled.Ok) Say(updated == 0 ? L.T("Kopyan güncel.") : L.T("{0:N0} dosya güncellendi.", updated));
             }
             else
                 Say(L.T("{0} açık; kapatıp Güncelle ve aç deyince önceki sürümler bilgisayarına gelir.", EngineName));
@@ -267,7 +267,7 @@ public partial class MainViewModel : ObservableObject
     {
         SendArmed = false;
         _sendPending = null;
-        NavIndex = 4;
+        NavIndex = NavNames;
         SetStatus(L.T("Gönderilmedi. Adları düzelt, sonra yeniden gönder."), "warn");
     }
 
