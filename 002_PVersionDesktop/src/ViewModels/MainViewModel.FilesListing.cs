@@ -124,14 +124,14 @@ public partial class MainViewModel : ObservableObject
                 }
                 // Local pending state from MyFiles takes precedence over the server row's action;
                 // other users' locks likewise override the row's OtherUser.
-                pendingState.TryGetValue(depotPath, out var mine0);
-                lockedByOther.TryGetValue(depotPath, out var lockedBy0);
+                pendingState.TryGetValue(depotPath, out var mine);
+                lockedByOther.TryGetValue(depotPath, out var lockedBy);
                 tiles.Add(new FileTile
                 {
                     Name = name, Local = Path.Combine(dir, name), DepotPath = depotPath, Folder = rel,
                     Kind = kind, Label = Thumbs.Label(name), Size = here ? hereSize : (s?.Size ?? 0),
                     HaveRev = s?.HaveRev ?? 0, HeadRev = s is { Live: true } ? s.HeadRev : 0,
-                    Mine = mine0 ?? (s?.Action ?? ""), LockedBy = lockedBy0 ?? (s?.OtherUser ?? ""),
+                    Mine = mine ?? (s?.Action ?? ""), LockedBy = lockedBy ?? (s?.OtherUser ?? ""),
                     OnServer = s?.Live == true, Here = here, LocalOnly = inOriginals,
                     Original = original, OriginalLooked = proxy
                 });
