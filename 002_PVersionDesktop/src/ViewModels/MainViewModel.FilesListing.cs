@@ -158,7 +158,7 @@ public partial class MainViewModel : ObservableObject
 
             // The selection is kept by depot path and re-resolved against the new tiles, since the
             // old tile object is replaced.
-            var keep = SelectedTile?.DepotPath; // E2-7: seçili dosya aşağı gidilirken düşmesin
+            var keep = SelectedTile?.DepotPath; // Seçili dosya aşağı gidilirken düşmesin
             // Reloading resets paging to the first page before filtering.
             _filesLimit = FilesPage;
             ApplyFilesFilter();
