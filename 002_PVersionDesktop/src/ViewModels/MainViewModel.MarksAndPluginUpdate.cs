@@ -57,9 +57,9 @@ public partial class MainViewModel : ObservableObject
         CountStatusChips();   // durum süzgeçlerinin sayısı, imlerden sonra gerçeğe oturur
         if (_filesFilter.StartsWith("st:", StringComparison.Ordinal)) ApplyFilesFilter();
 
-        var t2 = SelectedTile;
+        var tile = SelectedTile;
         // The editor is reloaded so it shows the freshly loaded mark for the selected file.
-        if (t2 != null) LoadMarkEditor(t2);
+        if (tile != null) LoadMarkEditor(tile);
     }
 
     /// <summary>Durum süzgeçlerinin sayısı, dosyaların kendi imlerinden sayılır.</summary>
@@ -383,7 +383,7 @@ public partial class MainViewModel : ObservableObject
         // A project listed in _pluginRetryAt is skipped until the stored UTC time has passed.
         // CheckPluginUpdateAsync removes the entry first, so a manual check is never held back by
         // it.
-        if (_pluginRetryAt.TryGetValue(p.ProjectId, out var t0) && DateTime.UtcNow < t0) return null;
+        if (_pluginRetryAt.TryGetValue(p.ProjectId, out var retryAt) && DateTime.UtcNow < retryAt) return null;
 
         _pluginUpdating = true;
         var tookBusy = false;
