@@ -189,10 +189,9 @@ public partial class MainViewModel : ObservableObject
         if (shown is { } n && SelectedChange?.Number != n)
             SelectedChange = ServerChanges.FirstOrDefault(c => c.Number == n);
 
-        var c = shown;
         // ChangeMilestone takes the first milestone for the change. Since AddMilestoneAsync
         // inserts at index 0, that is the most recently added one.
-        ChangeMilestone = c is { } cn ? _milestones.FirstOrDefault(m => m.Change == cn) : null;
+        ChangeMilestone = shown is { } cn ? _milestones.FirstOrDefault(m => m.Change == cn) : null;
     }
 
     [RelayCommand] private void OpenMilestoneForm() { MilestoneName = ""; MilestoneNote = ""; MilestoneFormOpen = true; }
