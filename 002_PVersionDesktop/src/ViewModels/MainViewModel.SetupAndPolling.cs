@@ -95,8 +95,8 @@ public partial class MainViewModel : ObservableObject
             // visible to this process until restart.
             if (!_p4.Installed) throw new Exception(L.T("araçlar kuruldu ama p4 bulunamadı; bilgisayarı yeniden başlatıp dene"));
 
-            var fresh = await _p4.Trust(s, CancellationToken.None);
-            if (!fresh.Ok) Say(L.T("Sunucu kimliği yazılamadı: {0}", LastLine(fresh.Text)));
+            var trust = await _p4.Trust(s, CancellationToken.None);
+            if (!trust.Ok) Say(L.T("Sunucu kimliği yazılamadı: {0}", LastLine(trust.Text)));
             Directory.CreateDirectory(root);
             var thisProject = changed || _rootElsewhere == s.ProjectId;
             // A machine tag means each computer gets its own workspace, so the server's name must
@@ -129,11 +129,11 @@ public partial class MainViewModel : ObservableObject
                     // runs setup again, which repeats the earlier steps.
                     return;
                 }
-                var log = await _p4.Login(s, Password, CancellationToken.None);
+                var login = await _p4.Login(s, Password, CancellationToken.None);
                 // Cleared right after the attempt, so a wrong password is never retried on the
                 // next run.
                 Password = "";
-                if (!log.Ok) { SetStatus(P4Service.TrustProblem(log) ? L.T("Sunucunun kimliği doğrulanamadı.") : L.T("Parola kabul edilmedi: {0}", LastLine(log.Text)), "bad"); return; }
+                if (!login.Ok) { SetStatus(P4Service.TrustProblem(login) ? L.T("Sunucunun kimliği doğrulanamadı.") : L.T("Parola kabul edilmedi: {0}", LastLine(login.Text)), "bad"); return; }
                 NeedPassword = false;
             }
             // For a new or empty folder, the server's record of what is on disk is dropped so the
