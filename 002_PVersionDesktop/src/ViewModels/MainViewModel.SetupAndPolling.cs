@@ -115,9 +115,8 @@ public partial class MainViewModel : ObservableObject
                 // The header's project card reads the folder once; a fresh record in the list shows the new one.
                 if (Selected is { } shown) Selected = Projects[Projects.IndexOf(shown)] = shown with { };
             }
-            var ws2 = s;
             var created = await _console.EnsureWorkspace(s.ProjectId);
-            ws2.Workspace = created;
+            s.Workspace = created;
             _settings.Save();
             if (!await _p4.LoggedIn(s, CancellationToken.None))
             {
