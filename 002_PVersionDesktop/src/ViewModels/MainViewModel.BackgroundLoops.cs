@@ -69,7 +69,7 @@ public partial class MainViewModel : ObservableObject
                         }
                     }
                 }
-                catch (ConsoleException p) when (p.Status == 404) { }
+                catch (ConsoleException e) when (e.Status == 404) { }
                 catch (Exception ex)
                 {
                     Say(L.T("Güncelleme denetimi yapılamadı: {0}", ex.Message));
