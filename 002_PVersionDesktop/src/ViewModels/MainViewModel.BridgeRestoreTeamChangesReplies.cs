@@ -48,8 +48,8 @@ public partial class MainViewModel : ObservableObject
         bool NameBlocked);
 
     /// <summary>
-    /// Sendable and Blocked are counts sent alongside Files; the shown code does not derive them
-    /// from the Sendable flags of Files.
+    /// Sendable counts the Files whose Sendable flag is set; Blocked counts the files held back
+    /// by their names.
     /// </summary>
     public sealed record ChangesReply(
         bool Selected,
