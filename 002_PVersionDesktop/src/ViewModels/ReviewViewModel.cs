@@ -159,13 +159,13 @@ public sealed partial class ReviewViewModel : ObservableObject
         _videoFile = file;
         var length = await VideoFrames.DurationMs(file);
         var start = length is > 0 ? StartMoment(length.Value) : 0;
-        Bitmap? first = length is > 0 ? await VideoFrames.At(file, start, 1600) : null;
+        Bitmap? first = length is > 0 ? await VideoFrames.At(file, start, MainViewModel.ReviewPx) : null;
         if (first is null)
         {
             VideoLine = L.T("Bu video bu bilgisayarda açılamadı; notlar zamanıyla yazılır.");
             return;
         }
-        SetVideo(length!.Value, ms => VideoFrames.At(file, ms, 1600), first);
+        SetVideo(length!.Value, ms => VideoFrames.At(file, ms, MainViewModel.ReviewPx), first);
     }
 
     public void Close()
