@@ -137,7 +137,7 @@ public partial class MainViewModel : ObservableObject
     partial void OnNavIndexChanged(int value)
     {
         // Tab 1 is the files tab; its list loads each time it is opened.
-        if (value == 1) LoadFilesAsync();
+        if (value == NavFiles) LoadFilesAsync();
     }
 
     partial void OnSelectedChangeChanged(P4Service.ChangeRow? value)

@@ -389,8 +389,8 @@ public partial class MainViewModel : ObservableObject
         _allTiles = new List<FileTile>();
         _folders = new List<FolderTile>();
         FilesEntries.Clear();
-        // Files are reloaded only while NavIndex is 1.
-        if (NavIndex == 1) _ = LoadFilesAsync();
+        // Files are reloaded only while NavIndex is NavFiles.
+        if (NavIndex == NavFiles) _ = LoadFilesAsync();
     }
 
     internal Func<string, (List<P4Service.ServerEntry>, List<string>)> FilesServer { get; set; }
