@@ -40,7 +40,7 @@ public class PackIconLucide : TemplatedControl
     }
 }
 
-/// <summary>The kinds the app names; the four it casts from numbers keep those numbers.</summary>
+/// <summary>The kinds the app names; the last four keep the numbers they have in the package.</summary>
 public enum PackIconLucideKind
 {
     None,

@@ -55,7 +55,7 @@ public partial class MainWindow : Window
 
         var icon = new PackIconLucide
         {
-            Kind = (PackIconLucideKind)625,
+            Kind = PackIconLucideKind.FileX,
             Width = 13,
             Height = 13,
             VerticalAlignment = VerticalAlignment.Center,
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         reveal.Bind(ToolTip.TipProperty, new Binding("RevealTip"));
         reveal.Content = new PackIconLucide
         {
-            Kind = (PackIconLucideKind)675,
+            Kind = PackIconLucideKind.FolderSearch,
             Width = 13,
             Height = 13,
         };

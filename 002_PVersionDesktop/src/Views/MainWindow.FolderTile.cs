@@ -50,7 +50,7 @@ public partial class MainWindow : Window
 
         var icon = new PackIconLucide
         {
-            Kind = (PackIconLucideKind)651,
+            Kind = PackIconLucideKind.Folder,
             Width = 40,
             Height = 40,
             HorizontalAlignment = HorizontalAlignment.Center,

@@ -16,7 +16,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Icon shown before every entry rendered with IconEntryTemplate.
     /// </summary>
-    private const PackIconLucideKind EntryIconKind = (PackIconLucideKind)661;
+    private const PackIconLucideKind EntryIconKind = PackIconLucideKind.FolderGit2;
 
     /// <summary>
     /// Hooks the nav template's named parts once the template is applied; if either NavRows or

@@ -42,7 +42,7 @@ namespace PVersion.Desktop.Views
 
             var icon = new PackIconLucide
             {
-                Kind = (PackIconLucideKind)661,
+                Kind = PackIconLucideKind.FolderGit2,
                 Margin = new Thickness(0, 0, 12, 0)
             };
             icon.Classes.Add("big");
