@@ -16,11 +16,11 @@ public partial class MainWindow : Window
 {
 	/// <summary>A server change in the Server page's timeline.</summary>
 	public static IDataTemplate ServerChangeTemplate { get; } =
-		new FuncDataTemplate<object>((_, _) => (Control)Templates.Build_23(null!));
+		new FuncDataTemplate<object>((_, _) => (Control)Templates.BuildServerChange(null!));
 
 	private static class Templates
 	{
-		public static object Build_23(IServiceProvider serviceProvider)
+		public static object BuildServerChange(IServiceProvider serviceProvider)
 		{
 			Grid grid = new Grid();
 			grid.ColumnDefinitions = new ColumnDefinitions
