@@ -31,7 +31,7 @@ public partial class MainWindow : Window
 
     /// <summary>The lock of a team file (FileRow.Locked).</summary>
     public static IDataTemplate FileLockCellTemplate { get; } =
-        new FuncDataTemplate<object>((_, _) => FileGridCells.BuildWarnCell(null!));
+        new FuncDataTemplate<object>((_, _) => FileGridCells.BuildLockCell(null!));
 
     /// <summary>
     /// Builds the per-row cells of the file grid in code; every binding path resolves against the
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
             return root;
         }
 
-        public static Control BuildWarnCell(IServiceProvider services)
+        public static Control BuildLockCell(IServiceProvider services)
         {
             var icon = new PackIconLucide
             {

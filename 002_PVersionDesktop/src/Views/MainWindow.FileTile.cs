@@ -15,10 +15,10 @@ public partial class MainWindow
 {
     /// <summary>The file tile of the Files grid.</summary>
     public static IDataTemplate FileTileTemplate { get; } =
-        new FuncDataTemplate<ViewModels.MainViewModel.FileTile>((_, _) => BuildVersionTile(null!));
+        new FuncDataTemplate<ViewModels.MainViewModel.FileTile>((_, _) => BuildFileTile(null!));
 
     // Sürüm kutucuğu: küçük resim, durum rozetleri, başlık satırları ve sağ tık menüsü.
-    static Control BuildVersionTile(IServiceProvider services)
+    static Control BuildFileTile(IServiceProvider services)
     {
         // The fully transparent but non-null background makes the gaps between children
         // hit-testable, so a right-click anywhere on the tile opens the context menu.

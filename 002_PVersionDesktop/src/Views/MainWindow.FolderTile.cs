@@ -17,7 +17,7 @@ public partial class MainWindow : Window
 {
     /// <summary>The folder tile of the Files grid.</summary>
     public static IDataTemplate FolderTileTemplate { get; } =
-        new FuncDataTemplate<MainViewModel.FolderTile>((_, _) => BuildApplicationTile());
+        new FuncDataTemplate<MainViewModel.FolderTile>((_, _) => BuildFolderTile());
 
     /// <summary>
     /// The tile's DataContext is the list item, so TileSize is read from the enclosing ListBox's
@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox) }
     };
 
-    private static Control BuildApplicationTile()
+    private static Control BuildFolderTile()
     {
         var root = new StackPanel { Spacing = 3 };
         root.Bind(Layoutable.WidthProperty, ListBoxTileSize());
