@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         row.Children.Add(receive);
         DockPanel.SetDock(receive, Dock.Right);
         receive.Classes.Add("ghost");
-        SetT(receive, ContentControl.ContentProperty, "Bu bilgisayara al", services);
+        SetLocalized(receive, ContentControl.ContentProperty, "Bu bilgisayara al", services);
         // The row's DataContext is one shelf item, so the command is looked up on the DataContext
         // of the enclosing ItemsControl instead.
         receive.Bind(Button.CommandProperty, new Binding("DataContext.UnshelveCommand")
@@ -55,14 +55,14 @@ public partial class MainWindow : Window
 
         var label = new Run();
         // The trailing space is part of the key, so the peer name is not run into the label.
-        SetT(label, Run.TextProperty, "Başka bilgisayardaki rafın: ", services);
+        SetLocalized(label, Run.TextProperty, "Başka bilgisayardaki rafın: ", services);
         text.Inlines!.Add(label);
 
         var peer = new Run { FontWeight = FontWeight.Medium };
         peer.Bind(Run.TextProperty, new Binding("Machine"));
         text.Inlines.Add(peer);
 
-        // This separator is set as literal text and is not looked up through SetT.
+        // This separator is set as literal text and is not looked up through SetLocalized.
         text.Inlines.Add(new Run { Text = " · " });
 
         var files = new Run();
@@ -70,17 +70,17 @@ public partial class MainWindow : Window
         text.Inlines.Add(files);
 
         var filesLabel = new Run();
-        SetT(filesLabel, Run.TextProperty, " dosya · ", services);
+        SetLocalized(filesLabel, Run.TextProperty, " dosya · ", services);
         text.Inlines.Add(filesLabel);
 
-        var size = new Run();
-        size.Bind(Run.TextProperty, new Binding("When"));
-        text.Inlines.Add(size);
+        var time = new Run();
+        time.Bind(Run.TextProperty, new Binding("When"));
+        text.Inlines.Add(time);
 
         return row;
     }
 
-    private static void SetT(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider services)
+    private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider services)
     {
         var value = new TExtension(key).ProvideValue(services);
         // A binding result is bound so the property follows its source. Any other result is set
