@@ -17,8 +17,8 @@ public partial class MainWindow : Window
         new FuncDataTemplate<object>((_, _) => BuildConflictRow(null!));
 
     /// <summary>
-    /// Builds one conflict row. Its bindings expect the item to expose FileName, RelativePath,
-    /// Detail and Reason.
+    /// Builds one conflict row. Its bindings expect the item to expose Name, DepotPath,
+    /// Folder and Advice.
     /// </summary>
     private static Control BuildConflictRow(IServiceProvider serviceProvider)
     {
@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         grid.Children.Add(nameText);
         Grid.SetColumn(nameText, 1);
         nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
-        // The name may be cut off with an ellipsis, so the tooltip carries the full relative path.
+        // The name may be cut off with an ellipsis, so the tooltip carries the full depot path.
         nameText.Bind(ToolTip.TipProperty, new Binding("DepotPath"));
 
         var detailText = new TextBlock

@@ -37,7 +37,7 @@ public partial class MainWindow : Window
         menu.Items.Add(CreateRowMenuItem(new TExtension("Aç").ProvideValue(serviceProvider), "CanOpen", "OpenFileCommand", new Binding()));
         menu.Items.Add(CreateRowMenuItem(new TExtension("Geçmiş").ProvideValue(serviceProvider), "CanHistory", "ShowHistoryCommand", new Binding("DepotPath")));
         menu.Items.Add(CreateRowMenuItem(new TExtension("Klasörde göster").ProvideValue(serviceProvider), "Here", "RevealInExplorerCommand", new Binding("Local")));
-        // The status header and the commands come from the ListBox's DataContext, while visibility
+        // The delete item's header and the commands come from the ListBox's DataContext, while visibility
         // and parameters bind to the row item itself.
         menu.Items.Add(CreateRowMenuItem(FromListBox("DeleteMenuText"), "CanDelete", "AskDeleteCommand", new Binding()));
 

@@ -37,7 +37,7 @@ public partial class MainWindow : Window
         var takeServerButton = CreateRowButton("TakeTheirsCommand", "Ekibin gönderdiği sürüm gelir; seninki PVersion yedek klasörüne alınır", serviceProvider);
         SetTranslated(takeServerButton, ContentControl.ContentProperty, new TExtension("Sunucudakini al").ProvideValue(serviceProvider));
         // Taking the server copy and keeping yours only make sense for a conflict, so both buttons
-        // share HasConflict.
+        // share Conflict.
         takeServerButton.Bind(Visual.IsVisibleProperty, new Binding("Conflict"));
         panel.Children.Add(takeServerButton);
 

@@ -27,7 +27,7 @@ public partial class MainWindow
             Spacing = 3,
             Background = new ImmutableSolidColorBrush(0x00FFFFFF),
         };
-        // The width comes from the list's view model, so all tiles resize together when TileSize
+        // The width comes from the list's view model, so all tiles resize together when ThumbSize
         // changes there.
         tile.Bind(Layoutable.WidthProperty, FromList("ThumbSize"));
         tile.Bind(Visual.OpacityProperty, new Binding("Dim"));
@@ -44,8 +44,8 @@ public partial class MainWindow
             return item;
         }
 
-        // Each entry passes a different parameter. Open and Toggle pass the whole item, History
-        // passes its Id, and Reveal passes its LocalPath.
+        // Each entry passes a different parameter. Open and Delete pass the whole item, History
+        // passes its DepotPath, and Reveal passes its Local path.
         tile.ContextMenu = new ContextMenu
         {
             Items =
@@ -59,7 +59,7 @@ public partial class MainWindow
 
         // Küçük resim alanı
         var frame = new Panel();
-        // Height uses the same TileSize as the tile width, so the thumbnail area stays square.
+        // Height uses the same ThumbSize as the tile width, so the thumbnail area stays square.
         frame.Bind(Layoutable.HeightProperty, FromList("ThumbSize"));
 
         var thumb = new ThumbBox();
@@ -88,7 +88,7 @@ public partial class MainWindow
             Height = 9,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        // The lock icon and the "lock" class share the IsLocked flag, so the icon appears only on
+        // The lock icon and the "lock" class rest on the IsLocked flag, so the icon appears only on
         // locked badges.
         lockIcon.Bind(Visual.IsVisibleProperty, new Binding("IsLocked"));
         badgeRow.Children.Add(lockIcon);
@@ -165,7 +165,7 @@ public partial class MainWindow
         status.Child = statusText;
         pills.Children.Add(status);
 
-        // The notes pill is hidden through HasNotes instead of by checking NoteCount here, so the
+        // The notes pill is hidden through HasOpenNotes instead of by checking OpenNotes here, so the
         // view model decides when a count is worth showing.
         var notes = new Border();
         notes.Classes.Add("pill");

@@ -20,7 +20,7 @@ public partial class MainWindow : Window
         new FuncDataTemplate<MainViewModel.FolderTile>((_, _) => BuildFolderTile());
 
     /// <summary>
-    /// The tile's DataContext is the list item, so TileSize is read from the enclosing ListBox's
+    /// The tile's DataContext is the list item, so ThumbSize is read from the enclosing ListBox's
     /// DataContext.
     /// </summary>
     private static Binding ListBoxTileSize() => new Binding($"DataContext.{nameof(MainViewModel.ThumbSize)}")
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
             CornerRadius = new CornerRadius(8),
             BorderThickness = new Thickness(1)
         };
-        // Height and the root's width share TileSize, so the tile stays square.
+        // Height and the root's width share ThumbSize, so the tile stays square.
         tile.Bind(Layoutable.HeightProperty, ListBoxTileSize());
         // A resource observable lets the brushes follow later resource changes.
         tile.Bind(Border.BackgroundProperty, tile.GetResourceObservable("PvSidebar"));

@@ -66,7 +66,7 @@ public partial class MainWindow : Window
                         new TextBlock
                         {
                             // Bindings resolve against the item's data context, so items need
-                            // Title and Subtitle properties.
+                            // Name and Detail properties.
                             [!TextBlock.TextProperty] = new Binding("Name"),
                             FontWeight = FontWeight.Medium,
                         },

@@ -42,7 +42,7 @@ public partial class MainWindow : Window
 			markerPanel.Children.Add(line);
 
 			// The default dot is always visible and only shows through when neither IsNew nor
-			// IsCurrent is true.
+			// IsHere is true.
 			Ellipse defaultDot = CreateDot("PvCard", "PvFaint");
 			markerPanel.Children.Add(defaultDot);
 

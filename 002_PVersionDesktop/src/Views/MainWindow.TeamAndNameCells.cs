@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         var reveal = new Button { Name = "RevealIssue" };
         reveal.Classes.Add("row");
         reveal.Bind(Button.CommandProperty, GridCommand(nameof(MainViewModel.RevealInExplorerCommand)));
-        // Unlike the notify and rename buttons, this one sends only the row's FilePath to the
+        // Unlike the notify and rename buttons, this one sends only the row's FullPath to the
         // command.
         reveal.Bind(Button.CommandParameterProperty, new Binding("FullPath"));
 
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
         var rename = new Button();
         rename.Classes.Add("row");
         ApplyTranslated(rename, ContentControl.ContentProperty, "Yeniden adlandır");
-        // Rows whose CanRename is false hide the button instead of disabling it, so the remaining
+        // Rows whose CanRenameHere is false hide the button instead of disabling it, so the remaining
         // buttons stay packed to the right.
         rename.Bind(Visual.IsVisibleProperty, new Binding("CanRenameHere"));
         rename.Bind(Button.CommandProperty, GridCommand(nameof(MainViewModel.RenameIssueCommand)));
