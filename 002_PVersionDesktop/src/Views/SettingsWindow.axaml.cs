@@ -88,8 +88,7 @@ public partial class SettingsWindow : Window
     private async void ChooseBlender_Click(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainViewModel vm) return;
-        var provider = StorageProvider;
-        var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = "Blender", AllowMultiple = false });
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = "Blender", AllowMultiple = false });
         // Picks from storage without a local path are ignored.
         if (files.Count > 0 && files[0].TryGetLocalPath() is { } path) vm.ChooseBlender(path);
     }
