@@ -17,10 +17,10 @@ public partial class MainWindow : Window
 {
     /// <summary>The folder tile of the Files grid.</summary>
     public static IDataTemplate FolderTileTemplate { get; } =
-        new FuncDataTemplate<MainViewModel.FolderTile>((_, _) => BuildApplicationTile());
+        new FuncDataTemplate<MainViewModel.FolderTile>((_, _) => BuildFolderTile());
 
     /// <summary>
-    /// The tile's DataContext is the list item, so TileSize is read from the enclosing ListBox's
+    /// The tile's DataContext is the list item, so ThumbSize is read from the enclosing ListBox's
     /// DataContext.
     /// </summary>
     private static Binding ListBoxTileSize() => new Binding($"DataContext.{nameof(MainViewModel.ThumbSize)}")
@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox) }
     };
 
-    private static Control BuildApplicationTile()
+    private static Control BuildFolderTile()
     {
         var root = new StackPanel { Spacing = 3 };
         root.Bind(Layoutable.WidthProperty, ListBoxTileSize());
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
             CornerRadius = new CornerRadius(8),
             BorderThickness = new Thickness(1)
         };
-        // Height and the root's width share TileSize, so the tile stays square.
+        // Height and the root's width share ThumbSize, so the tile stays square.
         tile.Bind(Layoutable.HeightProperty, ListBoxTileSize());
         // A resource observable lets the brushes follow later resource changes.
         tile.Bind(Border.BackgroundProperty, tile.GetResourceObservable("PvSidebar"));
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
 
         var icon = new PackIconLucide
         {
-            Kind = (PackIconLucideKind)651,
+            Kind = PackIconLucideKind.Folder,
             Width = 40,
             Height = 40,
             HorizontalAlignment = HorizontalAlignment.Center,

@@ -16,11 +16,11 @@ public partial class MainWindow : Window
 {
 	/// <summary>A server change in the Server page's timeline.</summary>
 	public static IDataTemplate ServerChangeTemplate { get; } =
-		new FuncDataTemplate<object>((_, _) => (Control)Templates.Build_23(null!));
+		new FuncDataTemplate<object>((_, _) => (Control)Templates.BuildServerChange(null!));
 
 	private static class Templates
 	{
-		public static object Build_23(IServiceProvider serviceProvider)
+		public static object BuildServerChange(IServiceProvider serviceProvider)
 		{
 			Grid grid = new Grid();
 			grid.ColumnDefinitions = new ColumnDefinitions
@@ -42,7 +42,7 @@ public partial class MainWindow : Window
 			markerPanel.Children.Add(line);
 
 			// The default dot is always visible and only shows through when neither IsNew nor
-			// IsCurrent is true.
+			// IsHere is true.
 			Ellipse defaultDot = CreateDot("PvCard", "PvFaint");
 			markerPanel.Children.Add(defaultDot);
 
