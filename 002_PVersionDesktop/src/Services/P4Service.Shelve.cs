@@ -25,7 +25,7 @@ public sealed partial class P4Service
         return create ? await NewChange(p, ShelfLabel + " - " + Environment.MachineName, ct) : 0;
     }
 
-    /// <summary>Yaprakları rafa alır, çalışma kopyasından ayırır; feature raline dokunmaz</summary>
+    /// <summary>Dosyaları rafa alır; dosyalar açık kalır ve varsayılan listeye döner</summary>
     public async Task<Result> Shelve(ProjectSetting p, IEnumerable<string> depotPaths, CancellationToken ct = default)
     {
         var paths = depotPaths.ToList();
@@ -42,7 +42,7 @@ public sealed partial class P4Service
         return sh;
     }
 
-    /// <summary>Raftan geri alırken sunucudaki kopyasını siler; yoksa hiçbir şey yapmaz</summary>
+    /// <summary>Gönderilen dosyaların (null ise hepsinin) raftaki kopyasını siler; raf boşalınca raf değişikliğini de siler; raf yoksa hiçbir şey yapmaz</summary>
     public async Task TidyShelf(ProjectSetting p, IEnumerable<string>? sent, CancellationToken ct = default)
     {
         var no = await ShelfChange(p, false, ct);
