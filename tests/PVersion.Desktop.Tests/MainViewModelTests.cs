@@ -422,7 +422,7 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
     {
         var vm = await stand.Vm();
         var window = await stand.Window();
-        vm.NavIndex = 1;
+        vm.NavIndex = MainViewModel.NavFiles;
         vm.OpenFolderCommand.Execute("Art");
         await Until(() => window.GetVisualDescendants().OfType<StackPanel>().Any(t => t.ContextMenu != null && t.DataContext is MainViewModel.FileTile { Name: "hero.png" }), "the tile is drawn");
         var tile = window.GetVisualDescendants().OfType<StackPanel>().First(t => t.ContextMenu != null && t.DataContext is MainViewModel.FileTile { Name: "hero.png" });
@@ -436,7 +436,7 @@ public class MainViewModelTests(VmStand stand) : IClassFixture<VmStand>
 
         tile.ContextMenu.Close();
         vm.HistoryOpen = false;
-        vm.NavIndex = 0;
+        vm.NavIndex = MainViewModel.NavChanges;
     }
 
     [AvaloniaFact]

@@ -26,12 +26,12 @@ public class ViewsTests
         window.Show();
         var nav = window.FindControl<TabControl>("Nav")!;
         Assert.Equal(6, nav.ItemCount);
-        vm.NavIndex = 3;
-        Assert.Equal(3, nav.SelectedIndex);
-        nav.SelectedIndex = 4;
-        Assert.Equal(4, vm.NavIndex);
+        vm.NavIndex = MainViewModel.NavTeam;
+        Assert.Equal(MainViewModel.NavTeam, nav.SelectedIndex);
+        nav.SelectedIndex = MainViewModel.NavNames;
+        Assert.Equal(MainViewModel.NavNames, vm.NavIndex);
         vm.ShowMyChangesCommand.Execute(null);
-        Assert.Equal(0, nav.SelectedIndex);
+        Assert.Equal(MainViewModel.NavChanges, nav.SelectedIndex);
         var folded = vm.NavFolded;
         window.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.Control);
         Assert.NotEqual(folded, vm.NavFolded);
