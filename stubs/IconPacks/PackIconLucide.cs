@@ -40,7 +40,7 @@ public class PackIconLucide : TemplatedControl
     }
 }
 
-/// <summary>The kinds the app names; the last four keep the numbers they have in the package.</summary>
+/// <summary>The kinds the app names; the last four keep the numbers the app first gave them.</summary>
 public enum PackIconLucideKind
 {
     None,
